@@ -343,12 +343,12 @@ namespace Installer.InstallerUtil
 			FireLogEvent(GetLogXml("Anonymous", level, msg, attached));
 		}
 
-		public static void Log(string senderName, LogLevel level, string msg, XElement attached)
+		public static void Log(string senderName, LogLevel level, string msg, XElement attached = null)
 		{
 			FireLogEvent(GetLogXml(senderName, level, msg, attached));
 		}
 
-		public static void Log(object caller, LogLevel level, string msg, XElement attached)
+		public static void Log(object caller, LogLevel level, string msg, XElement attached = null)
 		{
 			FireLogEvent(GetLogXml(caller.GetType().ToString(), level, msg, attached));
 		}
@@ -380,7 +380,7 @@ namespace Installer.InstallerUtil
 			XElement xElement = new XElement("Log", new object[3]
 			{
 				new XAttribute("Sender", callerName),
-				new XAttribute("Level", level),
+				new XAttribute("Level", (LogLevel)((int)level % 16)),
 				new XAttribute("Time", value)
 			});
 			if (msg != null)
@@ -568,7 +568,14 @@ namespace Installer.InstallerUtil
 			Error = 3,
 			Fatal = 4,
 			Msi = 5,
-			Debug = 6
+			Debug = 6,
+			// Other spellings used by callers; each value modulo 16 is the level it stands for,
+			// and only that level is written to the log and looked up in the switches.
+			DEBUG = 22, Verbose = 38, FINER = 54, Low = 70,
+			INFO = 17, Normal = 33, Audit = 49,
+			Warn = 18, WARN = 34, WARNING = 50,
+			ERROR = 19, SEVERE = 35,
+			FATAL = 20
 		}
 
 		public enum LogOptionSwitch
