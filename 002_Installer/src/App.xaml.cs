@@ -448,7 +448,7 @@ namespace Installer
 						GlobalLog.Log(this, GlobalLog.LogLevel.INFO, "Installer will pop up a message box asking rerun config or uninstall or cancel");
 						var reconfigWindow = new ReconfigUninstWindow();
 						reconfigWindow.ShowDialog();
-						if (reconfigWindow.result == ReconfigUninstWindow.Result.Reconfig)
+						if (reconfigWindow.result == ReconfigUninstWindow.Result.ReConfig)
 						{
 							// user selected to configure only
 							GlobalLog.Log(this, GlobalLog.LogLevel.INFO, "User selected re-run config");

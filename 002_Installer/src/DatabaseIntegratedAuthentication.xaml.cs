@@ -199,7 +199,7 @@ namespace Installer
             if (!_winUtilities.IsUserNameFullyQualified(userName, true))
             {
                 ValidationMessage.Text = InstResources.ResourceStrings.UserNameInvalid;
-                ToolTipFunctions.ShowToolTipsOnDemand(DbIntegratedAuthLoginId, InstResources.ResourceStrings.FullyQualifiedUserNameFormat);
+                ToolTipFunctions.ShowToolTipsOnDemand(DbIntegratedAuthLoginId, InstResources.ResourceStrings.FullyQualifiedUserNameFormat, 3, "Right");
                 return;
             }
 

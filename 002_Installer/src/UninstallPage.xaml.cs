@@ -372,7 +372,7 @@ namespace Installer
                 GlobalLog.LogInfo("END OF UNINSTALL");
 
                 // A run that succeeded, or ran no steps, goes on to the next page without asking.
-                if (passedMode == PassedMode.Success || passedMode == PassedMode.None)
+                if (passedMode == PassedMode.Success || passedMode == PassedMode.NotSet)
                 {
                     window1.AdminModeAutoContinueToNextPage();
                     return;

@@ -8,7 +8,6 @@ namespace Installer
     using System.Windows.Navigation;
     using System.Xml.Linq;
     using Installer.InstallerUtil;
-    using InstallUI;
     using System.Diagnostics;
     using System.Diagnostics.CodeAnalysis;
     using InstResources;
@@ -21,7 +20,7 @@ namespace Installer
     /// <summary>
     /// This is the main frame of the UI
     /// </summary>
-    public class Window1 : Window, System.Windows.Markup.IComponentConnector
+    public partial class Window1 : Window
     {
         /// <summary>
         /// This is a flag to indicate whether there is a previous installation in the system
@@ -698,149 +697,6 @@ namespace Installer
             }
         }
 
-        /// <summary>
-        /// Our version of the InitializeComponent method.
-        /// Because we're using Code Analysis we need to supress the messages
-        /// This was done by Microsf Design team. 
-        /// </summary>
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal Window1 MainFrame;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal System.Windows.Controls.Frame BannerFrame;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal System.Windows.Controls.Frame StepPanelFrame;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal System.Windows.Controls.Frame ButtonFrame;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal System.Windows.Controls.Frame NavPageFrame;
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal System.Windows.Controls.Frame HelpFrame;
-        private bool _contentLoaded;
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Setup;component/window1.xaml", System.UriKind.Relative);
-            
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        [SuppressMessage("Microsoft.Design", "CA1033:InterfaceMethodsShouldBeCallableByChildTypes")]
-        [SuppressMessage("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily")]
-        [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-            case 1:
-                this.MainFrame = ((Window1)(target));
-                
-                #line 429 "..\..\GUI\window1.xaml"
-                this.MainFrame.Loaded += new System.Windows.RoutedEventHandler(this.MainFrame_Loaded);
-                
-                #line default
-                #line hidden
-                
-                #line 430 "..\..\GUI\window1.xaml"
-                this.MainFrame.Initialized += new System.EventHandler(this.MainFrame_Initialized);
-                
-                #line default
-                #line hidden
-                
-                #line 437 "..\..\GUI\window1.xaml"
-                this.MainFrame.Closing += new System.ComponentModel.CancelEventHandler(this.MainFrame_Closing);
-                
-                #line default
-                #line hidden
-                return;
-            case 2:
-                
-                #line 442 "..\..\GUI\window1.xaml"
-                ((System.Windows.Input.CommandBinding)(target)).Executed += new System.Windows.Input.ExecutedRoutedEventHandler(this.BackButtonClick);
-                
-                #line default
-                #line hidden
-                return;
-            case 3:
-                
-                #line 445 "..\..\GUI\window1.xaml"
-                ((System.Windows.Input.CommandBinding)(target)).Executed += new System.Windows.Input.ExecutedRoutedEventHandler(this.NextButtonClick);
-                
-                #line default
-                #line hidden
-                return;
-            case 4:
-                
-                #line 449 "..\..\GUI\window1.xaml"
-                ((System.Windows.Input.CommandBinding)(target)).Executed += new System.Windows.Input.ExecutedRoutedEventHandler(this.CancelButtonClick);
-                
-                #line default
-                #line hidden
-                return;
-            case 5:
-                
-                #line 452 "..\..\GUI\window1.xaml"
-                ((System.Windows.Input.CommandBinding)(target)).Executed += new System.Windows.Input.ExecutedRoutedEventHandler(this.HelpButtonClick);
-                
-                #line default
-                #line hidden
-                return;
-            case 6:
-                
-                #line 455 "..\..\GUI\window1.xaml"
-                ((System.Windows.Input.CommandBinding)(target)).Executed += new System.Windows.Input.ExecutedRoutedEventHandler(this.LogButtonClick);
-                
-                #line default
-                #line hidden
-                return;
-            case 7:
-                
-                #line 458 "..\..\GUI\window1.xaml"
-                ((System.Windows.Input.CommandBinding)(target)).Executed += new System.Windows.Input.ExecutedRoutedEventHandler(this.EnterKeyClick);
-                
-                #line default
-                #line hidden
-                return;
-            case 8:
-                this.BannerFrame = ((System.Windows.Controls.Frame)(target));
-                return;
-            case 9:
-                this.StepPanelFrame = ((System.Windows.Controls.Frame)(target));
-                return;
-            case 10:
-                this.ButtonFrame = ((System.Windows.Controls.Frame)(target));
-                return;
-            case 11:
-                this.NavPageFrame = ((System.Windows.Controls.Frame)(target));
-                
-                #line 487 "..\..\GUI\window1.xaml"
-                this.NavPageFrame.Navigated += new System.Windows.Navigation.NavigatedEventHandler(this.NaviFrame_Navigated);
-                
-                #line default
-                #line hidden
-                return;
-            case 12:
-                this.HelpFrame = ((System.Windows.Controls.Frame)(target));
-                return;
-            }
-            this._contentLoaded = true;
-        }
-
         private void NaviFrame_Navigated(object sender, NavigationEventArgs e)
         {
         }
@@ -862,47 +718,14 @@ namespace Installer
     /// This is the code behind class for the banner.xaml
     /// Nomarlly, we don't have anything special in this code behind file, it acts as a placeholder for us to handle all the banner related stuffs 
     /// </summary>
-    public class banner : Page, System.Windows.Markup.IComponentConnector
+    public partial class banner : Page
     {
-        private bool _contentLoaded;
-
         /// <summary>
         /// This is the empty constructor for this class 
         /// </summary>
         public banner()
         {
             this.InitializeComponent();
-        }
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri bannerLocation = new System.Uri("/Setup;component/banner.xaml", System.UriKind.Relative);
-
-            System.Windows.Application.LoadComponent(this, bannerLocation);
-        }
-
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        [SuppressMessage("Microsoft.Design", "CA1033:InterfaceMethodsShouldBeCallableByChildTypes")]
-        [SuppressMessage("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily")]
-        [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            this._contentLoaded = true;
         }
     }
 }

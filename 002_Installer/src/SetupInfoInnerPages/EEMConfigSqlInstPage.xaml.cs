@@ -246,9 +246,9 @@ namespace Installer.SetupInfoInnerPages
                 return;
             }
 
-           string selectedServer = GetSelectedServer(_databases);
+           string serverToSelect = GetSelectedServer(_databases);
 
-            DatabaseLoginPrompt.BindServerList(_databases, selectedServer);
+            DatabaseLoginPrompt.BindServerList(_databases, serverToSelect);
         }
 
         private string GetSelectedServer(IEnumerable<string> databases)
