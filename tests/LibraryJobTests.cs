@@ -22,13 +22,13 @@ namespace Installer.Tests
                 GlobalLog.Log(this, GlobalLog.LogLevel.ERROR, "error " + marker);
                 GlobalLog.Log("sender", GlobalLog.LogLevel.Normal, "info " + marker);
                 GlobalLog.Log(GlobalLog.LogLevel.Verbose, "debug {0}", marker);
-                GlobalLog.Log("sender", GlobalLog.LogLevel.Warning, "pwd", new XElement("Config", new XAttribute("Password", "secret" + marker)));
+                GlobalLog.Log(marker, GlobalLog.LogLevel.Warning, "pwd", new XElement("Config", new XAttribute("Password", "secret")));
 
                 var entries = XDocument.Load(GlobalLog.GetLogFileName()).Root.Elements("Log")
-                    .Where(e => ((string)e.Attribute("Message") ?? "").Contains(marker) || e.ToString().Contains(marker)).ToList();
+                    .Where(e => ((string)e.Attribute("Message") ?? "").Contains(marker)).ToList();
                 Assert.Equal(new[] { "Error", "Info" }, entries.Select(e => (string)e.Attribute("Level")));
                 Assert.Equal(GetType().ToString(), (string)entries[0].Attribute("Sender"));
-                var stripped = XDocument.Load(GlobalLog.GetLogFileName()).Root.Elements("Log").Last();
+                var stripped = XDocument.Load(GlobalLog.GetLogFileName()).Root.Elements("Log").Single(e => (string)e.Attribute("Sender") == marker);
                 Assert.Equal("*****", (string)stripped.Element("Config").Attribute("Password"));
             }
             finally
