@@ -88,13 +88,11 @@ namespace Installer.InstallTools
 
         private List<STFileInfo> GetFilesWithFilters(string inputDirectory, string extensionsToFilter, string subDirectoriesToExclude)
         {
-            // An empty filter string splits into one empty entry, which every string contains, so
-            // every file is removed.
-            var directoriesToExcludeList = subDirectoriesToExclude.Split(',').ToList();
+            var directoriesToExcludeList = subDirectoriesToExclude.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
             var directory = new STDirectoryInfo(inputDirectory);
             var filteredFiles = ExcludeFiles(directory, directoriesToExcludeList);
-            var extentionsList = extensionsToFilter.Split(',').ToList();
+            var extentionsList = extensionsToFilter.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
             if (directory.Exists)
             {

@@ -177,10 +177,17 @@ namespace Installer.InstallTools
             {
                 throw new ArgumentNullException( "services" );
             }
-            // List.Sort is not stable and the comparer orders only pairs that depend on each other
-            // directly. Transitive chains (A on B on C) and services with equal keys may not come
-            // out in a consistent order.
             services.Sort( new ServiceInformationStartupComparer() );
+            // The comparer sees only direct dependencies, so the services are then taken in its
+            // order, each first one that depends on none left, which keeps chains (A on B on C).
+            var ordered = new List<ServiceInformation>();
+            while( services.Count > 0 )
+            {
+                var next = services.FirstOrDefault( s => !services.Any( s.DependsOn ) ) ?? services[ 0 ];
+                ordered.Add( next );
+                services.Remove( next );
+            }
+            services.AddRange( ordered );
         }
 
         /// <summary>

@@ -375,9 +375,8 @@ namespace Installer.InstallTools
                 return;
             }
             // Two restart actions are set, each after RestartSeconds, followed by an empty action;
-            // reset= 0 never resets the failure count. The value is passed to sc.exe unchanged,
-            // but sc.exe reads action delays in milliseconds.
-            string args = $"failure {Service.Name} reset= 0 actions= restart/{Service.RestartSeconds}/restart/{Service.RestartSeconds}//";
+            // reset= 0 never resets the failure count. sc.exe reads action delays in milliseconds.
+            string args = $"failure {Service.Name} reset= 0 actions= restart/{Service.RestartSeconds * 1000}/restart/{Service.RestartSeconds * 1000}//";
             if( !RunExecutable( ServiceControlUtility, args ) )
             {
                 throw new InvalidOperationException( "Could not set restart for service " + Service.Name + "." );
