@@ -10,6 +10,11 @@ using Xunit;
 
 namespace Installer.Tests
 {
+    // Reads the whole log file while other classes log and rewrite it, so it runs alone.
+    [CollectionDefinition("GlobalLog", DisableParallelization = true)]
+    public class GlobalLogCollection { }
+
+    [Collection("GlobalLog")]
     public class GlobalLogTests
     {
         [Fact]
