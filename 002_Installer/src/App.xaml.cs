@@ -14,8 +14,8 @@ using System.Windows;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
 using Microsoft.Win32;
-using InstallTools;
-using InstallTools.Utility;
+using Installer.InstallTools;
+using Installer.InstallTools.Utility;
 
 namespace Installer
 {

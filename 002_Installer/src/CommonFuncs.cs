@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security;
 using System.IO;
 using System.Xml.Linq;
-using InstallTools;
 using Installer.InstallerUtil;
 using Microsoft.Win32;
 using Installer.InstallTools;

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Threading;
-using InstallTools.Utility;
+using Installer.InstallTools.Utility;
 using Installer.ViewModel;
 using Installer.InstallerUtil;
 using InstResources;

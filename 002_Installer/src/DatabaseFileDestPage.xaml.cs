@@ -8,7 +8,7 @@ using Installer.ViewModel;
 using Installer.InstallerUtil;
 using Installer.InstallTools;
 using InstResources;
-using InstallTools.Utility;
+using Installer.InstallTools.Utility;
 
 namespace Installer
 {

@@ -8,7 +8,7 @@ using System.Xml.Linq;
 using System.IO;
 using Path = System.IO.Path;
 using System.Reflection;
-using InstallTools;
+using Installer.InstallTools;
 using WinUtilities;
 using System.Diagnostics.CodeAnalysis;
 

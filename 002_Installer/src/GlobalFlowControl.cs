@@ -7,7 +7,7 @@ using System.Xml.Linq;
 using System.Windows;
 using System.Xml.XPath;
 
-using InstallTools;
+using Installer.InstallTools;
 
 using Installer.InstallerUtil;
 using InstResources;
@@ -343,7 +343,7 @@ namespace Installer
             // Check False Conditions First
             if (xConditionFalse != null && xConditionFalse.HasElements)
             {
-                if (global::InstallTools.Utility.ExpressionBuilder.IsExpression(xConditionFalse))
+                if (global::Installer.InstallTools.Utility.ExpressionBuilder.IsExpression(xConditionFalse))
                 {
                     if (ProcessConditionExpression(xConditionFalse))
                     {
@@ -373,7 +373,7 @@ namespace Installer
 
             if (xConditionTrue != null && xConditionTrue.HasElements)
             {
-                if (global::InstallTools.Utility.ExpressionBuilder.IsExpression(xConditionTrue))
+                if (global::Installer.InstallTools.Utility.ExpressionBuilder.IsExpression(xConditionTrue))
                 {
                     if (ProcessConditionExpression(xConditionTrue))
                     {
@@ -696,7 +696,7 @@ namespace Installer
 
             try
             {
-                string variableValue = global::InstallTools.VariableStore.Instance[variableName];
+                string variableValue = global::Installer.InstallTools.VariableStore.Instance[variableName];
                 if (variableValue == null)
                 {
                     return false;
@@ -859,7 +859,7 @@ namespace Installer
                 globalPropertiesExpression[consumerName] = globalProperties.GlobalElement.Attribute(consumerName).Value;
             }
 
-            var expressionBuilder = new global::InstallTools.Utility.ExpressionBuilder(globalPropertiesExpression);
+            var expressionBuilder = new global::Installer.InstallTools.Utility.ExpressionBuilder(globalPropertiesExpression);
 
             return
                 System.Linq.Expressions.Expression.Lambda<Func<bool>>(

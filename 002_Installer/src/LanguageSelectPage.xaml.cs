@@ -9,7 +9,7 @@ using System.Resources;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using InstallTools.Utility;
+using Installer.InstallTools.Utility;
 using InstResources;
 using Microsoft.Win32;
 

@@ -14,7 +14,7 @@ using Common;
 using Constants;
 using DatabaseUtilities;
 using WinUtilities;
-using InstallTools;
+using Installer.InstallTools;
 using InstallTools.Customization;
 
 namespace Installer

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
-using InstallTools.Utility;
+using Installer.InstallTools.Utility;
 using Microsoft.VisualBasic;
 using ResourceStrings = InstResources.ResourceStrings;
 

@@ -43,7 +43,7 @@ namespace Installer.SetupInfoInnerPages
                     _globalProperties.GlobalAppModsUserPassword);
             InstallTypeRadioButtonPanel.Visibility = Visibility.Collapsed;
             // A missing or unparseable value leaves _isReconfiguring false.
-            Boolean.TryParse(global::InstallTools.VariableStore.Instance["IsReconfiguring"], out _isReconfiguring);
+            Boolean.TryParse(global::Installer.InstallTools.VariableStore.Instance["IsReconfiguring"], out _isReconfiguring);
 
             // The server box stays disabled until TogglePanelsVisiblility decides on load.
             DatabaseLoginPrompt.EnableServer(false);

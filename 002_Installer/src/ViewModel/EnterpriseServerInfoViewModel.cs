@@ -4,7 +4,7 @@ using Installer.Model;
 using System.Linq;
 using GalaSoft.MvvmLight.Command;
 using System.Windows;
-using InstallTools.Utility;
+using Installer.InstallTools.Utility;
 using System;
 using System.Xml.Linq;
 using Installer.InstallTools;

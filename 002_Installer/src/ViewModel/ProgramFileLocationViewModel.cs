@@ -4,7 +4,7 @@ using System;
 using System.Windows;
 using System.Windows.Forms;
 using System.IO;
-using InstallTools.Utility;
+using Installer.InstallTools.Utility;
 using Installer.InstallTools;
 using Application = System.Windows.Application;
 

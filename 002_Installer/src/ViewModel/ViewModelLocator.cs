@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using GalaSoft.MvvmLight.Threading;
-using InstallTools.Utility;
+using Installer.InstallTools.Utility;
 using System.Collections.Generic;
 using GalaSoft.MvvmLight.Messaging;
 
