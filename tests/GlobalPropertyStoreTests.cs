@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Installer.InstallTools;
 using System.ComponentModel;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
@@ -110,10 +111,9 @@ namespace Installer.Tests
             var clone = (GlobalPropertyStore)store.Clone();
             clone.GlobalBrandRegistryRoot = "other";
 
-            // As ServiceExtensionMethods.GetGlobalProperty reads it for ServiceManager.
-            var getGlobal = (Func<string, object>)AppDomain.CurrentDomain.GetData("PM_INST_GET_GLOBAL");
-            Assert.Equal(@"SOFTWARE\Company\Product", getGlobal("globalBrandRegistryRoot"));
-            Assert.Null(getGlobal("globalDisplayVersion"));
+            // The getter ServiceManager's AutoInitialize reads its registry root through.
+            Assert.Equal(@"SOFTWARE\Company\Product", AppDomain.CurrentDomain.GetGlobalProperty<string>("globalBrandRegistryRoot", null));
+            Assert.Null(AppDomain.CurrentDomain.GetGlobalProperty<string>("globalDisplayVersion", null));
             Assert.True(SetupTypesUtility.IsSetupTypeInGlobalSetupType("appserver"));
             Assert.False(SetupTypesUtility.IsSetupTypeInGlobalSetupType("Secondary"));
         }
