@@ -7,10 +7,8 @@ using Installer.InstallerUtil;
 using System.Xml.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using WinUtilities;
 using Installer.InstallTools;
 using InstResources;
-using InstallerResource;
 
 namespace Installer
 {

@@ -9,7 +9,6 @@ using System.IO;
 using Path = System.IO.Path;
 using System.Reflection;
 using Installer.InstallTools;
-using WinUtilities;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Installer

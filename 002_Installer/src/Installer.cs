@@ -6,11 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
-using Installer.InstallerWin;
-using Installer.OspSetupWin;
 using Installer.ViewModel;
 using InstResources;
-using Utilities;
 using GlobalLog = Installer.InstallerUtil.GlobalLog;
 using Path = System.IO.Path;
 

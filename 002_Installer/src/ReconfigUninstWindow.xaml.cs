@@ -10,12 +10,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using System.Security.Principal;
 using System.Windows.Interop;
-using Common;
-using Constants;
-using DatabaseUtilities;
-using WinUtilities;
 using Installer.InstallTools;
-using InstallTools.Customization;
 
 namespace Installer
 {

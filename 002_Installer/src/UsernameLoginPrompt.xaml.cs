@@ -7,7 +7,6 @@ using System.Security;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using Installer.Common;
 
 namespace Installer
 {

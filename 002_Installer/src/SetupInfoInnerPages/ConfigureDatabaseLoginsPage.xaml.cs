@@ -7,8 +7,6 @@ namespace Installer.SetupInfoInnerPages
     using System.Windows.Input;
     using System.Xml.Linq;
     using Installer.InstallerUtil;
-    using Installer.SetupInfoInnerPages.SetupFlowHelpers;
-    using InstResources.Properties;
 
     /// <summary>
     /// Interaction logic for ConfigureDatabaseLoginsPage.xaml

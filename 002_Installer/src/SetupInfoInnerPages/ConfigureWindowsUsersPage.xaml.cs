@@ -6,7 +6,6 @@ namespace Installer.SetupInfoInnerPages
     using System.Windows.Controls;
     using System.Xml.Linq;
     using Installer.InstallerUtil;
-    using InstResources.Properties;
 
     /// <summary>
     /// Interaction logic for ConfigureWindowsUsersPage.xaml

@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
-using InstallToolkit;
 using Installer.InstallerUtil;
 using System.Diagnostics.CodeAnalysis;
 

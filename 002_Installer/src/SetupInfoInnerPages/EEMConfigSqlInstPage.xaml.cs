@@ -6,7 +6,6 @@ using Installer.InstallTools;
 using System.Xml.Linq;
 using InstResources;
 using Microsoft.Win32;
-using static Installer.InstallerUtil.CustomMessageBox;
 using System.Windows;
 using System.Windows.Controls;
 using System.Globalization;

@@ -6,7 +6,6 @@ namespace Installer.SetupInfoInnerPages
     using System.Xml.Linq;
     using Installer.InstallerUtil;
     using Installer.SetupInfoInnerPages.Security;
-    using InstResources.Properties;
 
     /// <summary>
     /// Interaction logic for ExportSecureKeyUserPage.xaml

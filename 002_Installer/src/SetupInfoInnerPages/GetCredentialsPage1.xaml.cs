@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
-using InstResources.Properties;
 
 namespace Installer.SetupInfoInnerPages
 {
