@@ -213,10 +213,12 @@ namespace Installer
         }
 
         /// <summary>
-        /// Resets stack visibility on the Configpage.
+        /// Resets stack visibility on the Configpage, and the mode, so that RunBroker also runs
+        /// again after a warning.
         /// </summary>
         private void ResetStackVisibility()
         {
+            passedMode = PassedMode.NotSet;
             CheckWarningStack.Visibility = Visibility.Hidden;
             CheckFailStack.Visibility = Visibility.Hidden;
             CheckPassStack.Visibility = Visibility.Hidden;
@@ -292,9 +294,9 @@ namespace Installer
             brokerUser.GetExistingRequestList(false);
             if (brokerUser.RunBroker(true))
             {
-                // The mode held before the rerun is captured and put back after isChecking is set,
-                // so a skip keeps the earlier outcome.
-                PassedMode currentPassedMode = passedMode;
+                // The mode from before the failed request is put back after isChecking is set,
+                // so the skipped request counts as passed.
+                PassedMode currentPassedMode = lastPassedMode;
                 isChecking = true;
                 passedMode = currentPassedMode;
                 CheckPassStack.Visibility = Visibility.Hidden;

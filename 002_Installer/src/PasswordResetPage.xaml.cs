@@ -165,10 +165,12 @@ namespace Installer
 
         /// <summary>
         /// Hides every result message and shows the wait text again; the retry and skip links are
-        /// re-shown when enabled, as NotifyAllReqExecCompleted may have hidden them.
+        /// re-shown when enabled, as NotifyAllReqExecCompleted may have hidden them. The mode is
+        /// cleared so that RunBroker also runs again after a warning.
         /// </summary>
         private void ResetStackVisibility()
         {
+            passedMode = PassedMode.NotSet;
             CheckWarningStack.Visibility = Visibility.Collapsed;
             CheckFailStack.Visibility = Visibility.Collapsed;
             CheckPassStack.Visibility = Visibility.Collapsed;
@@ -240,9 +242,9 @@ namespace Installer
 
             if (brokerUser.RunBroker(true))
             {
-                // passedMode is saved and restored around setting isChecking, so the result left
-                // by the skipped run is kept as it was.
-                BrokerUserPageBase.PassedMode tempMode = this.passedMode;
+                // The mode from before the skipped request is put back after isChecking is set, so
+                // the skipped request counts as passed.
+                BrokerUserPageBase.PassedMode tempMode = this.lastPassedMode;
                 isChecking = true;
                 this.passedMode = tempMode;
                 CheckPassStack.Visibility = Visibility.Collapsed;

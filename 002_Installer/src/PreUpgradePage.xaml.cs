@@ -58,9 +58,7 @@ namespace Installer
                 retryHyperlink_3.Visibility = Visibility.Visible;
             }
 
-            // Skip links are shown by the same retry flag as the retry links, so retry and skip
-            // are always offered together.
-            if (globalProp.GlobalEnableRetryPreUpgradeStep)
+            if (globalProp.GlobalEnableSkipPreUpgradeStep)
             {
                 skipHyperlink_1.Visibility = Visibility.Visible;
                 skipHyperlink_2.Visibility = Visibility.Visible;
