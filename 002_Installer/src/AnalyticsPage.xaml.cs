@@ -60,6 +60,7 @@ namespace Installer
             // Index 0 means opted in and index 1 opted out; the selection handlers use the same
             // mapping.
             CustomerExperienceProgramOptInComboBox.SelectedIndex = customerExperienceOptIn.Value ? 0 : 1;
+            ConnectedServicesOptInComboBox.SelectedIndex = cloudAgentOptIn.HasValue ? (cloudAgentOptIn.Value ? 0 : 1) : -1;
             _nextButton.IsEnabled = cloudAgentOptIn.HasValue;
         }
 

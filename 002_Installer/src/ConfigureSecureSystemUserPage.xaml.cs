@@ -100,7 +100,7 @@ namespace Installer
 
             // The hashing type is loaded by name through MethodHandler, and the result is cast to
             // byte[] before Base64 encoding.
-            return Convert.ToBase64String((byte[])MethodHandler.RunStaticMethod("Security.Cryptography"," ValreNex.Security.Cryptography.Hash.SaltedHashProvider", "HashAndEncryptPassword", parms));
+            return Convert.ToBase64String((byte[])MethodHandler.RunStaticMethod("Security.Cryptography","ValreNex.Security.Cryptography.Hash.SaltedHashProvider", "HashAndEncryptPassword", parms));
         }
 
         public bool CanExecuteBackPage()

@@ -69,7 +69,7 @@ namespace Installer
                 var user = this.xmlPageConfig.Element("DefaultUser");
                 globalProp.GlobalSystemDatabaseLogOn = user.Value;
                 this.dataSourceDriverConfigViewModel.LogOnId = user.Value;
-                this.Password.Password = globalProp.GlobalDsdSystemDatabasePassword;
+                this.Password.Password = globalProp.GlobalSystemDatabasePassword;
 
                 this.DbLoginLbl.Text = InstResources.ResourceStrings.ResourceManager.GetString("LoginID");
                 this.DbLoginID.IsEnabled = true;
@@ -263,6 +263,7 @@ namespace Installer
         {
             var selectedName = this.ServerLoginTypeCombo.SelectedValue.ToString();
             var selectedDescription = ((ComboListItem)this.ServerLoginTypeCombo.SelectedItem).Description;
+            this.dataSourceDriverConfigViewModel.UseWindowsAuth = string.Equals(selectedName, "WindowsAuthenticationMode");
             GlobalPropertyStore globalProp = (GlobalPropertyStore)System.Windows.Application.Current.Properties["GlobalProp"];
             // The handler is attached before the mode is assigned so that it can react to the
             // change this assignment raises. The handler detaches itself on its first call, so

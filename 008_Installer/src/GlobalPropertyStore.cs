@@ -253,7 +253,6 @@ namespace Installer
 		public string GlobalDetectedSetupType { get { return Get(); } set { Set(value); } }
 		public string GlobalDisplayVersion { get { return Get(); } set { Set(value); } }
 		public string GlobalDsdSqlLogOnMode { get { return Get(); } set { Set(value); } }
-		public string GlobalDsdSystemDatabasePassword { get { return Get(); } set { Set(value); } }
 		public string GlobalExternalDBName { get { return Get(); } set { Set(value); } }
 		public string GlobalGenericFileLocation { get { return Get(); } set { Set(value); } }
 		public string GlobalIgnoreServicePackCheck { get { return Get(); } set { Set(value); } }

@@ -63,9 +63,9 @@ namespace Installer.SetupInfoInnerPages
                 _globalProp.GlobalWindowsAccountPassword = CommonFuncs.LoadWindowsCipherText(_registryPath);
             }
 
-            if (string.IsNullOrEmpty(_globalProp.GlobalDatabaseAccountPassword) && CommonFuncs.WindowsCipherTextExists(_registryPath))
+            if (string.IsNullOrEmpty(_globalProp.GlobalDatabaseAccountPassword) && CommonFuncs.SqlCipherTextExists(_registryPath))
             {
-                _globalProp.GlobalDatabaseAccountPassword = CommonFuncs.LoadWindowsCipherText(_registryPath);
+                _globalProp.GlobalDatabaseAccountPassword = CommonFuncs.LoadSQLCipherText(_registryPath);
             }
 
             EnableNextButton(_nextEnabled);

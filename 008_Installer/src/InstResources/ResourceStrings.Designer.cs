@@ -618,5 +618,30 @@ namespace InstResources
 		{
 			get { return ResourceManager.GetString("Yourrestoreprocesscompletesuccessfully", resourceCulture); }
 		}
+
+		public static string GenerateKey
+		{
+			get { return ResourceManager.GetString("GenerateKey", resourceCulture); }
+		}
+
+		public static string ImportKeyFromFile
+		{
+			get { return ResourceManager.GetString("ImportKeyFromFile", resourceCulture); }
+		}
+
+		public static string ImportKey
+		{
+			get { return ResourceManager.GetString("ImportKey", resourceCulture); }
+		}
+
+		public static string ImportKeyDescription
+		{
+			get { return ResourceManager.GetString("ImportKeyDescription", resourceCulture); }
+		}
+
+		public static string ExportKeyDescription
+		{
+			get { return ResourceManager.GetString("ExportKeyDescription", resourceCulture); }
+		}
 	}
 }
