@@ -83,6 +83,7 @@ namespace Installer
 			// Properties["ConfigXml"] sees the localized text.
 			xConfigXml = localization.SubstituteResourceStrings(xConfigXml);
 			Properties["ConfigXml"] = xConfigXml;
+			Properties["ConfigXmlFile"] = configFileFullName;
 
 			GlobalLog.Log(GlobalLog.LogLevel.DEBUG, "ConfigXmlFileNameNoPath is {0}", ConfigXmlFileNameNoPath);
 			GlobalLog.Log(GlobalLog.LogLevel.DEBUG, "MainEXEPath is {0}", MainPath);
@@ -320,6 +321,7 @@ namespace Installer
 			ResumeWindow resumeWindow = new ResumeWindow();
 
 			resumeWindow.StartButton.IsEnabled = true;
+			resumeWindow.DescriptionText.Text = resumePointInfo.Trim();
 			resumeWindow.ShowDialog();
 			// Resume keeps the saved status and marks PrevInstall. Start discards the saved status
 			// and builds defaults. Any other result, including closing the window, cancels startup
@@ -1012,9 +1014,9 @@ namespace Installer
 		}
 
 		/// <summary>
-		/// The culture is changed on the current thread only, and Setup.xml is then reloaded and
-		/// re-localized, so ConfigXml text follows the new language. This always reads Setup.xml,
-		/// even when another config name was passed on the command line.
+		/// The culture is changed on the current thread only, and the configuration file read at
+		/// start (Setup.xml or the ConfigXml argument) is then reloaded and re-localized, so
+		/// ConfigXml text follows the new language.
 		/// </summary>
 		private void SetLanguage(string language)
 		{
@@ -1022,7 +1024,7 @@ namespace Installer
 			Thread.CurrentThread.CurrentCulture = new CultureInfo(language);
 			Thread.CurrentThread.CurrentUICulture = new CultureInfo(language);
 
-			string configFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? String.Empty, "Setup.xml");
+			string configFilePath = Properties["ConfigXmlFile"] as string;
 			try
 			{
 				XElement xml = XElement.Load(configFilePath);

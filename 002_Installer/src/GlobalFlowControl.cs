@@ -575,6 +575,12 @@ namespace Installer
                 return null;
             }
 
+            // Back on the first page stays there: its name comes back with no uri to navigate to.
+            if (direction == -1 && _currentStepNumber == 0 && _currentSubStepNumber == 0)
+            {
+                return _CurrentStepList[0].SubStepPages != null ? _CurrentStepList[0].SubStepPages[0].PageName : _CurrentStepList[0].PageName;
+            }
+
             // The new position is computed separately and committed only after the end-of-list
             // clamp below.
             int new_stepNumber = _currentStepNumber, new_subStepNumber = _currentSubStepNumber;
@@ -637,7 +643,6 @@ namespace Installer
                 }
                 else
                 {
-                    // Going back from a plain step reads index -1 when called at step 0.
                     if (_CurrentStepList[new_stepNumber].SubStepPages == null)
                     {
                         new_subStepNumber = 0;

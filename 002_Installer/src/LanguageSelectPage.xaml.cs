@@ -451,16 +451,14 @@ namespace Installer
         }
 
         /// <summary>
-        /// Reloads Setup.xml from the executable's directory, substitutes resource strings for the
-        /// current UI culture, and republishes the result to the application properties, the main
-        /// window and the button panel. Failures are only logged, and the page still advances. If
-        /// the directory cannot be resolved, the path becomes the relative "Setup.xml".
+        /// Reloads the configuration file read at start (Setup.xml or the ConfigXml argument),
+        /// substitutes resource strings for the current UI culture, and republishes the result to
+        /// the application properties, the main window and the button panel. Failures are only
+        /// logged, and the page still advances.
         /// </summary>
         private static void SetLanguage()
         {
-            string configFilePath = Path.Combine(
-                Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty,
-                "Setup.xml");
+            string configFilePath = (string)System.Windows.Application.Current.Properties["ConfigXmlFile"];
             
             try
             {

@@ -62,7 +62,7 @@ namespace Installer
         ///<summary>
         /// Caller can get the result of this dialog
         ///</summary>
-        public ReconfigUninstWindow.Result result { get; set; }
+        public ReconfigUninstWindow.Result result { get; set; } = Result.Cancel;
 
         ///<summary>
         /// Constructor
@@ -170,7 +170,7 @@ namespace Installer
         private void Configure_Click(object sender, RoutedEventArgs e)
         {
             // Every button handler sets result before Close, so the caller reads it after the
-            // dialog returns; closing by other means leaves the default, ReConfig (0).
+            // dialog returns; closing by other means leaves the default, Cancel.
             this.result = Result.ReConfig;
             var gp = (GlobalPropertyStore)Application.Current.Properties["GlobalProp"];
             var vStore = VariableStore.Instance;

@@ -36,7 +36,7 @@ namespace Installer
         ///<summary>
         /// The caller will use this field to get the result of this dialog
         ///</summary>
-        public ResumeWindow.Result result { get; set; }
+        public ResumeWindow.Result result { get; set; } = Result.Cancel;
 
         ///<summary>
         ///Constructor
@@ -70,7 +70,7 @@ namespace Installer
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
             // The caller reads result after Close; closing by the title bar leaves the default,
-            // Resume (0).
+            // Cancel.
             this.result = Result.Resume;
             this.Close();
         }

@@ -38,6 +38,11 @@ namespace Installer
         private bool helpWindowVisibility;
 
         /// <summary>
+        /// Set once the user has confirmed the exit; the window's closing during the shutdown then asks nothing more
+        /// </summary>
+        private bool shuttingDown;
+
+        /// <summary>
         /// This is the empty constructor for the constructor
         /// We need to make sure all the flag is correctly load before everything starts
         /// </summary>
@@ -132,6 +137,13 @@ namespace Installer
         /// <param name="e">this is the event argument we get</param>
         private void MainFrame_Loaded(object sender, RoutedEventArgs e)
         {
+            // The frames navigate to their pages after the window has loaded; the start waits for them.
+            if (this.ButtonFrame.Content == null || this.StepPanelFrame.Content == null || this.HelpFrame.Content == null)
+            {
+                this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, new Action(() => this.MainFrame_Loaded(sender, e)));
+                return;
+            }
+
             this.Topmost = false;
             this.ResetButtonText();
 
@@ -239,6 +251,11 @@ namespace Installer
         /// <param name="e">this is the event argument we get</param>
         private void MainFrame_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (this.shuttingDown)
+            {
+                return;
+            }
+
             IPageInFrame currentPage = (IPageInFrame)this.NavPageFrame.NavigationService.Content;
             if (currentPage == null)
             {
@@ -252,6 +269,7 @@ namespace Installer
                 application.SaveStatusToRegistry();
 
                 e.Cancel = false;
+                this.shuttingDown = true;
                 application.Shutdown();
             }
 
@@ -380,6 +398,7 @@ namespace Installer
             {
                 App application = (App)Application.Current;
                 application.SaveStatusToRegistry();
+                this.shuttingDown = true;
                 application.Shutdown();
             }
         }
