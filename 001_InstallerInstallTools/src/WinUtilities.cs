@@ -1,8 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.DirectoryServices.AccountManagement;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
 using System.ServiceProcess;
 using Installer.InstallerUtil;
+using Microsoft.Win32;
 
 namespace Installer.InstallTools
 {
@@ -106,6 +110,73 @@ namespace Installer.InstallTools
         public bool CheckLocalUserExists(string domainName, string userName, string password)
         {
             return ValidateCredentials(ContextType.Machine, domainName, userName, password);
+        }
+
+        /// <summary>
+        /// Runs an installer (msiexec, a setup program) and waits for it; exit codes 0, 1641 and
+        /// 3010 (restart started or needed) are success, any other is the reason of a failure.
+        /// </summary>
+        public bool RunInstaller(string filePath, string arguments, out string reason)
+        {
+            int exitCode = RunExecutableWithReturn(filePath, arguments);
+            reason = exitCode == 0 ? null : Path.GetFileName(filePath) + " exited with code " + exitCode + ".";
+            return exitCode == 0 || exitCode == 1641 || exitCode == 3010;
+        }
+
+        /// <summary>
+        /// Installs a SQL Server Express instance (database engine, SQL Server and Windows logons,
+        /// local administrators as sysadmins, TCP on) from the setup program under the setup
+        /// folder. Its own wizard shows, where the user accepts its licence terms.
+        /// </summary>
+        public bool InstallSqlExpress(string globalSRCDIR, string setupFile, string InstanceName, string SQLExpressSAPassword, out string reason)
+        {
+            return RunInstaller(Path.Combine(globalSRCDIR, setupFile), string.Format(
+                "/ACTION=Install /FEATURES=SQLEngine /INSTANCENAME=\"{0}\" /SECURITYMODE=SQL /SAPWD=\"{1}\" /SQLSYSADMINACCOUNTS=\"BUILTIN\\Administrators\" /TCPENABLED=1",
+                InstanceName, SQLExpressSAPassword), out reason);
+        }
+
+        public bool IsUserAdministrator()
+        {
+            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        /// <summary>
+        /// True when the current user is an account of this machine rather than of a domain.
+        /// </summary>
+        public bool IsLocalUser()
+        {
+            return ParseDomainName(WindowsIdentity.GetCurrent().Name).Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// True when Windows waits for a restart: servicing or Windows Update asks for one, or files
+        /// are queued to be replaced at the next start.
+        /// </summary>
+        public bool IsRebootPending()
+        {
+            using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Default))
+            using (RegistryKey servicing = machine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending"))
+            using (RegistryKey update = machine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"))
+            using (RegistryKey session = machine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager"))
+            {
+                var renames = session?.GetValue("PendingFileRenameOperations") as string[];
+                return servicing != null || update != null || (renames != null && renames.Any(r => r.Length > 0));
+            }
+        }
+
+        /// <summary>
+        /// The first key of a ';' list (paths under HKLM, e.g. SOFTWARE\Vendor\Product\8.0) that
+        /// exists, or null.
+        /// </summary>
+        public string FindRegistryKey(string keys)
+        {
+            return (keys ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(k => k.Trim()).FirstOrDefault(k =>
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(k))
+                {
+                    return key != null;
+                }
+            });
         }
 
         private static bool ValidateCredentials(ContextType contextType, string name, string userName, string password)

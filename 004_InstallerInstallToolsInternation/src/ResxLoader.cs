@@ -38,6 +38,16 @@ namespace Installer.InstallTools.Internationalization
 
 
         /// <summary>
+        /// Loads the resources of every RESX file under the directory into the database (its name
+        /// is mapped as ConfigureSQL.GetActualDatabaseName does) on the server the connection string names.
+        /// </summary>
+        public static bool LoadResourcesIntoDatabase(string resourceDirectory, string globalConnectionString, string database)
+        {
+            return new ResxLoader(new ResxFileReader(), new DatabaseResxWriter(globalConnectionString, database), null, null).LoadResources(resourceDirectory, true, false, false);
+        }
+
+
+        /// <summary>
         /// Load resources in a RESX file
         /// </summary>
         /// <param name="resourceDirectory">A directory containing one or more RESX files. Directories are searched recursively.</param>

@@ -5,7 +5,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using System.Xml.Linq;
 using Installer.Msi;
 
@@ -126,11 +128,20 @@ namespace Installer.InstallerUtil
 
 		/// <summary>
 		/// A value by name: the caller's BrokerRequest attribute first, then the request's own
-		/// attribute, then the global value.
+		/// attribute (see Expand), then the global value.
 		/// </summary>
 		protected string GetValue(string name)
 		{
-			return (string)BrokerRequestElement.Attribute(name) ?? (string)RequestElement.Attribute(name) ?? (string)Global?.Attribute(name);
+			return (string)BrokerRequestElement.Attribute(name) ?? Expand((string)RequestElement.Attribute(name)) ?? (string)Global?.Attribute(name);
+		}
+
+		/// <summary>
+		/// Replaces each {name} in a text of the definition file by the caller's BrokerRequest
+		/// attribute or the global value of that name (empty when neither is set).
+		/// </summary>
+		protected string Expand(string text)
+		{
+			return text == null ? null : Regex.Replace(text, @"\{(\w+)\}", m => (string)BrokerRequestElement.Attribute(m.Groups[1].Value) ?? (string)Global?.Attribute(m.Groups[1].Value) ?? string.Empty);
 		}
 	}
 
@@ -139,7 +150,8 @@ namespace Installer.InstallerUtil
 	/// instance). Each parameter takes the value of the same name (see GetValue), converted from
 	/// text, or else its default; an out string comes back as the Reason. A false
 	/// result is a Fail (a Warning with OnFalse="Warning"); any other returned value is the
-	/// ReturnData, and SetGlobal="name" stores it as that global value through a SetGlobalProp query.
+	/// ReturnData, and SetGlobal="name" stores it as that global value through a SetGlobalProp query
+	/// (with SetGlobal a bool is such a value too, "true" or "false", not a verdict).
 	/// </summary>
 	public class GeneralRequest : Request
 	{
@@ -169,7 +181,8 @@ namespace Installer.InstallerUtil
 
 			user.BrokerProgress(new XElement("ProgressChange", new XAttribute("RequestID", SequenceId), new XAttribute("TotalTicks", 1), new XAttribute("CurrentProgressStep", 1)), runList);
 
-			if (returned is bool)
+			string globalName = (string)RequestElement.Attribute("SetGlobal");
+			if (returned is bool && globalName == null)
 			{
 				return (bool)returned ? MakeResult(RequestResultState.Success, reason, null)
 					: MakeResult((string)RequestElement.Attribute("OnFalse") == "Warning" ? RequestResultState.Warning : RequestResultState.Fail, reason, null);
@@ -178,9 +191,9 @@ namespace Installer.InstallerUtil
 			XElement returnData = null;
 			if (returned != null)
 			{
-				string value = returned is IEnumerable && !(returned is string) ? string.Join("|", ((IEnumerable)returned).Cast<object>()) : returned.ToString();
+				string value = returned is bool ? XmlConvert.ToString((bool)returned)
+					: returned is IEnumerable && !(returned is string) ? string.Join("|", ((IEnumerable)returned).Cast<object>()) : returned.ToString();
 				returnData = new XElement("ReturnData", value);
-				string globalName = (string)RequestElement.Attribute("SetGlobal");
 				if (globalName != null)
 				{
 					string error = StoreGlobal(user, globalName, value);
@@ -235,7 +248,7 @@ namespace Installer.InstallerUtil
 			{
 				string package = Path.Combine((string)msiFile.Attribute("Path") ?? string.Empty, (string)msiFile.Attribute("Name"));
 				progress(XmlInformation(new XElement("InstallWhichMsiFile", package)));
-				int code = launcher.Install(Path.Combine(SetupFolder, package), (string)msiFile.Attribute("CommandLine") ?? string.Empty);
+				int code = launcher.Install(Path.Combine(SetupFolder, package), Expand((string)msiFile.Attribute("CommandLine")) ?? string.Empty);
 				if (code == ErrorInstallUserExit)
 				{
 					return MakeResult(RequestResultState.UserCancelled, package + " was cancelled.", null);
