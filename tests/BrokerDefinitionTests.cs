@@ -26,7 +26,7 @@ namespace Installer.Tests
         /// </summary>
         private static readonly Dictionary<string, string[]> Named = new Dictionary<string, string[]>
         {
-            ["Initialize"] = new string[0], ["Initialization"] = new string[0], ["UpgradeRequest"] = new string[0],
+            ["Initialization"] = new string[0], ["UpgradeRequest"] = new string[0],
             ["PreInstCheckPage"] = new string[0], ["RestoreBrokerRequests"] = new string[0], ["BackupBrokerRequests"] = new string[0], ["Misc"] = new string[0],
             ["PreUpgradePage"] = new string[0], ["PreUpgradeUninstallPage"] = new string[0], ["PreUpgradeUninstallPage71"] = new string[0],
             ["PreUpgradeUninstallPage80"] = new string[0], ["LaunchMsiPage"] = new string[0], ["ConfigPage"] = new string[0], ["PasswordResetPage"] = new string[0],
@@ -152,8 +152,8 @@ namespace Installer.Tests
             {
                 Assert.Contains("Complete CheckPlatform Success", Run("PreInstCheckPage", global, "CheckPlatform"));
                 Assert.Contains("Complete CheckProductInstalled Fail", Run("PasswordResetPage", global, "CheckProductInstalled"));
-                Assert.Equal(new[] { "SetGlobalProp Custom_RebootPending=false", "Complete CheckPendingReboot Success", "Complete FindUpgradeVersion Success" },
-                    Run("Initialize", global, "CheckPendingReboot", "FindUpgradeVersion"));
+                Assert.Equal(new[] { "SetGlobalProp Custom_RebootPending=false", "Complete CheckPendingReboot Success" }, Run("Initialization", global, "CheckPendingReboot"));
+                Assert.Equal(new[] { "Complete FindUpgradeVersion Success" }, Run("UpgradeRequest", global, "FindUpgradeVersion"));
 
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(uninstall))
                 {
@@ -162,8 +162,8 @@ namespace Installer.Tests
                 }
                 Registry.LocalMachine.CreateSubKey(reboot).Dispose();
                 Assert.Contains("Complete CheckProductInstalled Success", Run("PasswordResetPage", global, "CheckProductInstalled"));
-                Assert.Equal(new[] { "SetGlobalProp Custom_RebootPending=true", "Complete CheckPendingReboot Success", "SetGlobalProp globalUpgradeFromRegKey=" + uninstall, "Complete FindUpgradeVersion Success" },
-                    Run("Initialize", global, "CheckPendingReboot", "FindUpgradeVersion"));
+                Assert.Equal(new[] { "SetGlobalProp Custom_RebootPending=true", "Complete CheckPendingReboot Success" }, Run("Initialization", global, "CheckPendingReboot"));
+                Assert.Equal(new[] { "SetGlobalProp globalUpgradeFromRegKey=" + uninstall, "Complete FindUpgradeVersion Success" }, Run("UpgradeRequest", global, "FindUpgradeVersion"));
             }
             finally
             {
