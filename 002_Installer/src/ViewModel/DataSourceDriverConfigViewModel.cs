@@ -93,7 +93,7 @@ namespace Installer.ViewModel
                 _EnableTestConnectionButton = (!string.IsNullOrEmpty(EnterpriseDataDatabaseName) &&
                                                !string.IsNullOrEmpty(EnterpriseNetworkDatabaseName) &&
                                                !string.IsNullOrEmpty(EnterpriseDatabaseServer) &&
-                                               !string.IsNullOrEmpty(Owner.Password.Password)) ? true : false;
+                                               (UseWindowsAuth || !string.IsNullOrEmpty(Owner.Password.Password))) ? true : false;
             
                 RaisePropertyChanged("EnableTestConnectionButton");
             }
