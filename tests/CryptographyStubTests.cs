@@ -11,11 +11,10 @@ using Xunit;
 
 namespace Installer.Tests
 {
-    // Calls the Security.Cryptography stand-in by name through MethodHandler, as CommonFuncs does.
+    // The key and password jobs through CommonFuncs, which calls the Security.Cryptography stand-in by name.
     public class CryptographyStubTests
     {
         private const string Asm = "Security.Cryptography";
-        private const string KeyManager = "ValreNex.Security.Cryptography.KeyManager";
 
         private static object Run(string type, string method, params object[] nameValues)
         {
@@ -53,14 +52,14 @@ namespace Installer.Tests
         [Fact]
         public void GeneratedKeyIsExportedValidatedAndReadBack()
         {
-            string key = Run(KeyManager, "GenerateKey").ToString();
+            string key = CommonFuncs.GenerateSystemKey();
             string file = Path.GetTempFileName();
             try
             {
-                Assert.True((bool)Run(KeyManager, "ExportKeyFromString", "key", key, "fileName", file));
-                Assert.True((bool)Run(KeyManager, "ValidateKeyFile", "fileName", file));
-                Assert.Equal(key, (string)Run(KeyManager, "ExtractKeyFromFile", "fileName", file));
-                Assert.NotEqual(key, Run(KeyManager, "GenerateKey").ToString());
+                Assert.True(CommonFuncs.ExportKeyToFile(key, file));
+                Assert.True(CommonFuncs.KeyFileIsValid(file));
+                Assert.Equal(key, CommonFuncs.ExtractSystemKeyFromFile(file));
+                Assert.NotEqual(key, CommonFuncs.GenerateSystemKey());
             }
             finally
             {
@@ -74,14 +73,15 @@ namespace Installer.Tests
             string file = Path.GetTempFileName();
             try
             {
-                Run(KeyManager, "ExportKeyFromString", "key", "0123456789abcdef", "fileName", file);
+                CommonFuncs.ExportKeyToFile("0123456789abcdef", file);
                 string[] lines = File.ReadAllLines(file);
                 lines[0] = (lines[0][0] == 'A' ? "B" : "A") + lines[0].Substring(1);
                 File.WriteAllLines(file, lines);
 
-                Assert.False((bool)Run(KeyManager, "ValidateKeyFile", "fileName", file));
-                Assert.Equal("", Run(KeyManager, "ExtractKeyFromFile", "fileName", file));
-                Assert.Equal("", Run(KeyManager, "ExtractKeyFromFile", "fileName", file + ".missing"));
+                Assert.False(CommonFuncs.KeyFileIsValid(file));
+                Assert.Equal("", CommonFuncs.ExtractSystemKeyFromFile(file));
+                Assert.False(CommonFuncs.KeyFileIsValid(file + ".missing"));
+                Assert.Equal("", CommonFuncs.ExtractSystemKeyFromFile(file + ".missing"));
             }
             finally
             {
@@ -92,16 +92,15 @@ namespace Installer.Tests
         [Fact]
         public void PasswordIsEncryptedWithKeyAndPurpose()
         {
-            string key = Run(KeyManager, "GenerateKey").ToString();
-            var cipher = (byte[])Run("ValreNex.Security.Cryptography.SymmetricEncryption.CryptoProvider", "EncryptSecureString",
-                                     "value", Secure("Pa55word!"), "purpose", Globals.c_EncryptionPurpose, "encryptionKey", key);
+            string key = CommonFuncs.GenerateSystemKey();
+            byte[] cipher = CommonFuncs.EncryptSecureString(key, Secure("Pa55word!"));
 
             Assert.Equal("Pa55word!", Encoding.UTF8.GetString(Decrypt(cipher, Globals.c_EncryptionPurpose, key)));
-            Assert.NotEqual(cipher, (byte[])Run("ValreNex.Security.Cryptography.SymmetricEncryption.CryptoProvider", "EncryptSecureString",
-                                                "value", Secure("Pa55word!"), "purpose", Globals.c_EncryptionPurpose, "encryptionKey", key));
+            Assert.NotEqual(cipher, CommonFuncs.EncryptSecureString(key, Secure("Pa55word!")));
 
-            // The supervisor password: a 16-byte salt and its PBKDF2 hash, encrypted the same way.
-            var saltedHash = Decrypt((byte[])Run(" ValreNex.Security.Cryptography.Hash.SaltedHashProvider", "HashAndEncryptPassword",
+            // The supervisor password, as ConfigureSecureSystemUserPage asks for it: a 16-byte salt
+            // and its PBKDF2 hash, encrypted the same way.
+            var saltedHash = Decrypt((byte[])Run("ValreNex.Security.Cryptography.Hash.SaltedHashProvider", "HashAndEncryptPassword",
                                                  "value", Secure("Pa55word!"), "purpose", Globals.c_EncryptionPurpose, "encryptionKey", key),
                                      Globals.c_EncryptionPurpose, key);
             using (var pbkdf2 = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes("Pa55word!"), saltedHash.Take(16).ToArray(), 10000))
@@ -112,15 +111,14 @@ namespace Installer.Tests
         public void SystemKeyIsReadFromTheVersionRegistryKey()
         {
             string root = @"SOFTWARE\InstallerTests\" + Guid.NewGuid().ToString("N");
-            const string PmeKeyManager = "ValreNex.Security.Cryptography.PmeKeyManager";
             try
             {
-                Assert.False((bool)Run(PmeKeyManager, "SystemKeyExists", "registryKey", root));
+                Assert.False(CommonFuncs.SystemKeyAlreadyExists(root));
                 using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(root))
                     rk.SetValue("SystemKey", "the key");
 
-                Assert.True((bool)Run(PmeKeyManager, "SystemKeyExists", "registryKey", root));
-                Assert.Equal("the key", Run(PmeKeyManager, "RetrieveSystemKey", "registryKey", root));
+                Assert.True(CommonFuncs.SystemKeyAlreadyExists(root));
+                Assert.Equal("the key", CommonFuncs.RetrieveSystemKey(root));
             }
             finally
             {

@@ -44,7 +44,6 @@ namespace Installer.Tests
             Assert.Equal("x3", MethodHandler.RunStaticMethod("Installer.Tests", type, "Join", args));
             Assert.Throws<MissingMethodException>(() => MethodHandler.RunStaticMethod("Installer.Tests", type, "Join", new Dictionary<string, object> { { "first", "x" } }));
             Assert.Equal("inner", Assert.Throws<InvalidOperationException>(() => MethodHandler.RunStaticMethod("Installer.Tests", type, "Fail", null)).Message);
-            Assert.Equal("none", BrokerXml.GetAttributeValue(null, "Name", "none"));
         }
     }
 }

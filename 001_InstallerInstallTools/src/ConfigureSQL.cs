@@ -171,7 +171,8 @@ namespace Installer.InstallTools
         /// </summary>
         public void RestoreDatabase(string database, string globalDatabaseBackupFolder)
         {
-            ExecuteBackupCommand("IF DB_ID(@value) IS NOT NULL EXEC (N'ALTER DATABASE ' + QUOTENAME(@value) + N' SET SINGLE_USER WITH ROLLBACK IMMEDIATE'); "
+            ExecuteBackupCommand("DECLARE @alter nvarchar(max) = N'ALTER DATABASE ' + QUOTENAME(@value) + N' SET SINGLE_USER WITH ROLLBACK IMMEDIATE'; "
+                + "IF DB_ID(@value) IS NOT NULL EXEC (@alter); "
                 + "DECLARE @sql nvarchar(max) = N'RESTORE DATABASE ' + QUOTENAME(@value) + N' FROM DISK = @file WITH REPLACE'; "
                 + "EXEC sp_executesql @sql, N'@file nvarchar(4000)', @file", database, globalDatabaseBackupFolder);
         }

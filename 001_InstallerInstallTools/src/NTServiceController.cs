@@ -35,12 +35,16 @@ namespace Installer.InstallTools
 
         /// <summary>
         /// Splits a command line into the executable (Item1, quotes kept) and its arguments (Item2).
-        /// An unquoted executable ends after ".exe", else at the first space.
+        /// An unquoted executable ends after ".exe" (the whole line when it ends so), else at the first space.
         /// </summary>
         public Tuple<string, string> ParseServiceCommand(string commandLine)
         {
             var command = commandLine.Trim();
             var exeEnd = command.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
+            if (exeEnd < 0 && command.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            {
+                exeEnd = command.Length - 4;
+            }
             var split = command.StartsWith("\"") ? command.IndexOf('"', 1) + 1 : exeEnd >= 0 ? exeEnd + 4 : command.IndexOf(' ');
             if (split <= 0)
             {

@@ -116,6 +116,11 @@ namespace Installer
         {
             Dispatcher.BeginInvoke((System.Action)(() =>
             {
+                // A dialog the user has closed is no longer waiting for the outcome.
+                if (!owningBroker)
+                {
+                    return;
+                }
                 RequestResultState state = RequestResult == null ? RequestResultState.Fail : RequestResult.Result;
                 bool passed = state == RequestResultState.Success || state == RequestResultState.Warning;
                 DialogErrorCode = passed || IgnoreResult ? ErrorCode.NoError

@@ -41,7 +41,7 @@ namespace Installer
         {
             SetNextText(nextTextKey);
             SetCancelText(cancelTextKey);
-            BackButton.Content = GetText("Back");
+            BackButton.Content = GetText("BackPage");
             HelpButton.Content = GetText("Help");
         }
 

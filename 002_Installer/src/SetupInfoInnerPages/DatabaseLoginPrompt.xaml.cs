@@ -20,6 +20,8 @@ namespace Installer.SetupInfoInnerPages
         public DatabaseLoginPrompt()
         {
             InitializeComponent();
+            ServerLabel.Text = ResourceStrings.ResourceManager.GetString("DatabaseServerTitle");
+            PasswordLabel.Text = ResourceStrings.Password;
         }
 
         public string Server

@@ -503,8 +503,8 @@ namespace Installer.InstallerUtil
 			{
 				result = LogLevel.Info;
 			}
-			// Every LogLevel value has a switch entry from the static constructor, so this lookup
-			// does not throw.
+			// Every level written to the log has a switch entry from the static constructor (GetLogXml
+			// writes the other spellings as their base level), so this lookup does not throw.
 			LogOptionSwitch logOptionSwitch = LogOptionSwitches[result];
 			if (logOptionSwitch == LogOptionSwitch.Off)
 			{
