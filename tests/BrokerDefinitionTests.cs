@@ -146,14 +146,15 @@ namespace Installer.Tests
             string product = "BrokerDefinitionTests" + Guid.NewGuid().ToString("N");
             string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + product;
             const string reboot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired";
-            var global = new XElement("InstallGlobal", new XAttribute("globalSetupPath", SetupFolder), new XAttribute("globalInstallProductName", product),
+            var global = new XElement("InstallGlobal", new XAttribute("globalSetupPath", SetupFolder), new XAttribute("globalAction", "Install"), new XAttribute("globalInstallProductName", product),
                 new XAttribute("globalDisplayVersion", "9.1"), new XAttribute("globalValidUpgradeVersions", @"SOFTWARE\NoSuchProduct\1.0;" + uninstall));
             try
             {
                 Assert.Contains("Complete CheckPlatform Success", Run("PreInstCheckPage", global, "CheckPlatform"));
                 Assert.Contains("Complete CheckProductInstalled Fail", Run("PasswordResetPage", global, "CheckProductInstalled"));
                 Assert.Equal(new[] { "SetGlobalProp Custom_RebootPending=false", "Complete CheckPendingReboot Success" }, Run("Initialization", global, "CheckPendingReboot"));
-                Assert.Equal(new[] { "Complete FindUpgradeVersion Success" }, Run("UpgradeRequest", global, "FindUpgradeVersion"));
+                Assert.Equal(new[] { "Complete FindUpgradeVersion Success", "SetGlobalProp globalAction=Install", "Complete SetUpgradeAction Success" },
+                    Run("UpgradeRequest", global, "FindUpgradeVersion", "SetUpgradeAction"));
 
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(uninstall))
                 {
@@ -163,7 +164,8 @@ namespace Installer.Tests
                 Registry.LocalMachine.CreateSubKey(reboot).Dispose();
                 Assert.Contains("Complete CheckProductInstalled Success", Run("PasswordResetPage", global, "CheckProductInstalled"));
                 Assert.Equal(new[] { "SetGlobalProp Custom_RebootPending=true", "Complete CheckPendingReboot Success" }, Run("Initialization", global, "CheckPendingReboot"));
-                Assert.Equal(new[] { "SetGlobalProp globalUpgradeFromRegKey=" + uninstall, "Complete FindUpgradeVersion Success" }, Run("UpgradeRequest", global, "FindUpgradeVersion"));
+                Assert.Equal(new[] { "SetGlobalProp globalUpgradeFromRegKey=" + uninstall, "Complete FindUpgradeVersion Success", "SetGlobalProp globalAction=Upgrade", "Complete SetUpgradeAction Success" },
+                    Run("UpgradeRequest", global, "FindUpgradeVersion", "SetUpgradeAction"));
             }
             finally
             {

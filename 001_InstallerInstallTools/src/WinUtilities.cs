@@ -179,6 +179,15 @@ namespace Installer.InstallTools
             });
         }
 
+        /// <summary>
+        /// The setup's action: Upgrade once an older version to upgrade from has been found, else
+        /// the action as it is.
+        /// </summary>
+        public string GetUpgradeAction(string globalUpgradeFromRegKey, string globalAction)
+        {
+            return string.IsNullOrEmpty(globalUpgradeFromRegKey) ? globalAction : Constants.GlobalAction_Upgrade;
+        }
+
         private static bool ValidateCredentials(ContextType contextType, string name, string userName, string password)
         {
             try

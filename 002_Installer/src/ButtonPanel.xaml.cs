@@ -4,7 +4,7 @@ namespace Installer
     using InstResources;
 
     /// <summary>
-    /// The wizard's Help, Back, Next and Cancel buttons, shown in the main window's button frame.
+    /// The wizard's Log, Help, Back, Next and Cancel buttons, shown in the main window's button frame.
     /// Each button raises its CommandHandler command, which the main window handles.
     /// </summary>
     public partial class ButtonPanel : Page
@@ -43,6 +43,7 @@ namespace Installer
             SetCancelText(cancelTextKey);
             BackButton.Content = GetText("BackPage");
             HelpButton.Content = GetText("Help");
+            LogButton.Content = GetText("Log");
         }
 
         private static string GetText(string key)
