@@ -486,6 +486,7 @@ namespace Installer.SetupInfoInnerPages
                     _globalProperties.GlobalSQLIntegratedAuthEnabled)
                 {
                     ConfigureSQL configureSQL = new ConfigureSQL();
+                    configureSQL.SetConnectionString(DatabaseLoginPrompt.GenerateConnectionString());
                     if (!configureSQL.LocalLoginIsSA(DatabaseLoginPrompt.Username))
                     {
                         MessageBox.Show(ResourceStrings.NeedSASQLAccountPermissions,

@@ -643,5 +643,30 @@ namespace InstResources
 		{
 			get { return ResourceManager.GetString("ExportKeyDescription", resourceCulture); }
 		}
+
+		public static string Yoursetupcompletedsuccessfully
+		{
+			get { return ResourceManager.GetString("Yoursetupcompletedsuccessfully", resourceCulture); }
+		}
+
+		public static string Summaryofthesetuphasbeensavedhere
+		{
+			get { return ResourceManager.GetString("Summaryofthesetuphasbeensavedhere", resourceCulture); }
+		}
+
+		public static string Setuplogs
+		{
+			get { return ResourceManager.GetString("Setuplogs", resourceCulture); }
+		}
+
+		public static string FinishText
+		{
+			get { return ResourceManager.GetString("FinishText", resourceCulture); }
+		}
+
+		public static string FinishTextReboot
+		{
+			get { return ResourceManager.GetString("FinishTextReboot", resourceCulture); }
+		}
 	}
 }
