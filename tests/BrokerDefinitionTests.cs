@@ -27,7 +27,7 @@ namespace Installer.Tests
         private static readonly Dictionary<string, string[]> Named = new Dictionary<string, string[]>
         {
             ["Initialization"] = new string[0], ["UpgradeRequest"] = new string[0],
-            ["PreInstCheckPage"] = new string[0], ["RestoreBrokerRequests"] = new string[0], ["BackupBrokerRequests"] = new string[0], ["Misc"] = new string[0],
+            ["PreInstCheckPage"] = new string[0],
             ["PreUpgradePage"] = new string[0], ["PreUpgradeUninstallPage"] = new string[0], ["PreUpgradeUninstallPage71"] = new string[0],
             ["PreUpgradeUninstallPage80"] = new string[0], ["LaunchMsiPage"] = new string[0], ["ConfigPage"] = new string[0], ["PasswordResetPage"] = new string[0],
             ["GetSqlInstanceList"] = new string[0], ["GetServerList"] = new string[0], ["GetLocalReportServerList"] = new string[0],

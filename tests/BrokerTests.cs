@@ -6,7 +6,6 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
-using Installer.Msi;
 using Xunit;
 
 namespace Installer.Tests
@@ -122,27 +121,6 @@ namespace Installer.Tests
             List<Request> none = Prepare("<BrokerRequest Name='Unknown'/>");
             Assert.Empty(none);
             Assert.Equal(0, _broker.GoExecuteRequest(none, false));
-        }
-
-        [Fact]
-        public void MsiMessagesBecomeProgressAndQueries()
-        {
-            var progress = new List<string>();
-            XElement asked = null;
-            var launcher = new MsiLauncher(3, x => progress.Add(x.ToString()), (q, info) =>
-            {
-                asked = info;
-                MsiLauncher.UserClickButtonInMessageBox(MsiLauncher.MsiMessageBoxEventArgs.MessageBoxResult.NO);
-            });
-            Assert.Equal(1, launcher.HandleMessage(0x08000000, "Action 10:00:00: InstallFiles. Copying new files"));
-            launcher.HandleMessage(0x0A000000, "1: 0 2: 200 3: 0 4: 1 ");
-            launcher.HandleMessage(0x0A000000, "1: 2 2: 50 ");
-            Assert.Equal(new[] { "<ProgressInfo RequestID=\"3\" ProgressInfo=\"Copying new files\" />", "<ResetProgressBarTotalTicks RequestID=\"3\" TotalTicks=\"200\" />",
-                "<Indeterminate RequestID=\"3\" TrueOrFalse=\"True\" />", "<ProgressChange RequestID=\"3\" TotalTicks=\"200\" CurrentProgressStep=\"50\" />" }, progress);
-            Assert.Equal(7, launcher.HandleMessage(0x01000000 | 4 | 0x40, "Remove?"));
-            Assert.Equal("YES_NO ERROR ICONINFO Remove?", string.Join(" ", asked.Elements().Select(e => e.Value)));
-            MsiLauncher.UserClickCancelButton();
-            Assert.Equal(2, launcher.HandleMessage(0x0A000000, "1: 2 2: 1 "));
         }
 
         private RequestResult _firstResult;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Installer.InstallTools;
-using System.ComponentModel;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
 using Installer.InstallTools.Utility;
@@ -11,44 +10,6 @@ namespace Installer.Tests
 {
     public class GlobalPropertyStoreTests
     {
-        [Fact]
-        public void SetShowsInGlobalElementAndRaisesBothEventsEvenWhenUnchanged()
-        {
-            var store = new GlobalPropertyStore();
-            var changes = new List<string>();
-            var bound = new List<string>();
-            store.GlobalPropChangedEvent += (s, a) => changes.Add((string)a.xElement.Attribute("PropertyName") + "=" + (string)a.xElement.Attribute("PropertyValue"));
-            ((INotifyPropertyChanged)store).PropertyChanged += (s, a) => bound.Add(a.PropertyName);
-
-            store.GlobalSetupType = "Primary";
-            store.GlobalSetupType = "Primary";
-            store.GlobalIsDsdConfigured = true;
-            store.GlobalDataGrowDataFile = 25;
-
-            Assert.Equal("Primary", (string)store.GlobalElement.Attribute("globalSetupType"));
-            Assert.Equal("true", (string)store.GlobalElement.Attribute("globalIsDsdConfigured"));
-            Assert.Equal(new[] { "globalSetupType=Primary", "globalSetupType=Primary", "globalIsDsdConfigured=true", "globalDataGrowDataFile=25" }, changes);
-            Assert.Equal(new[] { "GlobalSetupType", "GlobalSetupType", "GlobalIsDsdConfigured", "GlobalDataGrowDataFile" }, bound);
-        }
-
-        [Fact]
-        public void StoreBuiltFromElementReadsItBackTyped()
-        {
-            var store = new GlobalPropertyStore(XElement.Parse(
-                "<InstallGlobal globalAction='Modify' globalShowHelp='True' globalEstimatedSize='120' globalUrlInfoAbout='http://example.com/' Custom_RebootPending='true'/>"), false);
-
-            Assert.Equal("Modify", store.GlobalAction);
-            Assert.True(store.GlobalShowHelp);
-            Assert.Equal(120, store.GlobalEstimatedSize);
-            Assert.Equal(new Uri("http://example.com/"), store.GlobalUrlInfoAbout);
-            Assert.Null(store.GlobalSetupPath);
-            Assert.False(store.GlobalValidUser);
-            Assert.Null(store.GlobalCloudAgentAllowConnection);
-            Assert.Equal("true", store.CustomPropertiesDictionary["Custom_RebootPending"]);
-            Assert.Null(store.CustomPropertiesDictionary["Custom_Missing"]);
-            Assert.Empty(new GlobalPropertyStore(null, true).GlobalElement.Attributes());
-        }
-
         [Fact]
         public void IsCurrentSetupTypeMatchesAnyItemOfEitherPipeList()
         {

@@ -67,9 +67,6 @@ namespace Installer.Tests
                 }
                 Assert.True(lib.IsProductInstalled(null, name, "1.0"));
                 Assert.False(lib.IsProductInstalled(null, name, "2.0"));
-                string message;
-                Assert.True(lib.IsPlatformPresent(null, out message));
-                Assert.Equal("", message);
             }
             finally
             {

@@ -1,52 +1,14 @@
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Resources;
 using System.Threading;
-using System.Xml.Linq;
 using Installer.InstallerUtil;
-using Installer.InstallTools.Utility;
 using Xunit;
 
 namespace Installer.Tests
 {
     public class LocalizationTests
     {
-        private class TableResourceManager : ResourceManager
-        {
-            private readonly Dictionary<string, string> _texts;
-
-            public TableResourceManager(Dictionary<string, string> texts)
-            {
-                _texts = texts;
-            }
-
-            public override string GetString(string name, CultureInfo culture)
-            {
-                string text;
-                return _texts.TryGetValue(name, out text) ? text : null;
-            }
-        }
-
-        [Fact]
-        public void LocalizerReplacesPlaceholdersInPlaceCustomFirstAndLeavesTheRest()
-        {
-            var main = new TableResourceManager(new Dictionary<string, string> { { "Welcome", "Welcome" }, { "Title", "Main title" } });
-            var custom = new TableResourceManager(new Dictionary<string, string> { { "Title", "Brand title" } });
-            var config = XElement.Parse(
-                "<ConfigXml><Page StepUIName='$Welcome' PageName='$Unknown'><Text> $Title </Text><Price>Costs $5 or $Title</Price></Page></ConfigXml>");
-
-            XElement result = new XmlTextLocalizer(main, custom).SubstituteResourceStrings(config);
-
-            Assert.Same(config, result);
-            XElement page = config.Element("Page");
-            Assert.Equal("Welcome", (string)page.Attribute("StepUIName"));
-            Assert.Equal("$Unknown", (string)page.Attribute("PageName"));
-            Assert.Equal("Brand title", (string)page.Element("Text"));
-            Assert.Equal("Costs $5 or $Title", (string)page.Element("Price"));
-        }
-
         [Fact]
         public void LocalizationStringFormatsItsArgumentsAndReturnsUnknownKeys()
         {

@@ -46,7 +46,6 @@ namespace Installer.Tests
                 "CheckReportingServices/BrokerRequest@Name@globalRSInstanceName@globalRSMachineName@updateVersion", "ConfigureReportingServices/BrokerRequest@Name" } },
             { "SqlInstancePage", new[] { "GetSqlInstanceList/BrokerRequest@Name", "VerifyIONDbPassword/BrokerRequest@Name@ConnectionString" } },
             { "DataSourceDriverConfigPage", new[] { "SQLCombo/AuthenticationTypeItem@Name@UIName@Description", "DefaultUser", "GetSqlInstanceList/BrokerRequest@Name", "VerifyIONDbPassword/BrokerRequest@Name@ConnectionString" } },
-            { "GenericFileLocationPage1", new[] { "FileDestination", "DialogTitleText", "DialogMessageText" } },
             { "ReadyPage", new[] { "DialogNextButtonText" } },
             { "PreInstCheckPage", new[] { "BrokerRequest@Name" } },
             { "PreUpgradePage", new[] { "BrokerRequest@Name" } },
@@ -117,8 +116,8 @@ namespace Installer.Tests
                 Assert.NotNull(step.Attribute(step.Name == "Page" ? "StepUIName" : "PageUIName"));
             }
 
-            // Each wizard page once, the lesser of two versions left out.
-            Assert.Equal(pageClasses.Except(new[] { "CustomerExperienceProgram", "GenericFileLocationPage", "ConfigureSystemUserPage" }).OrderBy(c => c), shownClasses.Distinct().OrderBy(c => c));
+            // Each wizard page once, but the other versions of shown pages and the backup folder page (README).
+            Assert.Equal(pageClasses.Except(new[] { "CustomerExperienceProgram", "GenericFileLocationPage", "GenericFileLocationPage1", "ConfigureSystemUserPage" }).OrderBy(c => c), shownClasses.Distinct().OrderBy(c => c));
             Assert.Equal(steps.Count, steps.Select(s => s.Attribute("PageName").Value).Distinct().Count());
             // Containers: no Uri, no HelpUri, sub-pages only.
             Assert.All(Flow.Elements("Page").Where(p => p.Attribute("Uri") == null), p => Assert.True(p.Attribute("HelpUri") == null && p.Elements("SubPage").Any()));

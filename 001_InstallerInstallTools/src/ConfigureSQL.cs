@@ -167,17 +167,6 @@ namespace Installer.InstallTools
         }
 
         /// <summary>
-        /// Restores the database from &lt;folder&gt;\&lt;database name&gt;.bak, closing its connections first.
-        /// </summary>
-        public void RestoreDatabase(string database, string globalDatabaseBackupFolder)
-        {
-            ExecuteBackupCommand("DECLARE @alter nvarchar(max) = N'ALTER DATABASE ' + QUOTENAME(@value) + N' SET SINGLE_USER WITH ROLLBACK IMMEDIATE'; "
-                + "IF DB_ID(@value) IS NOT NULL EXEC (@alter); "
-                + "DECLARE @sql nvarchar(max) = N'RESTORE DATABASE ' + QUOTENAME(@value) + N' FROM DISK = @file WITH REPLACE'; "
-                + "EXEC sp_executesql @sql, N'@file nvarchar(4000)', @file", database, globalDatabaseBackupFolder);
-        }
-
-        /// <summary>
         /// True when http://machine/virtualDirectory answers, even if only to ask for a logon;
         /// false when the server has no such folder (404).
         /// </summary>

@@ -71,7 +71,7 @@ namespace Installer
                 brokerUser = new BrokerUser(this, RequestListView, ProgressInfoText, InstResources.ResourceStrings.ResourceManager, InstResourcesCustom.ResourceStrings.ResourceManager);
             }
 
-            // The separators are Collapsed in XAML. The flags are remembered so that
+            // The retry and skip links are Collapsed in XAML. The flags are remembered so that
             // ResetStackVisibility can show them again after NotifyAllReqExecCompleted hid them.
             if (gps.GlobalEnableRetryConfigurationStep)
             {
@@ -328,7 +328,7 @@ namespace Installer
             CheckCancelStack.Visibility = Visibility.Hidden;
             tbConfiguringSystem.Visibility = Visibility.Hidden;
 
-            // The skip separators stay visible only when skipping is enabled and the broker allows
+            // The skip links stay visible only when skipping is enabled and the broker allows
             // skipping the next request. The retry block below follows the same rule.
             if (skipConfigurationEnabled && !brokerUser.UserSkipNextRequest)
             {

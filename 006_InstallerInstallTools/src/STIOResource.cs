@@ -1,9 +1,9 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-
 namespace STIOResource
 {
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+
     /// <summary>
     /// File details used by the MD5 file moves, over System.IO.FileInfo.
     /// </summary>
@@ -11,9 +11,9 @@ namespace STIOResource
     {
         readonly FileInfo _info;
 
-        public STFileInfo( string fileName )
+        public STFileInfo(string fileName)
         {
-            _info = new FileInfo( fileName );
+            _info = new FileInfo(fileName);
         }
 
         public string FullName => _info.FullName;
@@ -30,16 +30,16 @@ namespace STIOResource
     {
         readonly DirectoryInfo _info;
 
-        public STDirectoryInfo( string path )
+        public STDirectoryInfo(string path)
         {
-            _info = new DirectoryInfo( path );
+            _info = new DirectoryInfo(path);
         }
 
         public bool Exists => _info.Exists;
 
-        public IEnumerable<STFileInfo> GetFiles( string searchPattern, SearchOption searchOption )
+        public IEnumerable<STFileInfo> GetFiles(string searchPattern, SearchOption searchOption)
         {
-            return _info.GetFiles( searchPattern, searchOption ).Select( f => new STFileInfo( f.FullName ) );
+            return _info.GetFiles(searchPattern, searchOption).Select(f => new STFileInfo(f.FullName));
         }
     }
 
@@ -48,34 +48,34 @@ namespace STIOResource
     /// </summary>
     public static class STIOHelper
     {
-        public static void CreateDirectory( string path )
+        public static void CreateDirectory(string path)
         {
-            Directory.CreateDirectory( path );
+            Directory.CreateDirectory(path);
         }
 
-        public static void MoveFile( string sourceFileName, string destFileName )
+        public static void MoveFile(string sourceFileName, string destFileName)
         {
-            File.Move( sourceFileName, destFileName );
+            File.Move(sourceFileName, destFileName);
         }
 
-        public static bool FileExists( string path )
+        public static bool FileExists(string path)
         {
-            return File.Exists( path );
+            return File.Exists(path);
         }
 
-        public static void CopyFile( string sourceFileName, string destFileName, bool overwrite )
+        public static void CopyFile(string sourceFileName, string destFileName, bool overwrite)
         {
-            File.Copy( sourceFileName, destFileName, overwrite );
+            File.Copy(sourceFileName, destFileName, overwrite);
         }
 
-        public static void DeleteFile( string path )
+        public static void DeleteFile(string path)
         {
-            File.Delete( path );
+            File.Delete(path);
         }
 
-        public static IEnumerable<STFileInfo> GetFiles( string path, SearchOption searchOption )
+        public static IEnumerable<STFileInfo> GetFiles(string path, SearchOption searchOption)
         {
-            return new STDirectoryInfo( path ).GetFiles( "*", searchOption );
+            return new STDirectoryInfo(path).GetFiles("*", searchOption);
         }
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for the outside library "Security.Cryptography" (loaded by name by Setup's CommonFuncs), which
-// can't be had. Only the members Setup calls, done with the framework's cryptography.
+// Stand-in for the outside library "Security.Cryptography" (loaded by name by Setup's
+// ConfigureSecureSystemUserPage), which can't be had. Only the members Setup calls, done with the
+// framework's cryptography.
 using System;
 using System.Security;
 using System.Security.Cryptography;

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
-
-[assembly: InternalsVisibleTo("Installer.Tests")]
 
 namespace Installer.Msi
 {
@@ -157,7 +154,7 @@ namespace Installer.Msi
 		/// The external-UI callback: gives IDOK, IDCANCEL to cancel, the user's answer to a message
 		/// box, or 0 to leave a message to Windows Installer.
 		/// </summary>
-		internal int HandleMessage(uint messageType, string message)
+		private int HandleMessage(uint messageType, string message)
 		{
 			if (_cancelRequested)
 			{
