@@ -1232,7 +1232,7 @@ namespace Installer
 						GlobalSetupPath = Properties["MainPath"] as string,
 						GlobalProductGuid = GetBrandingInfo(xBranding, "ProductGuid", string.Empty),
 						GlobalPublisher = GetBrandingInfo(xBranding, "Publisher", string.Empty),
-						GlobalUrlInfoAbout = new Uri(GetBrandingInfo(xBranding, "URLInfoAbout", string.Empty)),
+						GlobalUrlInfoAbout = new Uri(GetBrandingInfo(xBranding, "URLInfoAbout", string.Empty), UriKind.RelativeOrAbsolute),
 						GlobalDisplayVersion = GetBrandingInfo(xBranding, "DisplayVersion", string.Empty),
 						GlobalInstallProductName = GetBrandingInfo(xBranding, "InstallProductName", string.Empty),
 						GlobalPreviousInstallProductName = GetBrandingInfo(xBranding, "PreviousInstallProductName", string.Empty),

@@ -130,28 +130,30 @@ namespace Installer
                     }
                 }
 
-                try
+                // A hidden location is neither checked nor created on the server.
+                if (_dbInfoEnabled)
                 {
-                    // This trim runs even when the location is hidden, so a null DatabaseLocation
-                    // lands in the catch and blocks Next.
-                    databaseLocation = databaseLocation.Trim().TrimEnd('\\');
-
-                    if (!objSQL.FolderExistsOnServer(databaseLocation))
+                    try
                     {
-                        ToolTipFunctions.ShowToolTipsOnDemand(Databasedestination, LocalizationString.GetGeneralString("FolderDoesNotExists"), 
-                            3, "Right");
+                        databaseLocation = databaseLocation.Trim().TrimEnd('\\');
 
-                        string folderExistMsg = LocalizationString.GetGeneralString("FolderExist");
-                        string errMsg = LocalizationString.GetGeneralString("FolderCreateFailOnRemote");
-                        if (!DirectoryUtilities.CreateDirectoryOnServer(databaseLocation, folderExistMsg, errMsg, _globalProp.GlobalBrandProductTitle))
+                        if (!objSQL.FolderExistsOnServer(databaseLocation))
                         {
-                            return false;
+                            ToolTipFunctions.ShowToolTipsOnDemand(Databasedestination, LocalizationString.GetGeneralString("FolderDoesNotExists"), 
+                                3, "Right");
+
+                            string folderExistMsg = LocalizationString.GetGeneralString("FolderExist");
+                            string errMsg = LocalizationString.GetGeneralString("FolderCreateFailOnRemote");
+                            if (!DirectoryUtilities.CreateDirectoryOnServer(databaseLocation, folderExistMsg, errMsg, _globalProp.GlobalBrandProductTitle))
+                            {
+                                return false;
+                            }
                         }
                     }
-                }
-                catch
-                {
-                    return false;
+                    catch
+                    {
+                        return false;
+                    }
                 }
 
                 // When the database location is not part of this setup type, an empty string is

@@ -314,9 +314,9 @@ namespace Installer
                             // matches when the current type is "RestoreFiles".
                             if (setupType.Value.Contains(aSetupType))
                             {
-                                // CodeBase is a file URI, so the resulting directory may keep a
-                                // "file:" prefix; start failures are logged inside ExecuteCommand.
-                                ExecuteCommand(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), union_cmd));
+                                // A relative command is taken from the Setup.exe folder; start
+                                // failures are logged inside ExecuteCommand.
+                                ExecuteCommand(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), union_cmd));
                                 //Even If I find a matching setupType for a flow break out.
                                 break;
                             }

@@ -33,6 +33,8 @@ namespace Installer
                 XElement regRoot = branding.Element("RegRoot");
                 XElement eemUser = branding.Element("EEMUser");
                 XElement sqlUser = branding.Element("SQLUser");
+                XElement sqlPassword = branding.Element("SQLPassword");
+                XElement ionSqlPassword = branding.Element("IONSQLPassword");
                 XElement ionDB = branding.Element("DefaultIONDB");
                 XElement productTitle = branding.Element("ProductTitle");
                 XElement showHelp = branding.Element("ShowHelp");       
@@ -72,13 +74,12 @@ namespace Installer
                     gs.GlobalVirtualRoot = virtualRoot.Value;
                     gs.GlobalBrandRegistryRoot = regRoot.Value;
                     gs.GlobalBrandSystemUser = eemUser.Value;
-                    // These two passwords are fixed values and are not read from the branding.
-                    gs.GlobalBrandSqlPassword = "Test";
-                    gs.GlobalBrandIonSqlPassword = "Test";
+                    // The two account passwords come from the branding, as the account names do.
+                    gs.GlobalBrandSqlPassword = (string)sqlPassword;
+                    gs.GlobalBrandIonSqlPassword = (string)ionSqlPassword;
                     gs.GlobalBrandSqlUser = sqlUser.Value;
-                    // DefaultIONDB is not in the required check above, so a branding without it
-                    // throws here.
-                    gs.GlobalExternalDBName = ionDB.Value; 
+                    // DefaultIONDB is not in the required check above; without it no name is set.
+                    gs.GlobalExternalDBName = (string)ionDB; 
                     gs.GlobalBrandProductTitle = productTitle.Value;
 
                     // Optional branding

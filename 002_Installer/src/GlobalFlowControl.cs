@@ -414,15 +414,18 @@ namespace Installer
         public string UpdateStepUntilNoSkipPage ( int direction, out string nextToBePageName ) 
         {
             string uriOutResult;
+            int stepNumber, subStepNumber;
 
             // The step moves at least once, and skipped pages are stepped over in the same
-            // direction. At the last step UpdateStep stays put, so a hidden last page would make
-            // this loop forever.
+            // direction. At either end UpdateStep stays put, and the loop stops there even on a
+            // hidden page.
             do
             {
+                stepNumber = _currentStepNumber;
+                subStepNumber = _currentSubStepNumber;
                 nextToBePageName = UpdateStep( direction, out uriOutResult );
 
-            } while ( false == CheckPageCondition( nextToBePageName ) );
+            } while ( false == CheckPageCondition( nextToBePageName ) && (stepNumber != _currentStepNumber || subStepNumber != _currentSubStepNumber) );
 
             return uriOutResult;
         }
@@ -654,10 +657,9 @@ namespace Installer
                 }
             }
             totalNumOfMainSteps = _CurrentStepList.Count();
-            // Next on the last main step keeps the old position, so it never runs off the end.
-            // This check only looks at the main index, so sub-steps of a last container step still
-            // advance until they wrap.
-            if (_currentStepNumber == totalNumOfMainSteps - 1 && direction == 1)
+            // Next past the end of the last main step keeps the old position, so it never runs off
+            // the end; sub-steps of a last container step still advance until they wrap.
+            if (new_stepNumber == totalNumOfMainSteps)
             {
                 new_stepNumber = _currentStepNumber;
                 new_subStepNumber = _currentSubStepNumber;

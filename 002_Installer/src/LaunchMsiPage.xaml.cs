@@ -600,10 +600,13 @@ namespace Installer
                 if (arg.Result == RequestResultState.TIMEOUT)
                 {
                     // Hide the progress bar when the Broker has an error for the Msi file progress
-                    // display.
-                    currentProgressBar.IsIndeterminate = false;
-                    currentProgressBar.Maximum = 100;
-                    currentProgressBar.Value = 0;
+                    // display; before the package count arrives there is no bar yet.
+                    if (currentProgressBar != null)
+                    {
+                        currentProgressBar.IsIndeterminate = false;
+                        currentProgressBar.Maximum = 100;
+                        currentProgressBar.Value = 0;
+                    }
 
                     GlobalLog.Log(GlobalLog.LogLevel.ERROR, "LaunchMsiPage, Request Timeout. Attached request return XML", arg.RequestElement);
 

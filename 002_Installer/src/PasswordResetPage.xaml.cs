@@ -136,7 +136,11 @@ namespace Installer
         private void RetryAllSteps_Click(object sender, RoutedEventArgs e)
         {
             ResetStackVisibility();
-            SetupNavigation(false);
+            // Only the last page turns Next into Close; elsewhere the buttons stay as they are.
+            if (this._isLastPage)
+            {
+                SetupNavigation(false);
+            }
             if (brokerUser == null)
             {
 

@@ -196,10 +196,18 @@ namespace Installer
             {
                 string filename = dlg.FileName;
                 // An existing file is deleted first so WriteXml writes a new file and does not
-                // append to or merge with old content.
-                if (System.IO.File.Exists(filename))
-                    System.IO.File.Delete(filename);
-                ((DataTable)ReadyListView.DataContext).WriteXml(filename);
+                // append to or merge with old content. A file that cannot be replaced or written
+                // is reported, and the window is still restored.
+                try
+                {
+                    if (System.IO.File.Exists(filename))
+                        System.IO.File.Delete(filename);
+                    ((DataTable)ReadyListView.DataContext).WriteXml(filename);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message, filename, MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             Application.Current.MainWindow.Opacity = 1;
         }

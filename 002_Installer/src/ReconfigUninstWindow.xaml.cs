@@ -122,9 +122,8 @@ namespace Installer
             string typeValue = string.Empty;
             if (ro != null)
             {
-                // If the version key exists but has no "SetupType" value, GetValue returns null
-                // and ToString throws here.
-                typeValue = ro.GetValue("SetupType").ToString();
+                // A version key without a "SetupType" value gives an empty type.
+                typeValue = ro.GetValue("SetupType", string.Empty).ToString();
             }
 
             // export and import entry handling

@@ -478,9 +478,12 @@ namespace Installer
                 {
                     int reqIDInt = int.Parse(reqIDstr);
 
-                    // An unknown id gives null and the next line throws NullReferenceException,
-                    // which none of the catches below handle.
+                    // An unknown id gives null and is skipped, like the other handlers do.
                     RequestUI reqUI = GetRequestUIBySeqID(reqIDInt);
+                    if (reqUI == null)
+                    {
+                        continue;
+                    }
                     reqUI.Status = RequestStatus.Pending;
                     reqUI.ProgressInfo = string.Empty;
                     reqUI.ProgressStep = 0;

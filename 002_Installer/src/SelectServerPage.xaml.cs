@@ -124,7 +124,7 @@ namespace Installer
                         InstallerUtil.GlobalLog.LogLevel.Error,
                         "SelectServerPage Error. Errorcode is " +
                         brokerRequestDlg.DialogErrorCode.ToString() + ", attached ReturnData",
-                        brokerRequestDlg.RequestResult.ReturnData);
+                        brokerRequestDlg.RequestResult?.ReturnData);
                 }
                 #endregion
             }

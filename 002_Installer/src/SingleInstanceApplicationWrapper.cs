@@ -31,12 +31,19 @@ namespace Installer
             }
             catch (Exception ex)
             {
-                WriteErrorToApplicationLog(string.Format("Main() encountered a problem: {0}", ex));
+                // As in OnUnhandledException, a logging failure does not stop the error dialog.
+                try
+                {
+                    WriteErrorToApplicationLog(string.Format("Main() encountered a problem: {0}", ex));
+                }
+                catch (Exception)
+                {
+                }
 
-                GlobalPropertyStore globalProp = (GlobalPropertyStore)System.Windows.Application.Current.Properties["GlobalProp"];
+                GlobalPropertyStore globalProp = (GlobalPropertyStore)System.Windows.Application.Current?.Properties["GlobalProp"];
                 System.Windows.MessageBox.Show(
                     ResourceStrings.installerEncounteredError,
-                    globalProp.GlobalBrandProductTitle,
+                    globalProp?.GlobalBrandProductTitle,
                     System.Windows.MessageBoxButton.OK,
                     System.Windows.MessageBoxImage.Hand);
             }

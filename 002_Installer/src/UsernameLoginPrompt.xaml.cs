@@ -104,8 +104,8 @@ namespace Installer
 
         public string Password
         {
-            // Reads the masked box only; text typed while plain view is shown reaches it only when
-            // the view is switched back.
+            // Reads the masked box only; text typed while plain view is shown reaches it when the
+            // view is switched back or the input is validated.
             get
             {
                 return pbPassword.Password;
@@ -206,7 +206,15 @@ namespace Installer
         public bool IsValid()
         {
             var isValid = true;
-            
+
+            // In plain view the text boxes hold what was typed, so the masked boxes checked below
+            // (and SecurePassword) take their values first.
+            if (ShowPasswordChars.IsChecked == true)
+            {
+                pbPassword.Password = tbPassword.Text;
+                pbPasswordConfirm.Password = tbPasswordConfirm.Text;
+            }
+
             if (ShowUsername && string.IsNullOrWhiteSpace(tbUserName.Text))
             {
                 isValid = false;

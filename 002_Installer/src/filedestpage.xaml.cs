@@ -42,8 +42,7 @@ namespace Installer
             {
                 string programFileLocation = locator.ProgramFileLocationVM.ProgramFileLocation;
 
-                // Runs before the null check below; that order relies on programFileLocation being
-                // non-null, because Contains would throw on null.
+                // Runs before the null check below, which then rejects a null location.
                 if (!IsCorrectProgramFilesFolderSelected(programFileLocation))
                 {
                     return false;
@@ -55,9 +54,9 @@ namespace Installer
                     return false;
                 }
 
-                // With a maximum install path length configured, only the length is checked here
-                // and the format and drive-root checks are skipped. A non-numeric
-                // GlobalMaxInstallPath makes Convert.ToInt32 throw.
+                // With a maximum install path length configured, the length is checked first; the
+                // format and drive-root checks always follow. A non-numeric GlobalMaxInstallPath
+                // makes Convert.ToInt32 throw.
                 if (!string.IsNullOrEmpty(_globalProp.GlobalMaxInstallPath))
                 {
                     if (programFileLocation.Length > Convert.ToInt32(_globalProp.GlobalMaxInstallPath))
@@ -66,22 +65,20 @@ namespace Installer
                         return false;
                     }
                 }
-                else
-                {
-                    // Code Analysis false positive: CA2109: SecurityTransparentCodeShouldNotReferenceNonpublicMethods
-                    // programFileLocation has not yet been validated.
-                    if (CommonFuncs.IsPathFormatValid(ref programFileLocation, true) == false)
-                    {
-                        ToolTipFunctions.ShowToolTipsOnDemand(ProgramFilesLocation, string.Format("[ {0} ] {1}", programFileLocation, LocalizationString.GetLogString("GeneralUtilities_rul_2")), 3, "Right"); //"Please enter a valid install location.( Disk designator and colon followed by folder names separated by slashes and no illegal characters )"
-                        return false;
-                    }
 
-                    // Rejects a drive root such as "C:\", whose full path equals its own root.
-                    if (Path.GetFullPath(programFileLocation) == Path.GetPathRoot(programFileLocation))
-                    {
-                        ToolTipFunctions.ShowToolTipsOnDemand(ProgramFilesLocation, ResourceStrings.CannotInstallAtDriveRoot, 3, "Right");//"You have selected a drive root folder. Please enter a valid directory.",
-                        return false;
-                    }
+                // Code Analysis false positive: CA2109: SecurityTransparentCodeShouldNotReferenceNonpublicMethods
+                // programFileLocation has not yet been validated.
+                if (CommonFuncs.IsPathFormatValid(ref programFileLocation, true) == false)
+                {
+                    ToolTipFunctions.ShowToolTipsOnDemand(ProgramFilesLocation, string.Format("[ {0} ] {1}", programFileLocation, LocalizationString.GetLogString("GeneralUtilities_rul_2")), 3, "Right"); //"Please enter a valid install location.( Disk designator and colon followed by folder names separated by slashes and no illegal characters )"
+                    return false;
+                }
+
+                // Rejects a drive root such as "C:\", whose full path equals its own root.
+                if (Path.GetFullPath(programFileLocation) == Path.GetPathRoot(programFileLocation))
+                {
+                    ToolTipFunctions.ShowToolTipsOnDemand(ProgramFilesLocation, ResourceStrings.CannotInstallAtDriveRoot, 3, "Right");//"You have selected a drive root folder. Please enter a valid directory.",
+                    return false;
                 }
 
                 // check for program files folder
@@ -117,7 +114,7 @@ namespace Installer
         private bool IsCorrectProgramFilesFolderSelected(string programFilesLocation)
         {
             //Deny installing the 32-bit version under the 64-bit Program Files folder on an x64 platform.
-            if (!Environment.Is64BitProcess && GlobalPropertyStore.GlobalIs64Bit && Environment.GetEnvironmentVariable("ProgramW6432") != string.Empty && programFilesLocation.Contains(Environment.GetEnvironmentVariable("ProgramW6432") + "\\"))
+            if (!Environment.Is64BitProcess && GlobalPropertyStore.GlobalIs64Bit && Environment.GetEnvironmentVariable("ProgramW6432") != string.Empty && programFilesLocation != null && programFilesLocation.Contains(Environment.GetEnvironmentVariable("ProgramW6432") + "\\"))
             {
                 ToolTipFunctions.ShowToolTipsOnDemand(ProgramFilesLocation, LocalizationString.GetGeneralString("PleaseInputValidProgramFilesFolder"), 3, "Right");//"Please enter a valid Program Files folder."
                 return false;

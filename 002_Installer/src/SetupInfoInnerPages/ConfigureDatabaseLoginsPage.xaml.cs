@@ -96,9 +96,9 @@ namespace Installer.SetupInfoInnerPages
                 this._registryPasswordRoot = this.globalProp.GlobalUpgradeFromRegKey ?? "";
             }
 
-            // Without stored cipher text a fresh random password is encrypted here, so the null
-            // check below finds a value and skips the registry load.
-            if (!CommonFuncs.SqlCipherTextExists(this._registryPasswordRoot))
+            // Without a value from this run or stored cipher text a fresh random password is
+            // encrypted here, so the null check below finds a value and skips the registry load.
+            if (string.IsNullOrEmpty(this.globalProp.GlobalDatabaseAccountPassword) && !CommonFuncs.SqlCipherTextExists(this._registryPasswordRoot))
             {
                 this.GenerateDefaultPassword();
             }

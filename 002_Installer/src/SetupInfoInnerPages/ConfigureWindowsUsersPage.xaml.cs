@@ -79,9 +79,9 @@ namespace Installer.SetupInfoInnerPages
                 this._registryPasswordRoot = this.globalProp.GlobalUpgradeFromRegKey ?? "";
             }
 
-            // Without stored cipher text a random default is encrypted, so the load below is
-            // skipped because the value is now set.
-            if (!CommonFuncs.WindowsCipherTextExists(this._registryPasswordRoot))
+            // Without a value from this run or stored cipher text a random default is encrypted,
+            // so the load below is skipped because the value is now set.
+            if (string.IsNullOrEmpty(this.globalProp.GlobalWindowsAccountPassword) && !CommonFuncs.WindowsCipherTextExists(this._registryPasswordRoot))
             {
                 this.GenerateDefaultPassword();
             }

@@ -167,8 +167,9 @@ namespace Installer.ViewModel
                 IsDirty = true;
                 RaisePropertyChanged("UseWindowsAuth");
                 // The user name and password grid is usable only for SQL logins; Windows
-                // authentication needs no credentials.
+                // authentication needs no credentials. The selector's index follows the choice.
                 LogOnGridEnabled = !_UseWindowsAuth;
+                SelectedIndex = _UseWindowsAuth ? 1 : 0;
             }
         }
         public int SelectedIndex
@@ -540,8 +541,8 @@ namespace Installer.ViewModel
             }
 
             // Loading happens only once; a list that already holds entries is not reloaded from
-            // the settings.
-            if (EnterpriseServerList.Count() == 0)
+            // the settings, and an empty server string holds no entries.
+            if (EnterpriseServerList.Count() == 0 && globalProp.GlobalDatabaseServer != string.Empty)
             {
                 string[] enterpriseDBServerArray;
                 string[] enterpriseDBArray;

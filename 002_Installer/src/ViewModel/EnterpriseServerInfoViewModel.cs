@@ -416,7 +416,7 @@ namespace Installer.ViewModel
         /// <summary>
         /// Loads entries only when the list is empty, so a second call keeps the user's edits. The
         /// four stored strings are split on '|' and matched by index; for example "A|B" with
-        /// "db1|db2" gives two entries.
+        /// "db1|db2" gives two entries. An empty server string holds no entries.
         /// </summary>
         public void RetrieveEnterpriseServerList(GlobalPropertyStore globalProp)
         {
@@ -424,7 +424,7 @@ namespace Installer.ViewModel
             {
                 throw new ArgumentNullException("GlobalProp");
             }
-            if (EnterpriseServerList.Count() == 0)
+            if (EnterpriseServerList.Count() == 0 && globalProp.GlobalDatabaseServer != string.Empty)
             {
                 string[] serverArray;
                 string[] dbNameArray;
