@@ -537,7 +537,9 @@ namespace Installer
 			}
 			catch (Exception ex)
 			{
-				GlobalLog.Log(this, GlobalLog.LogLevel.DEBUG, "Caught exception: " + ex.Message);
+				// A failure here leaves the installed product's state unknown, so startup stops.
+				GlobalLog.Log(this, GlobalLog.LogLevel.ERROR, "Caught exception: " + ex.Message);
+				StartupOK = false;
 			}
 
 		}
@@ -835,6 +837,7 @@ namespace Installer
 				// A missing SavedStatus value gives null, and Parse then throws. Like malformed
 				// XML, this is logged and treated as no saved status.
 				string sSavedStatus = db.GetValue("SavedStatus") as string;
+				db.Close();
 				XElement xSavedStatus = XElement.Parse(sSavedStatus);
 				return xSavedStatus;
 			}
@@ -914,6 +917,7 @@ namespace Installer
 			// The XElement is stored as a string value through its ToString, and ReadSavedStatus
 			// parses it back.
 			db.SetValue("SavedStatus", xSaveStatus);
+			db.Close();
 		}
 
 		public void RemoveSavedStatus()

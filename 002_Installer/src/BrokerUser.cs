@@ -331,13 +331,13 @@ namespace Installer
         }
 
         /// <summary>
-        /// Matches against the whole serialized request element, not only its name, so an exclusion
-        /// string found anywhere in its markup or attributes removes the request.
+        /// Matches the request's Name attribute, as the displayed list does, so a request is run
+        /// exactly when it is shown.
         /// </summary>
         private bool ContainsUnwantedRequest(Request request)
         {
             bool contains = false;
-            contains = checkExclusionList(request.RequestElement.ToString());
+            contains = checkExclusionList((string)request.RequestElement.Attribute("Name"));
             return contains;
         }
 

@@ -135,12 +135,13 @@ namespace Installer
         public static bool RegistryValueExists(string regRoot, string regKey)
         {
             // Reads HKLM only. A missing subkey or value returns false.
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(regRoot);
-
-            if (rk != null)
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(regRoot))
             {
-                if (rk.GetValue(regKey) != null)
-                    return true;
+                if (rk != null)
+                {
+                    if (rk.GetValue(regKey) != null)
+                        return true;
+                }
             }
 
             return false;
@@ -292,9 +293,12 @@ namespace Installer
 
             // Throws if the subkey is missing, or if the value exists but is not binary. A missing
             // value gives an empty string.
-            byte [] cipherTextData = (byte [])Registry.LocalMachine.OpenSubKey(regKey).GetValue(valueName);
-            if (cipherTextData != null)
-                cipherText = Convert.ToBase64String(cipherTextData);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(regKey))
+            {
+                byte [] cipherTextData = (byte [])key.GetValue(valueName);
+                if (cipherTextData != null)
+                    cipherText = Convert.ToBase64String(cipherTextData);
+            }
 
             return cipherText;
         }

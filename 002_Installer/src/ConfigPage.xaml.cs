@@ -399,6 +399,7 @@ namespace Installer
                 {
                     //set the value to Config done (which is 1) to Uninstall reg Key. This is to indicate if the Uninstall should have files or data to uninstall.
                     top.SetValue("Configured", 1, RegistryValueKind.DWord);
+                    top.Close();
                 }
                 else
                 {

@@ -958,6 +958,11 @@ namespace Installer
             }
 
             _CurrentStepList[_currentStepNumber].IsCurrentStep = true;
+            // Make the steps before the current step show the checkbox (as they have been passed)
+            for (int i = 0; i < _currentStepNumber; ++i) 
+            {
+                _CurrentStepList[i].IsPassed = true;
+            }
             // we are using currentStepNumber, but this might break in some reason
             if (_CurrentStepList[_currentStepNumber].SubStepPages != null)
             {
@@ -977,14 +982,6 @@ namespace Installer
                     }
                 }
                 return _CurrentStepList[_currentStepNumber].SubStepPages[_currentSubStepNumber].StepPageLocation;
-            }
-            else
-            {
-                // Make the steps before the current step show the checkbox (as they have been passed)
-                for (int i = 0; i < _currentStepNumber; ++i) 
-                {
-                    _CurrentStepList[i].IsPassed = true;
-                }
             }
             return _CurrentStepList[_currentStepNumber].StepPageLocation;
         }

@@ -213,15 +213,18 @@ namespace Installer
 
             tt.IsOpen = true;
           
-            //Event handle to see if it's supposed to be earlier. 
-            control.GotFocus += (sender, eventArgs) =>
+            //Event handle to see if it's supposed to be earlier. It removes itself once run.
+            RoutedEventHandler closeOnFocus = null;
+            closeOnFocus = (sender, eventArgs) =>
             {
+                control.GotFocus -= closeOnFocus;
                 if (tt != null)
                 {
                     tt.IsOpen = false;
                     tt = null;
                 }
             };
+            control.GotFocus += closeOnFocus;
 
             // timeSec is whole seconds; the timer starts immediately because IsEnabled is set.
             System.Windows.Threading.DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer()
@@ -232,8 +235,9 @@ namespace Installer
 
             timer.Tick += new EventHandler((timerSender, timerArgs) =>
             {
-                // Clearing tt makes later ticks do nothing, though the timer itself is never
-                // stopped.
+                // The first tick stops the timer and removes the focus handler.
+                ((System.Windows.Threading.DispatcherTimer)timerSender).Stop();
+                control.GotFocus -= closeOnFocus;
                 if (tt != null) { tt.IsOpen = false; tt = null; timer = null; }
             });
         }

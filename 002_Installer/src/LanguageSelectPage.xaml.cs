@@ -148,14 +148,19 @@ namespace Installer
         /// <summary>
         /// GetSupportedLanguages must run first because it publishes GlobalSupportedLanguages. The
         /// upgrade preselection must run before the matching loop because it may set
-        /// GlobalApplicationLanguage. A missing Languages element or attribute shows up as the
-        /// NullReferenceException caught below.
+        /// GlobalApplicationLanguage. GetSupportedLanguages reports a missing Languages element
+        /// itself; a missing attribute shows up as the NullReferenceException caught below.
         /// </summary>
         private void LoadPage()
         {
             try
             {
                 List<string> supportedLanguages = GetSupportedLanguages();
+                // Without a Languages element the malformed-setup message has been shown already.
+                if (supportedLanguages == null)
+                {
+                    return;
+                }
                 if (IsUpgrade())
                 {
                     SelectPreviousLanguage(supportedLanguages);
@@ -172,6 +177,7 @@ namespace Installer
                 // the current culture, and otherwise English.
                 var selectedItem = (ComboBoxItem)null;
                 var englishComboBoxItem = (ComboBoxItem)null;
+                var neutralComboBoxItem = (ComboBoxItem)null;
                 foreach (ComboBoxItem item in LanguageSelect.Items)
                 {
                     // The English check ignores case, but the match against the language argument
@@ -214,14 +220,14 @@ namespace Installer
                                 CultureInfo.CurrentCulture.ThreeLetterISOLanguageName
                                     .ToLowerInvariant()))
                             {
-                                selectedItem = item;
-                                break;
+                                // An exact match later in the list still wins over it.
+                                neutralComboBoxItem = neutralComboBoxItem ?? item;
                             }
                         }
                     }
 
                     // 4: reached when no language was chosen.
-                    selectedItem = englishComboBoxItem;
+                    selectedItem = neutralComboBoxItem ?? englishComboBoxItem;
                 }
 
                 // Setting the item raises LanguageSelect_SelectionChanged, which writes the tag
@@ -259,6 +265,7 @@ namespace Installer
                 previousLanguage = langPackKey.GetValue("CultureInfoName") as string;
                 _prevLang = previousLanguage;
             }
+            langPackKey?.Dispose();
 
             if (string.IsNullOrWhiteSpace(previousLanguage) || !IsLanguageSupported(previousLanguage, supportedLanguages))
             {
@@ -364,15 +371,21 @@ namespace Installer
         /// </summary>
         public bool VerifySaveInputValue()
         {
+            string lang = _globalProp.GlobalApplicationLanguage;
+            // A missing or whitespace-only language is rejected before a culture is made of it.
+            if (string.IsNullOrEmpty(lang) || string.IsNullOrEmpty(lang.Trim()))
+            {
+                return false;
+            }
+
             // For changing languages meanwhile running
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(_globalProp.GlobalApplicationLanguage);
             // This stores the regional format culture, not the UI culture set just above.
             _globalProp.GlobalRegionalSetting = CultureInfo.CurrentCulture.ToString();
-            string lang = _globalProp.GlobalApplicationLanguage;
 
             if (IsUpgrade() 
-                && !string.Equals(_globalProp.GlobalApplicationLanguage.ToLowerInvariant(), _prevLang.ToLowerInvariant()) 
                 && !string.IsNullOrWhiteSpace(_prevLang) 
+                && !string.Equals(_globalProp.GlobalApplicationLanguage.ToLowerInvariant(), _prevLang.ToLowerInvariant()) 
                 && System.Windows.MessageBox.Show(
                     string.Format(ResourceStrings.Languagedetected + " \"{1}\"\n" +
                      ResourceStrings.Languagechosen + " \"{0}\"\n\n" +
@@ -383,12 +396,6 @@ namespace Installer
                     ResourceStrings.Warning,
                     MessageBoxButton.OKCancel,
                     MessageBoxImage.Warning) == MessageBoxResult.Cancel)
-            {
-                return false;
-            }
-
-            // A whitespace-only language is rejected as well.
-            if (string.IsNullOrEmpty(lang) || string.IsNullOrEmpty(lang.Trim()))
             {
                 return false;
             }

@@ -439,15 +439,15 @@ namespace Installer
                     // is 0, the Maximum is 0.
                     OverallProgressBar.Maximum = totalMsiFiles;
 
-                    // One ProgressBar instance is created here, and every list entry below refers
-                    // to it.
-                    ProgressBar newProgressBar = new ProgressBar();
+                    // Each package gets its own ProgressBar in the list below.
+                    ProgressBar newProgressBar;
 
 
                     if (requestList == null)
                     {
                         foreach (XElement xe in informationElement.Elements("MsiFile"))
                         {
+                            newProgressBar = new ProgressBar();
                             newProgressBar.Width = (int)ProgressBarStack.Width;
                             newProgressBar.Height = 15;
                             newProgressBar.IsIndeterminate = false;
@@ -469,6 +469,7 @@ namespace Installer
                         {
                             foreach (XElement xe in rq.RequestElement.Elements("MsiFile"))
                             {
+                                newProgressBar = new ProgressBar();
                                 newProgressBar.Width = (int)ProgressBarStack.Width;
                                 newProgressBar.Height = 15;
                                 newProgressBar.IsIndeterminate = false;
@@ -728,8 +729,7 @@ namespace Installer
 
                 //icon
                 var iconString = xQueryInformation.Element("icon").Value;
-                // Only these two icon names are accepted, and anything else throws. ICONINFO is
-                // shown with the Hand image.
+                // Only these two icon names are accepted, and anything else throws.
                 if (iconString == Msi.MsiLauncher.MsiMessageBoxEventArgs.MessageBoxIcon.ICONEXCLAMATION
                     .ToString())
                 {
@@ -737,7 +737,7 @@ namespace Installer
                 }
                 else if (iconString == Msi.MsiLauncher.MsiMessageBoxEventArgs.MessageBoxIcon.ICONINFO.ToString())
                 {
-                    icon = MessageBoxImage.Hand;
+                    icon = MessageBoxImage.Information;
                 }
                 else
                 {

@@ -199,6 +199,10 @@ namespace Installer
 
 
             ResetStackVisibility();
+            if (this._isLastPage)
+            {
+                SetupNavigation(false);
+            }
             if (brokerUser == null)
             {
                 brokerUser = new BrokerUser(
@@ -229,6 +233,10 @@ namespace Installer
         private void SkipFailedStep_Click(object sender, RoutedEventArgs e)
         {
             ResetStackVisibility();
+            if (this._isLastPage)
+            {
+                SetupNavigation(false);
+            }
 
             if (brokerUser == null)
             {

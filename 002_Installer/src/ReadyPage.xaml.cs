@@ -72,10 +72,8 @@ namespace Installer
                         {
                             string[] setupTypeArray = setupTypeAttribute.Value.ToString().Split('|');
 
-                            // GlobalSetupType may hold several '|'-separated types, and a row is
-                            // added once for each type that matches. For example,
-                            // "Backup|BackupFiles" against a SetupType of "Backup|BackupFiles"
-                            // adds the same row twice.
+                            // GlobalSetupType may hold several '|'-separated types; a row is
+                            // added once, for the first type that matches.
                             foreach (string setupType in globalProp.GlobalSetupType.Split('|'))
                             {
                                 if (Array.IndexOf(setupTypeArray, setupType) > -1)
@@ -104,6 +102,7 @@ namespace Installer
                                             }
                                         }
                                     }
+                                    break;
                                 }
                             }
                         }
@@ -155,7 +154,7 @@ namespace Installer
 
                     // For these operations the save link and the warning banner are hidden, so a
                     // selections file can only be saved for an install.
-                    if (globalProp.IsCurrentSetupType("ImportSubscriptions|RestoreDatabase|RestoreFiles|Backup|BackupDatabase|BackupFiles|ExportSubscriptions|ImportSubscriptions"))
+                    if (globalProp.IsCurrentSetupType("ImportSubscriptions|Restore|RestoreDatabase|RestoreFiles|Backup|BackupDatabase|BackupFiles|ExportSubscriptions|ImportSubscriptions"))
                     {
                         this.Stack3.Visibility = Visibility.Collapsed;
                         this.Stack2.Visibility = Visibility.Collapsed;

@@ -115,6 +115,7 @@ namespace Installer
                 // "Configured" defaults to 0 when the value is missing; only the exact string "1"
                 // counts as configured.
                 val = ok.GetValue("Configured", 0).ToString();
+                ok.Close();
             }
             string regVersionPath = gp.GlobalBrandRegistryRoot + "\\" + gp.GlobalDisplayVersion;
             RegistryKey ro = Registry.LocalMachine.OpenSubKey(regVersionPath);
@@ -124,6 +125,7 @@ namespace Installer
             {
                 // A version key without a "SetupType" value gives an empty type.
                 typeValue = ro.GetValue("SetupType", string.Empty).ToString();
+                ro.Close();
             }
 
             // export and import entry handling

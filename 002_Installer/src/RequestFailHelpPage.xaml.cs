@@ -58,8 +58,15 @@ namespace Installer
                 {
                     GlobalLog.Log(GlobalLog.LogLevel.WARNING, ex, "Could not start log viewer at working directory.");
                     // Quoted so a log path containing spaces is passed as a single argument; a
-                    // failure here is not caught.
-                    Process.Start("\"" + InstallerUtil.GlobalLog.GetLogFileName() + "\"");
+                    // failure here is only logged.
+                    try
+                    {
+                        Process.Start("\"" + InstallerUtil.GlobalLog.GetLogFileName() + "\"");
+                    }
+                    catch (Exception openException)
+                    {
+                        GlobalLog.Log(GlobalLog.LogLevel.WARNING, openException, "Could not open the log file.");
+                    }
                 }
             }
 

@@ -106,8 +106,7 @@ namespace Installer
             }
 
             XElement xGetSQLServerList = this.xmlPageConfig.Element("VerifyEEMDbPassword").Element("BrokerRequest");
-            string strConnectionStringTemplate = "server={0};database=master;uid={1};pwd={2};";
-            string strConnectionString = string.Format(strConnectionStringTemplate, global.GlobalSystemDatabaseServer, global.GlobalBrandSqlUser, global.GlobalBrandIonSqlPassword);
+            string strConnectionString = new SqlConnectionStringBuilder { DataSource = global.GlobalSystemDatabaseServer, InitialCatalog = "master", UserID = global.GlobalBrandSqlUser ?? string.Empty, Password = global.GlobalBrandIonSqlPassword ?? string.Empty }.ConnectionString;
             // These global values are set before the check runs, so they stay changed even when
             // the check fails.
             global.GlobalConnectionString = strConnectionString;

@@ -117,8 +117,9 @@ namespace Installer
                 SelectReportServer.IsDropDownOpen = false;
                 XElement xGetRSServerList = this.xmlPageConfig.Element("GetLocalReportServerList").Element("BrokerRequest");
                 GlobalPropertyStore global = (GlobalPropertyStore)Application.Current.Properties["GlobalProp"];
-                // The request element comes from the shared page config, so the global element is
-                // added to that same element on each call.
+                // The request element comes from the shared page config, so the global element
+                // added on an earlier call is replaced.
+                xGetRSServerList.Elements(global.GlobalElement.Name).Remove();
                 xGetRSServerList.Add(global.GlobalElement);
                 AutoProgressDlg progressDlg = new AutoProgressDlg(xGetRSServerList);
                 progressDlg.Owner = Application.Current.MainWindow;
@@ -299,6 +300,7 @@ namespace Installer
             xVerifyReportServer.Attribute("globalRSMachineName").Value = global.GlobalReportServerMachineName;
             // Asks the check not to update the version.
             xVerifyReportServer.Attribute("updateVersion").Value = "false";
+            xVerifyReportServer.Elements(global.GlobalElement.Name).Remove();
             xVerifyReportServer.Add(global.GlobalElement);
 
             // Preset as the fallback message; it is replaced by the broker's reason only when one
@@ -499,6 +501,7 @@ namespace Installer
 
             XElement xConfigReportingService = xmlPageConfig.Element("ConfigureReportingServices").Element("BrokerRequest");
             GlobalPropertyStore global = (GlobalPropertyStore)Application.Current.Properties["GlobalProp"];
+            xConfigReportingService.Elements(global.GlobalElement.Name).Remove();
             xConfigReportingService.Add(global.GlobalElement);
             AutoProgressDlg progressDlg = new AutoProgressDlg(xConfigReportingService);
             progressDlg.Owner = Application.Current.MainWindow;

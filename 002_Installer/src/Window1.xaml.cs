@@ -43,6 +43,11 @@ namespace Installer
         private bool shuttingDown;
 
         /// <summary>
+        /// The frame's navigation failure handler, replaced on each navigation so only one is attached
+        /// </summary>
+        private NavigationFailedEventHandler navigationFailed;
+
+        /// <summary>
         /// This is the empty constructor for the constructor
         /// We need to make sure all the flag is correctly load before everything starts
         /// </summary>
@@ -203,7 +208,8 @@ namespace Installer
 
             this.SetHelpPage();
 
-            ss.NavigationFailed += (s, e) =>
+            ss.NavigationFailed -= this.navigationFailed;
+            this.navigationFailed = (s, e) =>
             {
                 e.Handled = true;
                 this.NavPageFrame.Source = null;
@@ -219,6 +225,7 @@ namespace Installer
                     }),
                     errorMsg);
             };
+            ss.NavigationFailed += this.navigationFailed;
         }
 
         /// <summary>
@@ -435,7 +442,14 @@ namespace Installer
                 }
                 catch (Exception)
                 {
-                    Process.Start("\"" + GlobalLog.GetLogFileName() + "\"");
+                    try
+                    {
+                        Process.Start("\"" + GlobalLog.GetLogFileName() + "\"");
+                    }
+                    catch (Exception ex)
+                    {
+                        GlobalLog.Log(GlobalLog.LogLevel.WARNING, ex, "Could not open the log file.");
+                    }
                 }
             }
         }

@@ -92,16 +92,17 @@ namespace Installer
                     if (!Directory.Exists(programFileLocation))
                     {
                         // A false result from CreateDirectory, or any exception while checking or
-                        // creating the folder, blocks moving to the next page without storing the
-                        // path.
+                        // creating the folder (its message is shown), blocks moving to the next page
+                        // without storing the path.
                         if (!InstallTools.Utility.DirectoryUtilities.CreateDirectory(programFileLocation, FolderExistString, _globalProp.GlobalBrandProductTitle))
                         {
                             return false;
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    ToolTipFunctions.ShowToolTipsOnDemand(ProgramFilesLocation, ex.Message, 3, "Right");
                     return false;
                 }
 

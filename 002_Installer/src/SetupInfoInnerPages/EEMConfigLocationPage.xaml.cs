@@ -121,6 +121,7 @@ namespace Installer.SetupInfoInnerPages {
 			}
 			//Reset the Opacity to 1
 			Application.Current.MainWindow.Opacity = 1;
+			folderBrowserDlg.Dispose();
 		}
 
 		/// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
 using Installer.InstallerUtil;
 using Installer.InstallTools;
@@ -36,10 +37,11 @@ namespace Installer.SetupInfoInnerPages
             _globalProperties.ResetConnectionStrings();
             _databases = new List<string>();
             _globalProperties.GlobalAppModsConnectionString =
-                string.Format(
-                    "Data Source={0};Initial Catalog={1};User ID={2};Password={3};MultipleActiveResultSets=True",
-                    _globalProperties.GlobalSystemDatabaseServer, "ApplicationModules", "AMUser",
-                    _globalProperties.GlobalAppModsUserPassword);
+                new SqlConnectionStringBuilder
+                {
+                    DataSource = _globalProperties.GlobalSystemDatabaseServer ?? string.Empty, InitialCatalog = "ApplicationModules",
+                    UserID = "AMUser", Password = _globalProperties.GlobalAppModsUserPassword ?? string.Empty, MultipleActiveResultSets = true
+                }.ConnectionString;
             InstallTypeRadioButtonPanel.Visibility = Visibility.Collapsed;
             // A missing or unparseable value leaves _isReconfiguring false.
             Boolean.TryParse(global::Installer.InstallTools.VariableStore.Instance["IsReconfiguring"], out _isReconfiguring);
@@ -282,12 +284,12 @@ namespace Installer.SetupInfoInnerPages
             // re-run each time _databases is enumerated.
             var databases = requestResult.ReturnData.Value.Split('|').Where(database => string.IsNullOrEmpty(database) == false);
 
-            // Primary setups may only use instances on this machine. The test is a
-            // case-insensitive prefix match on the machine name.
+            // Primary setups may only use instances on this machine. The test compares the part
+            // before the instance name with the machine name, ignoring case.
             if (IsPrimarySetupType())
             {
                 databases = databases.Where(
-                    database => database.StartsWith(Environment.MachineName, StringComparison.OrdinalIgnoreCase));
+                    database => string.Equals(database.Split('\\')[0], Environment.MachineName, StringComparison.OrdinalIgnoreCase));
             }
 
             return databases;

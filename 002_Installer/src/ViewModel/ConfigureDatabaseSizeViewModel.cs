@@ -130,7 +130,7 @@ namespace Installer.ViewModel
             {
                 try
                 {
-                    defaultValue = int.Parse(element.Attribute("DefaultValue").Value);
+                    defaultValue = int.Parse((string)element.Attribute("DefaultValue"));
                 }
                 catch (ArgumentNullException)
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Windows;
 using System.Xml.Linq;
@@ -478,12 +479,13 @@ namespace Installer.ViewModel
             if (UseWindowsAuth)
             {
                 // Windows authentication uses integrated security and omits the user and password,
-                // so the Password argument is ignored in this branch.
-                connectionString = string.Format("Data Source={0};Initial Catalog={1};Integrated Security=true;MultipleActiveResultSets=True", EnterpriseDatabaseServer, EnterpriseDataDatabaseName);
+                // so the Password argument is ignored in this branch. The builder quotes values
+                // that hold ';' or '=', and takes no null.
+                connectionString = new SqlConnectionStringBuilder { DataSource = EnterpriseDatabaseServer, InitialCatalog = EnterpriseDataDatabaseName, IntegratedSecurity = true, MultipleActiveResultSets = true }.ConnectionString;
             }
             else
             {
-                connectionString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};MultipleActiveResultSets=True", EnterpriseDatabaseServer, EnterpriseDataDatabaseName, LogOnId, Password);
+                connectionString = new SqlConnectionStringBuilder { DataSource = EnterpriseDatabaseServer, InitialCatalog = EnterpriseDataDatabaseName, UserID = LogOnId ?? string.Empty, Password = Password, MultipleActiveResultSets = true }.ConnectionString;
             }
             return connectionString;
         }
@@ -493,11 +495,11 @@ namespace Installer.ViewModel
             string connectionString;
             if (UseWindowsAuth)
             {
-                connectionString = string.Format("Data Source={0};Initial Catalog={1};Integrated Security=true;MultipleActiveResultSets=True", EnterpriseDatabaseServer, EnterpriseNetworkDatabaseName);
+                connectionString = new SqlConnectionStringBuilder { DataSource = EnterpriseDatabaseServer, InitialCatalog = EnterpriseNetworkDatabaseName, IntegratedSecurity = true, MultipleActiveResultSets = true }.ConnectionString;
             }
             else
             {
-                connectionString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};MultipleActiveResultSets=True", EnterpriseDatabaseServer, EnterpriseNetworkDatabaseName, LogOnId, Password);
+                connectionString = new SqlConnectionStringBuilder { DataSource = EnterpriseDatabaseServer, InitialCatalog = EnterpriseNetworkDatabaseName, UserID = LogOnId ?? string.Empty, Password = Password, MultipleActiveResultSets = true }.ConnectionString;
             }
             return connectionString;
         }
@@ -712,6 +714,7 @@ namespace Installer.ViewModel
         {
 
             EnterpriseServerList.Clear();
+            RaisePropertyChanged("DBInfoListVisibility");
             globalProp.GlobalLogOn = string.Empty;
             globalProp.GlobalDBPassword = string.Empty;
             globalProp.GlobalDatabaseServer = string.Empty;

@@ -163,7 +163,7 @@ namespace Installer.ViewModel
             get
             {
                 // Recomputed on every read; callers that change the list must raise
-                // DBInfoListVisibility themselves, as RemoveCmd and SaveCmd do.
+                // DBInfoListVisibility themselves, as RemoveCmd, SaveCmd and ClearIONServerList do.
                 if (EnterpriseServerList.Count != 0)
                 {
                     return Visibility.Visible;
@@ -576,6 +576,7 @@ namespace Installer.ViewModel
         internal void ClearIONServerList(GlobalPropertyStore globalProp)
         {
             EnterpriseServerList.Clear();
+            RaisePropertyChanged("DBInfoListVisibility");
             globalProp.GlobalLogOn = string.Empty;
             globalProp.GlobalDBPassword = string.Empty;
             globalProp.GlobalDatabaseServer = string.Empty;

@@ -162,6 +162,12 @@ namespace Installer.ViewModel
                 }
                 _genericGenericFileLocationViewModel = null;
 
+                if (_generalPageViewModel != null)
+                {
+                    _generalPageViewModel.Cleanup();
+                }
+                _generalPageViewModel = null;
+
                 if (_dynamicFormPageViewModels != null)
                 {
                     foreach (var dynamicFormPageViewModel in _dynamicFormPageViewModels.Values)
