@@ -35,6 +35,13 @@ namespace Installer.Tests
                 Assert.Equal(GetType().ToString(), (string)entries[0].Attribute("Sender"));
                 var stripped = XDocument.Load(GlobalLog.GetLogFileName()).Root.Elements("Log").Single(e => (string)e.Attribute("Sender") == marker);
                 Assert.Equal("*****", (string)stripped.Element("Config").Attribute("Password"));
+
+                string secret = Guid.NewGuid().ToString("N");
+                GlobalLog.AddStringToMask(secret);
+                GlobalLog.LogError(new InvalidOperationException("logon failed for " + secret), "command failed");
+                string log = File.ReadAllText(GlobalLog.GetLogFileName());
+                Assert.Contains("logon failed for ****", log);
+                Assert.DoesNotContain(secret, log);
             }
             finally
             {

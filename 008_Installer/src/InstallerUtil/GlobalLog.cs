@@ -198,8 +198,11 @@ namespace Installer.InstallerUtil
 		/// </summary>
 		public static void ClearLog()
 		{
-			_dataWaitingToBeWrittenToDisk = false;
-			XInstLogStripped.RemoveAll();
+			lock (WriteToDiskLock)
+			{
+				_dataWaitingToBeWrittenToDisk = false;
+				XInstLogStripped.RemoveAll();
+			}
 		}
 
 		/// <summary>
@@ -239,7 +242,10 @@ namespace Installer.InstallerUtil
 			try
 			{
 				XAttribute xAttribute = new XAttribute(propertyName, propertyValue);
-				XInstLogStripped.Add(xAttribute);
+				lock (WriteToDiskLock)
+				{
+					XInstLogStripped.Add(xAttribute);
+				}
 			}
 			catch (Exception ex)
 			{
@@ -305,17 +311,17 @@ namespace Installer.InstallerUtil
 		}
 
 		/// <summary>
-		/// Masking applies to the formatted message only; exception text is appended after masking,
-		/// so masked strings in exception details stay visible.
+		/// Masking applies to the formatted message together with the exception text appended to it,
+		/// so masked strings in exception details are hidden too.
 		/// </summary>
 		private static void _Log(LogLevel level, Exception ex, string format, params object[] args)
 		{
-			string text = MaskString(string.Format(format, args));
+			string text = string.Format(format, args);
 			if (ex != null)
 			{
 				text = ((ex.InnerException == null) ? $"{text} - Problem details: {ex.Message}\n{ex}" : $"{text} - Problem details: {ex.Message}, extra details: {ex.InnerException}\n{ex}");
 			}
-			text = RemoveInvalidXmlCharacters(text);
+			text = RemoveInvalidXmlCharacters(MaskString(text));
 			FireLogEvent(GetLogXml("Anonymous", level, text, null));
 		}
 
