@@ -22,6 +22,12 @@ namespace Installer.Tests
         {
             Directory.Delete(_root, true);
             File.Delete(ManifestPath);
+            File.Delete(OtherManifestPath);
+        }
+
+        private string OtherManifestPath
+        {
+            get { return ManifestPath.Replace(_manifestName, _manifestName + "b"); }
         }
 
         private string Write(string relativePath, string text)
@@ -67,6 +73,13 @@ namespace Installer.Tests
             Assert.True(md5.CopyFilesUsingMd5Recursively(_root, app, moved, "", "", "en", _manifestName));
             Assert.Equal(new[] { "keep.txt" }, Files("app"));
             Assert.Equal(new[] { "cache/c.txt", "skip.log", "sub/changed.txt", "sub/extra.txt" }, Files("moved"));
+
+            // A missing manifest moves nothing; a path only the earlier manifest lists is unlisted in this one.
+            Assert.False(new Md5Utilities().CopyFilesUsingMd5Recursively(_root, app, moved, "", "", "en", _manifestName + "c"));
+            Assert.Equal(new[] { "keep.txt" }, Files("app"));
+            File.WriteAllLines(OtherManifestPath, new[] { @".\app\other.txt," + Md5("other") });
+            Assert.True(md5.CopyFilesUsingMd5Recursively(_root, app, moved, "", "", "en", _manifestName + "b"));
+            Assert.Contains("keep.txt", Files("moved"));
         }
 
         [Fact]

@@ -25,7 +25,10 @@ namespace Installer.InstallTools
             var filesMoved = 0;
             try
             {
-                LoadMasterFile(productLanguage, masterFileListFileName);
+                if (!LoadMasterFile(productLanguage, masterFileListFileName))
+                {
+                    return false;
+                }
                 var allFilesInSource = GetFilesWithFilters(folderToProcess, extensionsToFilter, subDirectoriesToFilter);
 
                 if (allFilesInSource.Count > 0)
@@ -50,11 +53,10 @@ namespace Installer.InstallTools
                         continue;
                     }
 
-                    if (IsFilePresentInMd5List(relativePathFromInstall))
+                    if (MasterFileLists[masterFileListFileName].ContainsKey(relativePathFromInstall))
                     {
-                        // Only reached when the relative path is a manifest key, but it is looked
-                        // up under masterFileListFileName alone, while the check above searches
-                        // every loaded manifest.
+                        // Only reached when the relative path is a key of the manifest named in
+                        // this call; paths listed only in other loaded manifests count as unlisted.
                         var md5Hashs = MasterFileLists[masterFileListFileName][relativePathFromInstall];
                         var md5HashOfFile = GetFileMD5Hash(stFileInfo).ToLowerInvariant();
 
@@ -174,9 +176,10 @@ namespace Installer.InstallTools
                             // Each line is expected as path,hash1|hash2|...; quotes are stripped
                             // and both fields lowercased.
                             var line = file.ReadLine()?.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                            // A duplicate path or a line with fewer than two fields throws, and
-                            // the whole manifest is then discarded by the catch below.
-                            if (line != null) masterFileList.Add(line[0].Replace("\"", "").ToLowerInvariant(), line[1].Replace("\"", "").ToLowerInvariant().Split('|').ToList());
+                            // A blank line or one with fewer than two fields is skipped; a
+                            // duplicate path throws, and the whole manifest is then discarded by
+                            // the catch below.
+                            if (line != null && line.Length > 1) masterFileList.Add(line[0].Replace("\"", "").ToLowerInvariant(), line[1].Replace("\"", "").ToLowerInvariant().Split('|').ToList());
                         }
 
                         // TryAdd keeps the first manifest stored under this name.
