@@ -41,6 +41,7 @@ namespace Installer.Tests
             Assert.Equal("CBAD", Order(ServiceManager.GetRegisteredServices(true)));
 
             var store = new ServiceInformationStore(_root);
+            Assert.Empty(store.GetAllServiceInformation());
             foreach (var service in ServiceManager.GetRegisteredServices(false))
             {
                 store.UpdateServiceInformation(service);
@@ -52,7 +53,8 @@ namespace Installer.Tests
             Assert.Equal(new[] { "B" }, a.Dependencies);
             Assert.Equal(new object[] { "a.exe", RegistrationType.SelfRegister, "AUTO", "LocalSystem", "Alpha", "first", "/service", 2 },
                 new object[] { a.Executable, a.RegistrationType, a.StartupType, a.DefaultAccount, a.DisplayName, a.Description, a.RegisterCommandOptions, a.RegistrationIndex });
-            Assert.Equal("c.exe /u", store.GetServiceInformation("C").UnregisterCommand);
+            var c = store.GetAllServiceInformation().Single(s => s.Name == "C");
+            Assert.Equal(new[] { "c.exe /i", "c.exe /u" }, new[] { c.RegisterCommand, c.UnregisterCommand });
             var installed = store.GetServiceInformation().ToList();
             installed.SortForShutdown();
             Assert.Equal("DABC", Order(installed));

@@ -186,6 +186,7 @@ namespace Installer.InstallTools
         const string DEFAULT_ACCOUNT = "DefaultAccount";
         const string DESCRIPTION = "Description";
         const string STARTUP_TYPE = "StartupType";
+        const string REGISTER_COMMAND = "RegisterCommand";
         const string UNREGISTER_COMMAND = "UnregisterCommand";
         const string DEPENDENCIES = "Dependencies";
         const string REGISTRATION_TYPE = "RegistrationType";
@@ -246,7 +247,10 @@ namespace Installer.InstallTools
             var path = SERVICE_METADATA_SUB_KEY;
             RegistryKeyAction( path, metadataKey =>
             {
-                infoList = ReadAllServiceInformation( metadataKey );
+                if( metadataKey != null )
+                {
+                    infoList = ReadAllServiceInformation( metadataKey );
+                }
             } );
             return infoList;
         }
@@ -339,6 +343,7 @@ namespace Installer.InstallTools
                     serviceKey.SetValueIfPresent( RESTART_SECONDS, serviceInformation.RestartSeconds );
 
                     // These values can be empty
+                    serviceKey.SetValueIfPresent( REGISTER_COMMAND, serviceInformation.RegisterCommand );
                     serviceKey.SetValueIfPresent( UNREGISTER_COMMAND, serviceInformation.UnregisterCommand );
                 }
             }, true );
@@ -433,6 +438,7 @@ namespace Installer.InstallTools
                 Description = serviceKey.GetValue<string>( DESCRIPTION, null ),
                 StartupType = serviceKey.GetValue<string>( STARTUP_TYPE, DefaultStartupType ),
                 RegistrationIndex = serviceKey.GetValue<int>( REGISTRATION_INDEX, -1 ),
+                RegisterCommand = serviceKey.GetValue<string>( REGISTER_COMMAND, null ),
                 UnregisterCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null ),
                 RegisterCommandOptions = serviceKey.GetValue<string>( REGISTRATION_OPTIONS, null ),
                 RestartSeconds = serviceKey.GetValue<int>( RESTART_SECONDS, 0 )
@@ -455,11 +461,13 @@ namespace Installer.InstallTools
             // Read all service bits from the registry
             foreach( var serviceKeyName in serviceMetadata.GetSubKeyNames() )
             {
-                // The opened subkey is never disposed here.
-                var info = ReadServiceInformationFromRegistryKey( serviceMetadata.OpenSubKey( serviceKeyName, false ) );
-                if( info != null )
+                using( RegistryKey serviceKey = serviceMetadata.OpenSubKey( serviceKeyName, false ) )
                 {
-                    infoList.Add( info );
+                    var info = ReadServiceInformationFromRegistryKey( serviceKey );
+                    if( info != null )
+                    {
+                        infoList.Add( info );
+                    }
                 }
             }
             return infoList;
