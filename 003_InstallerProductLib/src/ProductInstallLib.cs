@@ -21,21 +21,22 @@ namespace Installer.ProductLib
 
             try
             {
-                RegistryKey oReg = Registry.LocalMachine.OpenSubKey(sRegistryPath);
-
-                // A null key means no uninstall record for this product name.
-                if (oReg != null)
+                using (RegistryKey oReg = Registry.LocalMachine.OpenSubKey(sRegistryPath))
                 {
-                    // A missing Completed value reads as 0, so the product counts as not
-                    // installed; a non-integer value makes the cast throw, and the catch then logs
-                    // it and returns false.
-                    int nCompleted = (int)oReg.GetValue("Completed", 0);
-                    // A missing DisplayVersion makes ToString throw, which also ends in false; the
-                    // version must match exactly, case included.
-                    string sCurrentDisplayVersion = oReg.GetValue("DisplayVersion").ToString();
+                    // A null key means no uninstall record for this product name.
+                    if (oReg != null)
+                    {
+                        // A missing Completed value reads as 0, so the product counts as not
+                        // installed; a non-integer value makes the cast throw, and the catch then logs
+                        // it and returns false.
+                        int nCompleted = (int)oReg.GetValue("Completed", 0);
+                        // A missing DisplayVersion makes ToString throw, which also ends in false; the
+                        // version must match exactly, case included.
+                        string sCurrentDisplayVersion = oReg.GetValue("DisplayVersion").ToString();
 
-                    if (nCompleted == 1 && sCurrentDisplayVersion == currentDisplayVersion)
-                        return true;
+                        if (nCompleted == 1 && sCurrentDisplayVersion == currentDisplayVersion)
+                            return true;
+                    }
                 }
             }
             catch (Exception e)
