@@ -115,6 +115,8 @@ namespace Installer.Tests
             WriteResx("sub/Strings.fr.resx", "Hello", "L'accueil");
             WriteResx("sub/Images.de.resx", "Logo", "Bild");
             WriteResx("Strings.resx", "Hello", "Hello");
+            WriteResx("more/Empty.de.resx", "Nothing", null);
+            WriteResx("more/Setup.Strings.resx", "Hello", "Hello");
             string sqlFile = Path.Combine(_folder, "out", "load.sql");
             var console = new StringWriter();
             TextWriter previous = Console.Out;
@@ -131,10 +133,11 @@ namespace Installer.Tests
 
             Assert.True(result);
             string[] lines = File.ReadAllLines(sqlFile);
-            Assert.Equal(3, lines.Length);
+            Assert.Equal(4, lines.Length);
             Assert.Equal("EXEC [Internationalization].[WriteLocalizedString] N'de', N'Strings', N'Imported resources from Strings.de.resx on "
                 + DateTime.Today.ToString("d") + "', N'Hello', N'note', N'Hallo'", lines[0]);
             Assert.Contains("N'fr', N'Strings'", lines.Single(l => l.Contains("N'L''accueil'")));
+            Assert.Contains("N'de', N'Empty'", lines.Single(l => l.EndsWith("N'Nothing', N'note', N''")));
             string listing = console.ToString();
             Assert.StartsWith("Resources Strings", listing);
             Assert.Contains("ResourceSetName: 'Images', ResourceSetDescription: 'Imported resources from Images.de.resx", listing);

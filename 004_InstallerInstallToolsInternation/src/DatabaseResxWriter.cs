@@ -170,16 +170,29 @@ namespace Installer.InstallTools.Internationalization
             {
                 if (!uniqueNames.Contains(resxDataEntry.ResourceSetName))
                 {
+                    // A VALUES list takes at most 1000 rows, so every further 1000 names begin
+                    // another INSERT in place of the previous row's comma.
+                    if (uniqueNames.Count > 0 && uniqueNames.Count % 1000 == 0)
+                    {
+                        dataToInsert.Length--;
+                        dataToInsert.Append("\r\nINSERT INTO @ResourceSetSyncTable (Name) VALUES");
+                    }
                     //Build the row
                     dataToInsert.Append("\r\n(" + SanitizeString(resxDataEntry.ResourceSetName) + "),");
                     uniqueNames.Add(resxDataEntry.ResourceSetName);
                 }
             }
 
+            // An empty import has no sets to write
+            if (uniqueNames.Count == 0)
+            {
+                return resourceSetMetaData;
+            }
+
             // Trim off the ending comma
             dataToInsert.Length--;
 
-            // All set names are sent in a single statement, with no 10/500 batching. Only names
+            // All set names are sent in a single command, with no 10/500 batching. Only names
             // not yet in ResourceSet are inserted, so rerunning the import keeps existing rows and
             // their descriptions.
             string commandText =

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -63,7 +64,7 @@ namespace Installer.InstallTools.Internationalization
         /// <param name="resxFileName">A resx file name in the pattern xxxx.ll.resx, where xxxx = resource-set name, ll = language specifier</param>
         /// <param name="resourceSetName">A resource set name parsed from <paramref name="resxFileName"/></param>
         /// <param name="languageSpecifier">A language specifier parsed from <paramref name="resxFileName"/></param>
-        /// <returns>True if the <paramref name="resxFileName"/> matches the specified pattern, otherwise false</returns>
+        /// <returns>True if the <paramref name="resxFileName"/> matches the specified pattern and ll is a known culture name, otherwise false</returns>
         public bool ParseFileName(string resxFileName, out string resourceSetName, out string languageSpecifier)
         {
             bool isSuccesfullyParsed = false;
@@ -76,7 +77,7 @@ namespace Installer.InstallTools.Internationalization
 
             Match match = ResxFileNameRegex.Match(resxFileName);
 
-            if (match.Success)
+            if (match.Success && CultureInfo.GetCultures(CultureTypes.AllCultures).Any(c => string.Equals(c.Name, match.Groups[2].Value, StringComparison.OrdinalIgnoreCase)))
             {
                 // Both groups always hold text when there is a match, because each pattern
                 // requires at least one character.
@@ -165,7 +166,7 @@ namespace Installer.InstallTools.Internationalization
                         ResourceSetName = resourceSetName,
                         LanguageSpecifier = languageSpecifier,
                         ResourceKeyName = dataNode.Name,
-                        LocalizedValue = dataNode.GetValue(typeResolutionService).ToString(),
+                        LocalizedValue = Convert.ToString(dataNode.GetValue(typeResolutionService)),
                         ResourceKeyComment = dataNode.Comment,
                         ResourceSetDescription = string.Format("Imported resources from {0} on {1:d}", fileName, DateTime.Today)
                     };
