@@ -35,6 +35,13 @@ namespace Installer.Tests
                 Assert.Equal(GetType().ToString(), (string)entries[0].Attribute("Sender"));
                 var stripped = XDocument.Load(GlobalLog.GetLogFileName()).Root.Elements("Log").Single(e => (string)e.Attribute("Sender") == marker);
                 Assert.Equal("*****", (string)stripped.Element("Config").Attribute("Password"));
+
+                string secret = Guid.NewGuid().ToString("N");
+                GlobalLog.AddStringToMask(secret);
+                GlobalLog.LogError(new InvalidOperationException("logon failed for " + secret), "command failed");
+                string log = File.ReadAllText(GlobalLog.GetLogFileName());
+                Assert.Contains("logon failed for ****", log);
+                Assert.DoesNotContain(secret, log);
             }
             finally
             {
@@ -108,6 +115,8 @@ namespace Installer.Tests
             WriteResx("sub/Strings.fr.resx", "Hello", "L'accueil");
             WriteResx("sub/Images.de.resx", "Logo", "Bild");
             WriteResx("Strings.resx", "Hello", "Hello");
+            WriteResx("more/Empty.de.resx", "Nothing", null);
+            WriteResx("more/Setup.Strings.resx", "Hello", "Hello");
             string sqlFile = Path.Combine(_folder, "out", "load.sql");
             var console = new StringWriter();
             TextWriter previous = Console.Out;
@@ -124,10 +133,11 @@ namespace Installer.Tests
 
             Assert.True(result);
             string[] lines = File.ReadAllLines(sqlFile);
-            Assert.Equal(3, lines.Length);
+            Assert.Equal(4, lines.Length);
             Assert.Equal("EXEC [Internationalization].[WriteLocalizedString] N'de', N'Strings', N'Imported resources from Strings.de.resx on "
                 + DateTime.Today.ToString("d") + "', N'Hello', N'note', N'Hallo'", lines[0]);
             Assert.Contains("N'fr', N'Strings'", lines.Single(l => l.Contains("N'L''accueil'")));
+            Assert.Contains("N'de', N'Empty'", lines.Single(l => l.EndsWith("N'Nothing', N'note', N''")));
             string listing = console.ToString();
             Assert.StartsWith("Resources Strings", listing);
             Assert.Contains("ResourceSetName: 'Images', ResourceSetDescription: 'Imported resources from Images.de.resx", listing);
