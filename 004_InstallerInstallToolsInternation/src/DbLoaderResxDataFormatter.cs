@@ -19,8 +19,8 @@ namespace Installer.InstallTools.Internationalization
             // 'it''s'.
             string localizedValueEncoded = resxData.LocalizedValue.Replace("'", "''");
             string resourceSetDescriptionEncoded = resxData.ResourceSetDescription.Replace("'", "''");
-            // These Replace calls need non-null values; the reader can leave ResourceKeyComment
-            // null.
+            // These Replace calls need non-null values; the reader gives an entry without a
+            // comment an empty ResourceKeyComment.
             string resourceKeyCommentEncoded = resxData.ResourceKeyComment.Replace("'", "''");
             string resourceKeyNameEncoded = resxData.ResourceKeyName.Replace("'", "''");
 
