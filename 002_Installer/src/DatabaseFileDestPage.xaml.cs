@@ -128,11 +128,8 @@ namespace Installer
                             3, "Right");
                         return false;
                     }
-                }
 
-                // A hidden location is neither checked nor created on the server.
-                if (_dbInfoEnabled)
-                {
+                    // Only a shown location is checked and created on the server.
                     try
                     {
                         databaseLocation = databaseLocation.Trim().TrimEnd('\\');
