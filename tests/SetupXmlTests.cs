@@ -10,13 +10,13 @@ using Xunit;
 namespace Installer.Tests
 {
     /// <summary>
-    /// The shipped 002_Installer/setup/Setup.xml against what Setup.exe's code reads from it.
+    /// The shipped Setup/setup/Setup.xml against what Setup.exe's code reads from it.
     /// </summary>
     public class SetupXmlTests
     {
-        private static readonly string Installer002 = FindInstallerFolder();
-        private static readonly string SetupFolder = Path.Combine(Installer002, "setup");
-        private static readonly string SourceFolder = Path.Combine(Installer002, "src");
+        private static readonly string SetupProjectFolder = FindInstallerFolder();
+        private static readonly string SetupFolder = Path.Combine(SetupProjectFolder, "setup");
+        private static readonly string SourceFolder = Path.Combine(SetupProjectFolder, "src");
         private static readonly XElement Config = XElement.Load(Path.Combine(SetupFolder, "Setup.xml"));
         private static readonly XElement Flow = Config.Element("FlowControl");
 
@@ -62,12 +62,12 @@ namespace Installer.Tests
         {
             for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                if (Directory.Exists(Path.Combine(dir.FullName, "002_Installer", "setup")))
+                if (Directory.Exists(Path.Combine(dir.FullName, "Setup", "setup")))
                 {
-                    return Path.Combine(dir.FullName, "002_Installer");
+                    return Path.Combine(dir.FullName, "Setup");
                 }
             }
-            throw new DirectoryNotFoundException("002_Installer/setup");
+            throw new DirectoryNotFoundException("Setup/setup");
         }
 
         private static XElement PageConfig(string name)
