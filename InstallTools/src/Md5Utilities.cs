@@ -8,9 +8,6 @@ namespace Installer.InstallTools
     using System.Linq;
     using System.Reflection;
     using System.Security.Cryptography;
-    using STIOResource;
-    using Directory = System.IO.Directory;
-    using File = System.IO.File;
 
     #region Tool
 
@@ -38,14 +35,14 @@ namespace Installer.InstallTools
                     Directory.CreateDirectory(destinationFolder);
                 }
 
-                foreach (var stFileInfo in allFilesInSource)
+                foreach (var fileInfo in allFilesInSource)
                 {
                     // Manifest keys are relative to the install root, lowercased and prefixed with
                     // ".\", matching the form GetRelativePath returns when trimStart is false.
-                    var relativePathFromInstall = GetRelativePath(productInstallationPath, stFileInfo.FullName).ToLowerInvariant();
+                    var relativePathFromInstall = GetRelativePath(productInstallationPath, fileInfo.FullName).ToLowerInvariant();
                     // The move path is relative to folderToProcess with no ".\" prefix, so it
                     // combines directly under destinationFolder.
-                    var relativePathToMove = GetRelativePath(folderToProcess, stFileInfo.FullName, true);
+                    var relativePathToMove = GetRelativePath(folderToProcess, fileInfo.FullName, true);
                     var sourceDirectory = Path.GetDirectoryName(relativePathToMove);
 
                     if (sourceDirectory == null)
@@ -58,22 +55,22 @@ namespace Installer.InstallTools
                         // Only reached when the relative path is a key of the manifest named in
                         // this call; paths listed only in other loaded manifests count as unlisted.
                         var md5Hashs = MasterFileLists[masterFileListFileName][relativePathFromInstall];
-                        var md5HashOfFile = GetFileMD5Hash(stFileInfo).ToLowerInvariant();
+                        var md5HashOfFile = GetFileMD5Hash(fileInfo).ToLowerInvariant();
 
                         // A file whose hash matches any listed hash stays in place; only files
                         // with an unknown hash are moved. The stored hashes and the computed one
                         // are both lowercased, so the comparison ignores case.
                         if (!md5Hashs.Contains(md5HashOfFile))
                         {
-                            STIOHelper.CreateDirectory(Path.Combine(destinationFolder, sourceDirectory));
-                            STIOHelper.MoveFile(stFileInfo.FullName, Path.Combine(destinationFolder, relativePathToMove));
+                            Directory.CreateDirectory(Path.Combine(destinationFolder, sourceDirectory));
+                            File.Move(fileInfo.FullName, Path.Combine(destinationFolder, relativePathToMove));
                             filesMoved++;
                         }
                     }
                     else
                     {
-                        STIOHelper.CreateDirectory(Path.Combine(destinationFolder, sourceDirectory));
-                        STIOHelper.MoveFile(stFileInfo.FullName, Path.Combine(destinationFolder, relativePathToMove));
+                        Directory.CreateDirectory(Path.Combine(destinationFolder, sourceDirectory));
+                        File.Move(fileInfo.FullName, Path.Combine(destinationFolder, relativePathToMove));
                         filesMoved++;
                     }
                 }
@@ -88,11 +85,11 @@ namespace Installer.InstallTools
             }
         }
 
-        private List<STFileInfo> GetFilesWithFilters(string inputDirectory, string extensionsToFilter, string subDirectoriesToExclude)
+        private List<FileInfo> GetFilesWithFilters(string inputDirectory, string extensionsToFilter, string subDirectoriesToExclude)
         {
             var directoriesToExcludeList = subDirectoriesToExclude.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-            var directory = new STDirectoryInfo(inputDirectory);
+            var directory = new DirectoryInfo(inputDirectory);
             var filteredFiles = ExcludeFiles(directory, directoriesToExcludeList);
             var extentionsList = extensionsToFilter.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
@@ -106,7 +103,7 @@ namespace Installer.InstallTools
             return filteredFiles;
         }
 
-        private List<STFileInfo> ExcludeFiles(STDirectoryInfo directory, List<string> directoriesToExclude)
+        private List<FileInfo> ExcludeFiles(DirectoryInfo directory, List<string> directoriesToExclude)
         {
             var filteredFiles = directory.GetFiles("*.*", SearchOption.AllDirectories).ToList();
             foreach (var directoryToExclude in directoriesToExclude)
@@ -198,7 +195,7 @@ namespace Installer.InstallTools
             }
         }
 
-        private string GetFileMD5Hash(STFileInfo fileInfo)
+        private string GetFileMD5Hash(FileInfo fileInfo)
         {
             using (var stream = File.OpenRead(fileInfo.FullName))
             {
@@ -252,7 +249,7 @@ namespace Installer.InstallTools
         {
             try
             {
-                var allFilesInSource = STIOHelper.GetFiles(folderToProcess, SearchOption.AllDirectories);
+                var allFilesInSource = new DirectoryInfo(folderToProcess).GetFiles("*", SearchOption.AllDirectories);
 
                 foreach (var fileInfo in allFilesInSource)
                 {
@@ -260,10 +257,10 @@ namespace Installer.InstallTools
 
                     var destinationFile = Path.Combine(destinationFolder, relativePathToMove);
 
-                    if (!STIOHelper.FileExists(destinationFile))
+                    if (!File.Exists(destinationFile))
                     {
-                        STIOHelper.CreateDirectory(Path.GetDirectoryName(destinationFile));
-                        STIOHelper.MoveFile(fileInfo.FullName, destinationFile);
+                        Directory.CreateDirectory(Path.GetDirectoryName(destinationFile));
+                        File.Move(fileInfo.FullName, destinationFile);
                     }
                     else
                     {
@@ -275,15 +272,15 @@ namespace Installer.InstallTools
                         // is and the destination is left untouched.
                         if (directoryName != null)
                         {
-                            STIOHelper.CreateDirectory(directoryName);
+                            Directory.CreateDirectory(directoryName);
 
                             // The copy comes before the delete so the old file is still in the
                             // backup if a later step fails.
-                            STIOHelper.CopyFile(destinationFile, backupFile, true);
+                            File.Copy(destinationFile, backupFile, true);
 
-                            STIOHelper.DeleteFile(destinationFile);
+                            File.Delete(destinationFile);
 
-                            STIOHelper.MoveFile(fileInfo.FullName, destinationFile);
+                            File.Move(fileInfo.FullName, destinationFile);
                         }
                     }
                 }
