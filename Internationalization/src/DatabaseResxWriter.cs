@@ -59,8 +59,7 @@ namespace Installer.InstallTools.Internationalization
                 m_Connection = new SqlConnection(ConnectionString);
                 m_Connection.Open();
                 // The connection string's database is replaced by the name resolved from Database.
-                string dbName = new ConfigureSQL().GetActualDatabaseName(Database);
-                m_Connection.ChangeDatabase(dbName);
+                m_Connection.ChangeDatabase(new ConfigureSQL().GetActualDatabaseName(Database));
 
             }
             catch (Exception ex)
@@ -514,9 +513,9 @@ namespace Installer.InstallTools.Internationalization
         /// Turns a value into an N'' Unicode literal with quotes doubled, or into the NULL keyword.
         /// A null LocalizedValue would fail the NOT NULL column.
         /// </summary>
-        private static string SanitizeString(string resxResourceSetName)
+        private static string SanitizeString(string value)
         {
-            return (resxResourceSetName != null) ? "N'" + resxResourceSetName.Replace("'", "''") + "'" : "NULL";
+            return (value != null) ? "N'" + value.Replace("'", "''") + "'" : "NULL";
         }
 
 
