@@ -40,7 +40,7 @@ namespace Installer.InstallTools.Internationalization
         /// <param name="logEntry">Log entry text</param>
         public void Write(string logEntry)
         {
-            // A new log file is used each day; for example, with the default path, a write on 3
+            // A new log file is used each day; for example, with the default path, a write on 4
             // March 2024 goes to .\Logs\Log_03_04_24.txt.
             string logPath = string.Format(@"{0}\Log_{1:MM_dd_yy}.txt", LogFilePath, DateTime.Today);
 
