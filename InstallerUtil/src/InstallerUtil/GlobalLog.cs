@@ -219,7 +219,7 @@ namespace Installer.InstallerUtil
 					return _logFileName;
 				}
 				DateTimeOffset dateTimeOffset = DateTime.Now;
-				string text = dateTimeOffset.ToString("yyyy-MM-dd_HH\\'mm\\'ss");
+				string text = dateTimeOffset.ToString(FILENAME_DATE_FORMAT);
 				string tempPath = Path.GetTempPath();
 				string path = _logFileNameTemplate + "_" + text + ".xml";
 				_logFileName = Path.Combine(tempPath, path);
@@ -382,7 +382,7 @@ namespace Installer.InstallerUtil
 
 		private static XElement GetLogXml(string callerName, LogLevel level, string msg, XElement xAttach)
 		{
-			string value = DateTime.Now.ToString("yyyy'-'MM'-'dd HH':'mm':'ss");
+			string value = DateTime.Now.ToString(LOG_DATE_FORMAT);
 			XElement xElement = new XElement("Log", new object[3]
 			{
 				new XAttribute("Sender", callerName),
