@@ -72,12 +72,9 @@ namespace Installer.InstallerUtil
 			Error = false;
 			// Publishes the logging entry points through AppDomain data so code that only knows
 			// these key names can call them as plain delegates.
-			Action<Exception, string, object[]> action = LogError;
-			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_ERROR", action);
-			Action<string, object[]> action2 = LogInfo;
-			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_INFO", action2);
-			Action<string, object[]> action3 = LogWarning;
-			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_WARNING", action3);
+			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_ERROR", new Action<Exception, string, object[]>(LogError));
+			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_INFO", new Action<string, object[]>(LogInfo));
+			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_WARNING", new Action<string, object[]>(LogWarning));
 			// Flushes delayed entries when the process ends so they are not lost.
 			AppDomain.CurrentDomain.ProcessExit += Destructor;
 			TimeSpan timeSpan = TimeSpan.FromMinutes(1.0);
@@ -155,8 +152,7 @@ namespace Installer.InstallerUtil
 
 		private static void LoadLoggingSettings(XElement xLogSwitch)
 		{
-			LogLevel[] array = Enum.GetValues(typeof(LogLevel)).Cast<LogLevel>().ToArray();
-			foreach (LogLevel logLevel in array)
+			foreach (LogLevel logLevel in Enum.GetValues(typeof(LogLevel)).Cast<LogLevel>().ToArray())
 			{
 				XElement xElement = xLogSwitch.Element(logLevel.ToString());
 				if (xElement != null)
@@ -164,10 +160,9 @@ namespace Installer.InstallerUtil
 					// Empty switch values keep the current setting; unknown values are logged as
 					// an error and also keep it.
 					string value = xElement.Value.ToUpperInvariant().Trim();
-					string text = value.ToUpperInvariant();
-					if (!(text == ""))
+					if (!(value == ""))
 					{
-						switch (text)
+						switch (value)
 						{
 						case "ON":
 							LogOptionSwitches[logLevel] = LogOptionSwitch.On;
@@ -332,8 +327,7 @@ namespace Installer.InstallerUtil
 				return null;
 			}
 			StringBuilder stringBuilder = new StringBuilder();
-			char[] array = input.Where(XmlConvert.IsXmlChar).ToArray();
-			foreach (char value in array)
+			foreach (char value in input.Where(XmlConvert.IsXmlChar).ToArray())
 			{
 				stringBuilder.Append(value);
 			}
