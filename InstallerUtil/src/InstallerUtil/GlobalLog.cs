@@ -121,30 +121,30 @@ namespace Installer.InstallerUtil
 			{
 				return;
 			}
-			XElement xElement = xLogOption.Element("LogFileTemplate");
+			XElement xLogFileTemplate = xLogOption.Element("LogFileTemplate");
 			string value;
-			if (xElement != null)
+			if (xLogFileTemplate != null)
 			{
-				value = xElement.Value;
+				value = xLogFileTemplate.Value;
 				if (value != null && value != string.Empty)
 				{
 					_logFileNameTemplate = value;
 				}
 			}
-			XElement xElement2 = xLogOption.Element("DelayedLoggingIntervalInSeconds");
+			XElement xDelayInterval = xLogOption.Element("DelayedLoggingIntervalInSeconds");
 			int num;
 			// NumberStyles.None accepts digits only, so signs, spaces and decimals leave the
 			// interval unchanged. A value of 0 gives a zero period, which Timer.Change treats as
 			// one-shot.
-			if (xElement2 != null && int.TryParse(xElement2.Value, NumberStyles.None, CultureInfo.InvariantCulture, out num))
+			if (xDelayInterval != null && int.TryParse(xDelayInterval.Value, NumberStyles.None, CultureInfo.InvariantCulture, out num))
 			{
 				_logWriteDelay = TimeSpan.FromSeconds(num);
 				WriteToDiskTimer.Change(_logWriteDelay, _logWriteDelay);
 			}
-			XElement xElement3 = xLogOption.Element("Switch");
-			if (xElement3 != null)
+			XElement xLogSwitch = xLogOption.Element("Switch");
+			if (xLogSwitch != null)
 			{
-				LoadLoggingSettings(xElement3);
+				LoadLoggingSettings(xLogSwitch);
 			}
 			_dataWaitingToBeWrittenToDisk = true;
 			WriteToLogFile();
@@ -364,11 +364,11 @@ namespace Installer.InstallerUtil
 				return "";
 			}
 			string text = message;
-			foreach (string stringsToMask in _stringsToMask)
+			foreach (string stringToMask in _stringsToMask)
 			{
-				if (text.Contains(stringsToMask))
+				if (text.Contains(stringToMask))
 				{
-					text = text.Replace(stringsToMask, "****");
+					text = text.Replace(stringToMask, "****");
 				}
 			}
 			return text;
@@ -434,21 +434,21 @@ namespace Installer.InstallerUtil
 				List<XElement> listOfChildElements = GetListOfChildElements(msg);
 				if (listOfChildElements.Count > 0)
 				{
-					foreach (XElement item2 in listOfChildElements)
+					foreach (XElement leafElement in listOfChildElements)
 					{
-						StripXElementValue(item2, "Password=");
-						StripXElementValue(item2, "Pwd=");
-						StripXElementValue(item2, "Password=N'");
-						StripXElementValue(item2, "User Id=");
-						StripXElementValue(item2, "Uid=");
-						StripXElementValue(item2, "-P ");
-						StripXElementValue(item2, "-U ");
+						StripXElementValue(leafElement, "Password=");
+						StripXElementValue(leafElement, "Pwd=");
+						StripXElementValue(leafElement, "Password=N'");
+						StripXElementValue(leafElement, "User Id=");
+						StripXElementValue(leafElement, "Uid=");
+						StripXElementValue(leafElement, "-P ");
+						StripXElementValue(leafElement, "-U ");
 					}
 				}
 			}
-			foreach (XElement item3 in msg.Elements())
+			foreach (XElement childElement in msg.Elements())
 			{
-				StripSensitiveContent(item3);
+				StripSensitiveContent(childElement);
 			}
 		}
 
