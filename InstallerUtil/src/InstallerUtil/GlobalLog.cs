@@ -72,12 +72,9 @@ namespace Installer.InstallerUtil
 			Error = false;
 			// Publishes the logging entry points through AppDomain data so code that only knows
 			// these key names can call them as plain delegates.
-			Action<Exception, string, object[]> action = LogError;
-			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_ERROR", action);
-			Action<string, object[]> action2 = LogInfo;
-			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_INFO", action2);
-			Action<string, object[]> action3 = LogWarning;
-			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_WARNING", action3);
+			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_ERROR", new Action<Exception, string, object[]>(LogError));
+			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_INFO", new Action<string, object[]>(LogInfo));
+			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_WARNING", new Action<string, object[]>(LogWarning));
 			// Flushes delayed entries when the process ends so they are not lost.
 			AppDomain.CurrentDomain.ProcessExit += Destructor;
 			TimeSpan timeSpan = TimeSpan.FromMinutes(1.0);
@@ -124,30 +121,30 @@ namespace Installer.InstallerUtil
 			{
 				return;
 			}
-			XElement xElement = xLogOption.Element("LogFileTemplate");
+			XElement xLogFileTemplate = xLogOption.Element("LogFileTemplate");
 			string value;
-			if (xElement != null)
+			if (xLogFileTemplate != null)
 			{
-				value = xElement.Value;
+				value = xLogFileTemplate.Value;
 				if (value != null && value != string.Empty)
 				{
 					_logFileNameTemplate = value;
 				}
 			}
-			XElement xElement2 = xLogOption.Element("DelayedLoggingIntervalInSeconds");
+			XElement xDelayInterval = xLogOption.Element("DelayedLoggingIntervalInSeconds");
 			int num;
 			// NumberStyles.None accepts digits only, so signs, spaces and decimals leave the
 			// interval unchanged. A value of 0 gives a zero period, which Timer.Change treats as
 			// one-shot.
-			if (xElement2 != null && int.TryParse(xElement2.Value, NumberStyles.None, CultureInfo.InvariantCulture, out num))
+			if (xDelayInterval != null && int.TryParse(xDelayInterval.Value, NumberStyles.None, CultureInfo.InvariantCulture, out num))
 			{
 				_logWriteDelay = TimeSpan.FromSeconds(num);
 				WriteToDiskTimer.Change(_logWriteDelay, _logWriteDelay);
 			}
-			XElement xElement3 = xLogOption.Element("Switch");
-			if (xElement3 != null)
+			XElement xLogSwitch = xLogOption.Element("Switch");
+			if (xLogSwitch != null)
 			{
-				LoadLoggingSettings(xElement3);
+				LoadLoggingSettings(xLogSwitch);
 			}
 			_dataWaitingToBeWrittenToDisk = true;
 			WriteToLogFile();
@@ -155,8 +152,7 @@ namespace Installer.InstallerUtil
 
 		private static void LoadLoggingSettings(XElement xLogSwitch)
 		{
-			LogLevel[] array = Enum.GetValues(typeof(LogLevel)).Cast<LogLevel>().ToArray();
-			foreach (LogLevel logLevel in array)
+			foreach (LogLevel logLevel in Enum.GetValues(typeof(LogLevel)).Cast<LogLevel>().ToArray())
 			{
 				XElement xElement = xLogSwitch.Element(logLevel.ToString());
 				if (xElement != null)
@@ -164,10 +160,9 @@ namespace Installer.InstallerUtil
 					// Empty switch values keep the current setting; unknown values are logged as
 					// an error and also keep it.
 					string value = xElement.Value.ToUpperInvariant().Trim();
-					string text = value.ToUpperInvariant();
-					if (!(text == ""))
+					if (!(value == ""))
 					{
-						switch (text)
+						switch (value)
 						{
 						case "ON":
 							LogOptionSwitches[logLevel] = LogOptionSwitch.On;
@@ -219,7 +214,7 @@ namespace Installer.InstallerUtil
 					return _logFileName;
 				}
 				DateTimeOffset dateTimeOffset = DateTime.Now;
-				string text = dateTimeOffset.ToString("yyyy-MM-dd_HH\\'mm\\'ss");
+				string text = dateTimeOffset.ToString(FILENAME_DATE_FORMAT);
 				string tempPath = Path.GetTempPath();
 				string path = _logFileNameTemplate + "_" + text + ".xml";
 				_logFileName = Path.Combine(tempPath, path);
@@ -332,8 +327,7 @@ namespace Installer.InstallerUtil
 				return null;
 			}
 			StringBuilder stringBuilder = new StringBuilder();
-			char[] array = input.Where(XmlConvert.IsXmlChar).ToArray();
-			foreach (char value in array)
+			foreach (char value in input.Where(XmlConvert.IsXmlChar).ToArray())
 			{
 				stringBuilder.Append(value);
 			}
@@ -370,11 +364,11 @@ namespace Installer.InstallerUtil
 				return "";
 			}
 			string text = message;
-			foreach (string stringsToMask in _stringsToMask)
+			foreach (string stringToMask in _stringsToMask)
 			{
-				if (text.Contains(stringsToMask))
+				if (text.Contains(stringToMask))
 				{
-					text = text.Replace(stringsToMask, "****");
+					text = text.Replace(stringToMask, "****");
 				}
 			}
 			return text;
@@ -382,7 +376,7 @@ namespace Installer.InstallerUtil
 
 		private static XElement GetLogXml(string callerName, LogLevel level, string msg, XElement xAttach)
 		{
-			string value = DateTime.Now.ToString("yyyy'-'MM'-'dd HH':'mm':'ss");
+			string value = DateTime.Now.ToString(LOG_DATE_FORMAT);
 			XElement xElement = new XElement("Log", new object[3]
 			{
 				new XAttribute("Sender", callerName),
@@ -440,21 +434,21 @@ namespace Installer.InstallerUtil
 				List<XElement> listOfChildElements = GetListOfChildElements(msg);
 				if (listOfChildElements.Count > 0)
 				{
-					foreach (XElement item2 in listOfChildElements)
+					foreach (XElement leafElement in listOfChildElements)
 					{
-						StripXElementValue(item2, "Password=");
-						StripXElementValue(item2, "Pwd=");
-						StripXElementValue(item2, "Password=N'");
-						StripXElementValue(item2, "User Id=");
-						StripXElementValue(item2, "Uid=");
-						StripXElementValue(item2, "-P ");
-						StripXElementValue(item2, "-U ");
+						StripXElementValue(leafElement, "Password=");
+						StripXElementValue(leafElement, "Pwd=");
+						StripXElementValue(leafElement, "Password=N'");
+						StripXElementValue(leafElement, "User Id=");
+						StripXElementValue(leafElement, "Uid=");
+						StripXElementValue(leafElement, "-P ");
+						StripXElementValue(leafElement, "-U ");
 					}
 				}
 			}
-			foreach (XElement item3 in msg.Elements())
+			foreach (XElement childElement in msg.Elements())
 			{
-				StripSensitiveContent(item3);
+				StripSensitiveContent(childElement);
 			}
 		}
 
