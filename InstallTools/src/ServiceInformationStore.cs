@@ -449,8 +449,7 @@ namespace Installer.InstallTools
 
             // Read after construction because older keys may lack the type, in which case it is
             // inferred.
-            var type = RegistrationType( serviceKey, name );
-            info.RegistrationType = type;
+            info.RegistrationType = GetRegistrationType( serviceKey, name );
 
             return info;
         }
@@ -501,7 +500,7 @@ namespace Installer.InstallTools
             var executable = scController.ParseServiceCommand( deinstallCommand ).Item1.Replace( "\"", "" );
             var info = new ServiceInformation( serviceName, executable )
             {
-                RegistrationType = Installer.InstallTools.RegistrationType.SelfRegister,
+                RegistrationType = RegistrationType.SelfRegister,
                 StartupType = GetStandardServiceStartupType( serviceName ),
                 UnregisterCommand = deinstallCommand,
                 Dependencies = new string[]{},
@@ -548,9 +547,9 @@ namespace Installer.InstallTools
         /// <param name="serviceKey"></param>
         /// <param name="serviceName"></param>
         /// <returns></returns>
-        static Installer.InstallTools.RegistrationType RegistrationType( RegistryKey serviceKey, string serviceName )
+        static RegistrationType GetRegistrationType( RegistryKey serviceKey, string serviceName )
         {
-            Installer.InstallTools.RegistrationType type;
+            RegistrationType type;
             var registrationTypeStr = serviceKey.GetValue<string>( REGISTRATION_TYPE, null );
             if( registrationTypeStr != null )
             {
@@ -566,8 +565,8 @@ namespace Installer.InstallTools
                 // Rule as coded: with no unregister command the type is SelfRegister, otherwise
                 // Native.
                 type = string.IsNullOrWhiteSpace( deactivateCommand )
-                    ? Installer.InstallTools.RegistrationType.SelfRegister
-                    : Installer.InstallTools.RegistrationType.Native;
+                    ? RegistrationType.SelfRegister
+                    : RegistrationType.Native;
             }
             return type;
         }
