@@ -485,11 +485,11 @@ namespace Installer.InstallTools
             }
 
             var serviceName = serviceKey.GetLocalName();
-            var deinstallCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
+            var unregisterCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
             var serviceClass = serviceKey.GetValue<string>( SERVICE_CLASS, null );
 
             // Nothing to read - empty key
-            if( string.IsNullOrEmpty( deinstallCommand ) )
+            if( string.IsNullOrEmpty( unregisterCommand ) )
             {
                 return null;
             }
@@ -497,12 +497,12 @@ namespace Installer.InstallTools
             var scController = new NTServiceController();
             // Quotes are stripped so a quoted path such as "C:\x y\s.exe" becomes a plain file
             // path.
-            var executable = scController.ParseServiceCommand( deinstallCommand ).Item1.Replace( "\"", "" );
+            var executable = scController.ParseServiceCommand( unregisterCommand ).Item1.Replace( "\"", "" );
             var info = new ServiceInformation( serviceName, executable )
             {
                 RegistrationType = RegistrationType.SelfRegister,
                 StartupType = GetStandardServiceStartupType( serviceName ),
-                UnregisterCommand = deinstallCommand,
+                UnregisterCommand = unregisterCommand,
                 Dependencies = new string[]{},
                 ServiceClass = serviceClass
             };
@@ -561,10 +561,10 @@ namespace Installer.InstallTools
             else
             {
                 // Infer from the type of registration command
-                var deactivateCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
+                var unregisterCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
                 // Rule as coded: with no unregister command the type is SelfRegister, otherwise
                 // Native.
-                type = string.IsNullOrWhiteSpace( deactivateCommand )
+                type = string.IsNullOrWhiteSpace( unregisterCommand )
                     ? RegistrationType.SelfRegister
                     : RegistrationType.Native;
             }
