@@ -244,8 +244,7 @@ namespace Installer.InstallTools
         public List<ServiceInformation> GetAllServiceInformation()
         {
             var infoList = new List<ServiceInformation>();
-            var path = SERVICE_METADATA_SUB_KEY;
-            RegistryKeyAction( path, metadataKey =>
+            RegistryKeyAction( SERVICE_METADATA_SUB_KEY, metadataKey =>
             {
                 if( metadataKey != null )
                 {
