@@ -244,8 +244,7 @@ namespace Installer.InstallTools
         public List<ServiceInformation> GetAllServiceInformation()
         {
             var infoList = new List<ServiceInformation>();
-            var path = SERVICE_METADATA_SUB_KEY;
-            RegistryKeyAction( path, metadataKey =>
+            RegistryKeyAction( SERVICE_METADATA_SUB_KEY, metadataKey =>
             {
                 if( metadataKey != null )
                 {
@@ -449,8 +448,7 @@ namespace Installer.InstallTools
 
             // Read after construction because older keys may lack the type, in which case it is
             // inferred.
-            var type = RegistrationType( serviceKey, name );
-            info.RegistrationType = type;
+            info.RegistrationType = GetRegistrationType( serviceKey, name );
 
             return info;
         }
@@ -486,11 +484,11 @@ namespace Installer.InstallTools
             }
 
             var serviceName = serviceKey.GetLocalName();
-            var deinstallCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
+            var unregisterCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
             var serviceClass = serviceKey.GetValue<string>( SERVICE_CLASS, null );
 
             // Nothing to read - empty key
-            if( string.IsNullOrEmpty( deinstallCommand ) )
+            if( string.IsNullOrEmpty( unregisterCommand ) )
             {
                 return null;
             }
@@ -498,12 +496,12 @@ namespace Installer.InstallTools
             var scController = new NTServiceController();
             // Quotes are stripped so a quoted path such as "C:\x y\s.exe" becomes a plain file
             // path.
-            var executable = scController.ParseServiceCommand( deinstallCommand ).Item1.Replace( "\"", "" );
+            var executable = scController.ParseServiceCommand( unregisterCommand ).Item1.Replace( "\"", "" );
             var info = new ServiceInformation( serviceName, executable )
             {
-                RegistrationType = Installer.InstallTools.RegistrationType.SelfRegister,
+                RegistrationType = RegistrationType.SelfRegister,
                 StartupType = GetStandardServiceStartupType( serviceName ),
-                UnregisterCommand = deinstallCommand,
+                UnregisterCommand = unregisterCommand,
                 Dependencies = new string[]{},
                 ServiceClass = serviceClass
             };
@@ -548,9 +546,9 @@ namespace Installer.InstallTools
         /// <param name="serviceKey"></param>
         /// <param name="serviceName"></param>
         /// <returns></returns>
-        static Installer.InstallTools.RegistrationType RegistrationType( RegistryKey serviceKey, string serviceName )
+        static RegistrationType GetRegistrationType( RegistryKey serviceKey, string serviceName )
         {
-            Installer.InstallTools.RegistrationType type;
+            RegistrationType type;
             var registrationTypeStr = serviceKey.GetValue<string>( REGISTRATION_TYPE, null );
             if( registrationTypeStr != null )
             {
@@ -562,12 +560,12 @@ namespace Installer.InstallTools
             else
             {
                 // Infer from the type of registration command
-                var deactivateCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
+                var unregisterCommand = serviceKey.GetValue<string>( UNREGISTER_COMMAND, null );
                 // Rule as coded: with no unregister command the type is SelfRegister, otherwise
                 // Native.
-                type = string.IsNullOrWhiteSpace( deactivateCommand )
-                    ? Installer.InstallTools.RegistrationType.SelfRegister
-                    : Installer.InstallTools.RegistrationType.Native;
+                type = string.IsNullOrWhiteSpace( unregisterCommand )
+                    ? RegistrationType.SelfRegister
+                    : RegistrationType.Native;
             }
             return type;
         }
