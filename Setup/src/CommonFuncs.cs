@@ -207,12 +207,10 @@ namespace Installer
 
         public static string GenerateSystemKey()
         {
-            var generatedKey = MethodHandler.RunStaticMethod("Security.Cryptography",
-                                                          "ValreNex.Security.Cryptography.KeyManager",
-                                                          "GenerateKey",
-                                                          null).ToString();
-
-            return generatedKey;
+            return MethodHandler.RunStaticMethod("Security.Cryptography",
+                                                 "ValreNex.Security.Cryptography.KeyManager",
+                                                 "GenerateKey",
+                                                 null).ToString();
         }
 
         public static bool KeyFileIsValid(string fileName)
@@ -239,17 +237,13 @@ namespace Installer
 
         public static string ExtractSystemKeyFromFile(string fileName)
         {
-            string systemKey = string.Empty;
-
             Dictionary<string, object> methodParms = new Dictionary<string, object>();
             methodParms.Add("fileName", fileName);
 
-            systemKey = (string)MethodHandler.RunStaticMethod("Security.Cryptography",
-                                                              "ValreNex.Security.Cryptography.KeyManager",
-                                                              "ExtractKeyFromFile",
-                                                              methodParms);
-
-            return systemKey;
+            return (string)MethodHandler.RunStaticMethod("Security.Cryptography",
+                                                         "ValreNex.Security.Cryptography.KeyManager",
+                                                         "ExtractKeyFromFile",
+                                                         methodParms);
         }
 
         public static bool ExportKeyToFile(string key, string fileName)
@@ -310,7 +304,7 @@ namespace Installer
         public static IEnumerable<ComboListItem> GetAuthTypeComboObject(XElement xmlPageConfig)
         {
             //Convert config nodes to C# object
-            var sqlAuthTypeItem = xmlPageConfig.Element("SQLCombo").Elements("AuthenticationTypeItem").Select(
+            return xmlPageConfig.Element("SQLCombo").Elements("AuthenticationTypeItem").Select(
                     x => new ComboListItem()
                     {
                         Name = x.Attribute("Name").Value,
@@ -318,8 +312,6 @@ namespace Installer
                         Description = x.Attribute("Description").Value
                     }
                 ).ToList();
-
-            return sqlAuthTypeItem;
         }
         #endregion
     }
