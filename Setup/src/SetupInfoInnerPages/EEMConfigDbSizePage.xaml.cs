@@ -63,14 +63,12 @@ namespace Installer.SetupInfoInnerPages {
         /// </summary>
         /// <returns></returns>
         private bool VerifyAndSaveValue() {
-            bool result;
             ConfigureDatabaseSizeViewModel configDatabaseSizeViewModel =
                 this.DataContext as ConfigureDatabaseSizeViewModel;
             GlobalPropertyStore GlobalProp = (GlobalPropertyStore)Application.Current.Properties["GlobalProp"];
 
 
-            result = configDatabaseSizeViewModel.VerifyAndSaveValue(GlobalProp);
-            return result;
+            return configDatabaseSizeViewModel.VerifyAndSaveValue(GlobalProp);
         }
 
         public bool CanCancel() {
