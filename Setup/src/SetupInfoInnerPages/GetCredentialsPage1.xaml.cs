@@ -160,16 +160,16 @@ namespace Installer.SetupInfoInnerPages
         {
             // Returns null when the resource is not found, because FindResource throws in that
             // case and the exception is caught.
-            object test = null;
+            object resource = null;
             try
             {
-                test = this.FindResource(resourceObject);
+                resource = this.FindResource(resourceObject);
             }
             catch 
             {
             }
 
-            return test;
+            return resource;
         }
     }
 }
