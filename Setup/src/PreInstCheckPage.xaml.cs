@@ -128,7 +128,7 @@ namespace Installer
         /// <summary>
         /// All requests have completed their work, so summarize the work.
         /// </summary>
-        public void NotifyAllReqExecCompleted(System.Xml.Linq.XElement test)
+        public void NotifyAllReqExecCompleted(System.Xml.Linq.XElement x)
         {
             isChecking = false;
             RequestListView.Height = 295;
@@ -138,9 +138,9 @@ namespace Installer
             CheckCancelStack.Visibility = Visibility.Collapsed;
             tbAction.Visibility = Visibility.Collapsed;
 
-            // A passedMode still equal to 0 is treated as a pass, so a run that never set a result
+            // A passedMode still NotSet is treated as a pass, so a run that never set a result
             // shows the pass message.
-            if (this.passedMode == PassedMode.Success || (int)(this.passedMode) == 0)
+            if (this.passedMode == PassedMode.Success || this.passedMode == PassedMode.NotSet)
             {
                 CheckPassStack.Visibility = System.Windows.Visibility.Visible;
             }
