@@ -338,7 +338,7 @@ namespace Installer
             return (parsedProductVersionToUpgrade && parsedVersion < versionToBeat);
         }
 
-        public void NotifyAllReqExecCompleted(XElement xmlPageConfig)
+        public void NotifyAllReqExecCompleted(XElement x)
         {
             isChecking = false;
             RequestListView.Height = 295;
@@ -385,9 +385,9 @@ namespace Installer
                 {
                     CheckFailStack.Visibility = Visibility.Visible;
                     // The Yes/No prompt appears only if continuing after failures is allowed and
-                    // the page config is not named StoppedOnFail; answering No leaves Next enabled
+                    // the completion element is not named StoppedOnFail; answering No leaves Next enabled
                     // for a manual choice.
-                    if (!(brokerUser.UserContinueNextRequestOnFail == false) && xmlPageConfig.Name.LocalName != "StoppedOnFail")
+                    if (!(brokerUser.UserContinueNextRequestOnFail == false) && x.Name.LocalName != "StoppedOnFail")
                         if (Application.Current?.MainWindow != null)
                             if (MessageBox.Show(Application.Current?.MainWindow,
                                     ResourceStrings.Prepareforupgradecompletedwithunsucc,
