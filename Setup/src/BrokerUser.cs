@@ -325,9 +325,7 @@ namespace Installer
             reqListObj.RemoveAll(this.ContainsUnwantedRequest);
             filteredRequests.RemoveAll(this.ContainsUnwantedRequest);
 
-            requestInfomations = filteredRequests.AsEnumerable();
-
-            return requestInfomations;
+            return filteredRequests.AsEnumerable();
         }
 
         /// <summary>
@@ -336,16 +334,12 @@ namespace Installer
         /// </summary>
         private bool ContainsUnwantedRequest(Request request)
         {
-            bool contains = false;
-            contains = checkExclusionList((string)request.RequestElement.Attribute("Name"));
-            return contains;
+            return checkExclusionList((string)request.RequestElement.Attribute("Name"));
         }
 
         private bool ContainsUnwantedRequest(RequestInfomation request)
         {
-            bool contains = false;
-            contains = checkExclusionList(request.Name);
-            return contains;
+            return checkExclusionList(request.Name);
          
         }
 

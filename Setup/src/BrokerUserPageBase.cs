@@ -54,8 +54,7 @@ namespace Installer
         {
             // Throws if the "GlobalProp" application property is missing or is not a
             // GlobalPropertyStore.
-            XElement PresetRequestList = BrokerRequestFactory.ReadPresetRequestList(((GlobalPropertyStore)Application.Current.Properties["GlobalProp"]).GlobalElement, xmlPageConfig);
-            return PresetRequestList;
+            return BrokerRequestFactory.ReadPresetRequestList(((GlobalPropertyStore)Application.Current.Properties["GlobalProp"]).GlobalElement, xmlPageConfig);
         }
 
         private bool m_isChecking = false;    // Indicate if Page is processing checking info
@@ -185,11 +184,9 @@ namespace Installer
                         // Applies the requested values to the global store and returns the whole
                         // updated global element to the caller.
                         gp.SetValueByXml(xQueryRequest.xQuery, false);
-                        XElement xReutnr = new XElement("QueryReturn",
+                        xQueryRequest.xResult = new XElement("QueryReturn",
                             new XAttribute("Result", "true"),
                             gp.GlobalElement);
-
-                        xQueryRequest.xResult = xReutnr;
 
                     }
                     else
@@ -208,10 +205,9 @@ namespace Installer
             {
                 // Failures are never rethrown. The caller receives Result="exception" together
                 // with the exception text in xResult.
-                XElement xReutnr = new XElement("QueryReturn",
+                xQueryRequest.xResult = new XElement("QueryReturn",
                     new XAttribute("Result", "exception"),
                     new XElement("Exception", ex));
-                xQueryRequest.xResult = xReutnr;
                 GlobalLog.Log(this, GlobalLog.LogLevel.Verbose, this.PageName + " QueryAndWait() has exception. Attached xQueryRequest.xResult", xQueryRequest.xResult);
             }
         }
