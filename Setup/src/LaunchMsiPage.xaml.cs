@@ -335,7 +335,7 @@ namespace Installer
                                  */
                                 currentProgressBar.Value = intValue;
 
-                                Double currentPercentage = (Double)currentProgressBar.Value;
+                                Double currentPercentage = currentProgressBar.Value;
                                 // Every earlier package counts as fully done, whatever its own bar
                                 // showed.
                                 for (int i = 0; i < currentOverallProgressBarStepSizesIndex; i++)
@@ -347,7 +347,7 @@ namespace Installer
                                 // units. Example: sizes 30 and 70 give a Maximum of 100. With
                                 // index 1 and the current bar at 100 of 200 ticks, the result is
                                 // 30 + 100/200 * 70 = 65.
-                                totalPreviousProgress += (currentPercentage / ((Double)currentProgressBar.Maximum) * ((Double)overallProgressBarStepSizes[ currentOverallProgressBarStepSizesIndex ] / (Double)OverallProgressBar.Maximum) * (Double)OverallProgressBar.Maximum);
+                                totalPreviousProgress += (currentPercentage / currentProgressBar.Maximum * (overallProgressBarStepSizes[ currentOverallProgressBarStepSizesIndex ] / OverallProgressBar.Maximum) * OverallProgressBar.Maximum);
                             }
 
 
@@ -387,8 +387,7 @@ namespace Installer
 
         private void ProcessXmlInformation(XElement xElement, List<Request> requestList)
         {
-            XElement informationElement = null;
-            informationElement = xElement.Element("HowManyTotalMsiFiles");
+            XElement informationElement = xElement.Element("HowManyTotalMsiFiles");
             if (informationElement != null)
             {
                 // A new HowManyTotalMsiFiles message replaces all step sizes and package bars. The
