@@ -287,10 +287,7 @@ namespace Installer {
             get { return _mIsSkip; }
             [SuppressMessage("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily")]
             set {
-                //Strange bug, need explicit to convert to bool
-                var aBool = (bool)_mIsSkip;
-                var aBool1 = (bool)value;
-                if(aBool != aBool1) {
+                if(_mIsSkip != value) {
                     // The field is written before ShowStepItem so that setter already sees the new
                     // skip state. Skipping forces "Collapsed", and unskipping sets "Visible"
                     // whatever the row showed before it was skipped.
