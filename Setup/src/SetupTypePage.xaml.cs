@@ -62,8 +62,7 @@ namespace Installer
                 FirstLevelCombo.SelectedIndex = 0;     // Must do this instead of using SetSelected = True in XAML.
                                                        // If you do it in XAML it will fire SelectionChanged before the event handler is hooked up
                 ComboListItem check = (ComboListItem)FirstLevelCombo.SelectedItem;
-                string selectionDescription = check.Description;
-                SelectionDescription.Text = selectionDescription;
+                SelectionDescription.Text = check.Description;
                 displayNoteForFolderShare(check.Name, _globalProp.GlobalBrandProductName);
             }
             else
@@ -72,8 +71,7 @@ namespace Installer
                 // unknown-type check above normally rules that out before this branch runs.
                 SetComboList(_globalProp);
                 ComboListItem check = (ComboListItem)FirstLevelCombo.SelectedItem;
-                string selectionDescription = check.Description;
-                SelectionDescription.Text = selectionDescription;
+                SelectionDescription.Text = check.Description;
                 displayNoteForFolderShare(check.Name, _globalProp.GlobalBrandProductName);
             }
             if (_globalProp.GlobalBrandProductName.Contains("Side By Side"))
@@ -359,8 +357,7 @@ namespace Installer
                 string firstLevelSelection = FirstLevelCombo.SelectedValue.ToString();
 
                 ComboListItem check = (ComboListItem)FirstLevelCombo.SelectedItem;
-                string selectionDescription = check.Description;
-                SelectionDescription.Text = selectionDescription;
+                SelectionDescription.Text = check.Description;
 
                 // Subscribing here, immediately before GlobalSetupType is set, is what lets the
                 // change notification rebuild the second-level list; the handler unsubscribes
@@ -458,8 +455,7 @@ namespace Installer
             ComboListItem check = (ComboListItem)SecondLevelCombo.SelectedItem;
             if (check != null)
             {
-                string selectionDescription = check.Description;
-                SelectionDescription.Text = selectionDescription;
+                SelectionDescription.Text = check.Description;
             }
 
             string secondLevelSelection;
@@ -496,8 +492,7 @@ namespace Installer
             ComboListItem check = (ComboListItem)ThirdLevelCombo.SelectedItem;
             if (check != null)
             {
-                string selectionDescription = check.Description;
-                SelectionDescription.Text = selectionDescription;
+                SelectionDescription.Text = check.Description;
             }
 
             // Re-subscribing keeps the one-shot pattern consistent even though the handler only
@@ -636,8 +631,7 @@ namespace Installer
             {
                 // The item Description is used as a format string, with {0} filled from the
                 // previous version.
-                string descriptionText = string.Format(((ComboListItem)FirstLevelCombo.SelectedItem).Description, globalProp.GlobalPreviousIonVersion);
-                SelectionDescription.Text = descriptionText;
+                SelectionDescription.Text = string.Format(((ComboListItem)FirstLevelCombo.SelectedItem).Description, globalProp.GlobalPreviousIonVersion);
             }
         }
 
