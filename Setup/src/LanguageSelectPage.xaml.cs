@@ -79,10 +79,10 @@ namespace Installer
                 return cultureInfo.NativeName;
             }
 
-            string localFormat = GetDisplayEnglishLanguageName(cultureInfo);
-            string nativeFormat = GetDisplayNativeLanguageName(cultureInfo);
+            string englishName = GetDisplayEnglishLanguageName(cultureInfo);
+            string nativeName = GetDisplayNativeLanguageName(cultureInfo);
 
-            return string.Format("{0} ({1})", nativeFormat, localFormat);
+            return string.Format("{0} ({1})", nativeName, englishName);
         }
 
         /// <summary>
