@@ -44,8 +44,6 @@ namespace Installer
             Window1 wnd = (Window1)Application.Current.MainWindow;
             // get the XMLElement for "this" page
             XElement thisPageElement = wnd.PageConfig(pageName);
-            System.Reflection.Assembly this_assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string dllPath = System.IO.Path.GetDirectoryName(this_assembly.Location);
 
 
             // Column names must match the Name and Description bindings in the GridView, and the
@@ -70,7 +68,7 @@ namespace Installer
 
                         if (setupTypeAttribute != null)
                         {
-                            string[] setupTypeArray = setupTypeAttribute.Value.ToString().Split('|');
+                            string[] setupTypeArray = setupTypeAttribute.Value.Split('|');
 
                             // GlobalSetupType may hold several '|'-separated types; a row is
                             // added once, for the first type that matches.
@@ -122,9 +120,9 @@ namespace Installer
                     XElement dialogNextButtonText = thisPageElement.Element("DialogNextButtonText");
                     // An empty label here falls through to "Install" unless a setup type below
                     // overrides it.
-                    string nextButtonText = dialogNextButtonText != null ? dialogNextButtonText.Value.ToString() : string.Empty;
+                    string nextButtonText = dialogNextButtonText != null ? dialogNextButtonText.Value : string.Empty;
 
-                    // VSO:425575 - Hard code next button label values per SetupType
+                    // Hard code next button label values per SetupType
                     if (globalProp.IsCurrentSetupType("Restore|RestoreDatabase|RestoreFiles"))
                     {
                         nextButtonText = "RestoreText";
