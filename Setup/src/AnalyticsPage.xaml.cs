@@ -72,11 +72,11 @@ namespace Installer
             string regKey,
             string regValue)
         {
-            using (var cloudAgentRegistryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKey))
+            using (var upgradeRegistryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKey))
             {
-                if (cloudAgentRegistryKey != null)
+                if (upgradeRegistryKey != null)
                 {
-                    var registryValue = cloudAgentRegistryKey.GetValue(regValue) as int?;
+                    var registryValue = upgradeRegistryKey.GetValue(regValue) as int?;
                     return registryValue.HasValue ? registryValue == 1 : (bool?)null;
                 }
             }
