@@ -49,7 +49,6 @@ namespace Installer
         {
             var globalPropertyStore = (GlobalPropertyStore)Application.Current.Properties["GlobalProp"];
             var setupPath = globalPropertyStore.GlobalSetupPath;
-            var language = globalPropertyStore.GlobalApplicationLanguage;
             // The document is looked up one folder above the setup path, in Documentation.
             var pdfPath = Path.Combine(setupPath, "..", "Documentation", "Diagnostics And Usage.pdf");
             try
