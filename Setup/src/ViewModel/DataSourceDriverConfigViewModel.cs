@@ -635,8 +635,7 @@ namespace Installer.ViewModel
         {
             if (!String.IsNullOrEmpty(inputString))
             {
-                var instring = inputString.Substring(0, inputString.Length - 1);    // Remove the last pipe sign (|)
-                return instring;
+                return inputString.Substring(0, inputString.Length - 1);    // Remove the last pipe sign (|)
             }
             return inputString;
         }
