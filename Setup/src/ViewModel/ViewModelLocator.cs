@@ -18,7 +18,7 @@ namespace Installer.ViewModel
         private DatabaseBackupViewModel _DatabaseBackupVM;
         private ConfigureDatabaseSizeViewModel _configureDatabaseSizeViewModel;
         private DataSourceDriverConfigViewModel _dataSourceDriverConfigViewModel;
-        private GenericFileLocationViewModel _genericGenericFileLocationViewModel;
+        private GenericFileLocationViewModel _genericFileLocationViewModel;
         private GeneralPageViewModel _generalPageViewModel;
 
 
@@ -90,7 +90,7 @@ namespace Installer.ViewModel
         {
             get
             {
-                return _genericGenericFileLocationViewModel ?? (_genericGenericFileLocationViewModel = new GenericFileLocationViewModel());
+                return _genericFileLocationViewModel ?? (_genericFileLocationViewModel = new GenericFileLocationViewModel());
             }
         }
 
@@ -156,11 +156,11 @@ namespace Installer.ViewModel
                 }
                 _dataSourceDriverConfigViewModel = null;
 
-                if (_genericGenericFileLocationViewModel != null)
+                if (_genericFileLocationViewModel != null)
                 {
-                    _genericGenericFileLocationViewModel.Cleanup();
+                    _genericFileLocationViewModel.Cleanup();
                 }
-                _genericGenericFileLocationViewModel = null;
+                _genericFileLocationViewModel = null;
 
                 if (_generalPageViewModel != null)
                 {
