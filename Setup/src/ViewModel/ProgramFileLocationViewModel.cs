@@ -61,7 +61,7 @@ namespace Installer.ViewModel
                     var globalProp = Application.Current.Properties["GlobalProp"] as GlobalPropertyStore;
                     if (string.IsNullOrEmpty(globalProp.GlobalDatabaseFolder))
                     {
-                        string defaultBakLocation = Environment.GetEnvironmentVariable("ProgramFiles") + "\\" + globalProp.GlobalBrandCompanyName + "\\" + globalProp.GlobalBrandProductFormalName + "\\Database";
+                        string defaultDatabaseLocation = Environment.GetEnvironmentVariable("ProgramFiles") + "\\" + globalProp.GlobalBrandCompanyName + "\\" + globalProp.GlobalBrandProductFormalName + "\\Database";
 
                         // For an application server setup the default comes from the SQL
                         // instance's data path, except for SQL 2008, which gets no default.
@@ -73,28 +73,28 @@ namespace Installer.ViewModel
                             //Do not set a default location for Sql 2008
                             if (configSql.IsSqlVersion2008())
                             {
-                                defaultBakLocation = string.Empty;
+                                defaultDatabaseLocation = string.Empty;
                             }
                             else
                             {
-                                defaultBakLocation = configSql.GetSqlInstanceDefaultDataPath();
-                                if (string.IsNullOrEmpty(defaultBakLocation))
+                                defaultDatabaseLocation = configSql.GetSqlInstanceDefaultDataPath();
+                                if (string.IsNullOrEmpty(defaultDatabaseLocation))
                                 {
-                                    defaultBakLocation = string.Empty;
+                                    defaultDatabaseLocation = string.Empty;
                                 }
                                 // A trailing backslash is removed, so "C:\Data\" becomes
                                 // "C:\Data".
-                                defaultBakLocation = defaultBakLocation.TrimEnd('\\');
+                                defaultDatabaseLocation = defaultDatabaseLocation.TrimEnd('\\');
                             }
                         }
                         else
                         {
                             // Read after ProgramFileLocation has filled the program folder, so
                             // this is normally a subfolder of the program folder.
-                            defaultBakLocation = Path.Combine(globalProp.GlobalProgramFileFolder, "Database");
+                            defaultDatabaseLocation = Path.Combine(globalProp.GlobalProgramFileFolder, "Database");
                         }
 
-                        globalProp.GlobalDatabaseFolder = defaultBakLocation;
+                        globalProp.GlobalDatabaseFolder = defaultDatabaseLocation;
                     }
                     _DatabaseLocation = globalProp.GlobalDatabaseFolder;
                 }
