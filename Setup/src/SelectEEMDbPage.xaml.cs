@@ -105,7 +105,7 @@ namespace Installer
                 return false;
             }
 
-            XElement xGetSQLServerList = this.xmlPageConfig.Element("VerifyEEMDbPassword").Element("BrokerRequest");
+            XElement xVerifyEEMDbPassword = this.xmlPageConfig.Element("VerifyEEMDbPassword").Element("BrokerRequest");
             string strConnectionString = new SqlConnectionStringBuilder { DataSource = global.GlobalSystemDatabaseServer, InitialCatalog = "master", UserID = global.GlobalBrandSqlUser ?? string.Empty, Password = global.GlobalBrandIonSqlPassword ?? string.Empty }.ConnectionString;
             // These global values are set before the check runs, so they stay changed even when
             // the check fails.
@@ -114,8 +114,8 @@ namespace Installer
             global.GlobalSqlLogOnMode = "SQLServerAuthenticationMode";
             global.GlobalSystemDatabaseLogOn = global.GlobalBrandSqlUser;
             global.GlobalSystemDatabasePassword = global.GlobalBrandIonSqlPassword;
-            xGetSQLServerList.Attribute("ConnectionString").Value = strConnectionString;
-            AutoProgressDlg progressDlg = new AutoProgressDlg(xGetSQLServerList);
+            xVerifyEEMDbPassword.Attribute("ConnectionString").Value = strConnectionString;
+            AutoProgressDlg progressDlg = new AutoProgressDlg(xVerifyEEMDbPassword);
             progressDlg.Owner = Application.Current.MainWindow;
             Application.Current.MainWindow.Opacity = 0.7;
             bool ret = false;
