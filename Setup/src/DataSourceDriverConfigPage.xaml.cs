@@ -112,7 +112,7 @@ namespace Installer
             return comboItems;
         }
 
-        private void SqlInstanceNameTextBox_DropDownOpened(object sender, EventArgs e)
+        private void SqlInstanceNameComboBox_DropDownOpened(object sender, EventArgs e)
         {
             // The instance list is fetched only while the combo is empty, so the broker request
             // runs once per page.
