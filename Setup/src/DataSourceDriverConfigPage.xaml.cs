@@ -122,17 +122,17 @@ namespace Installer
                 // if results arrive.
                 this.SqlInstanceNameComboBox.IsDropDownOpen = false;
 
-                var window = new AutoProgressDlg(this.xmlPageConfig.Element("GetSqlInstanceList").Element("BrokerRequest"));
-                window.Owner = System.Windows.Application.Current.MainWindow;
+                var progressDlg = new AutoProgressDlg(this.xmlPageConfig.Element("GetSqlInstanceList").Element("BrokerRequest"));
+                progressDlg.Owner = System.Windows.Application.Current.MainWindow;
                 // The main window is dimmed while the dialog runs and restored to full opacity
                 // whatever the dialog returns.
                 System.Windows.Application.Current.MainWindow.Opacity = .7;
-                var dr = window.ShowDialog();
-                if (dr == true && window.RequestResult != null)
+                var dr = progressDlg.ShowDialog();
+                if (dr == true && progressDlg.RequestResult != null)
                 {
                     // The broker returns instances as one '|'-separated string. For example, "A|B"
                     // gives two entries, and an empty string still yields one empty entry.
-                    foreach (var instance in window.RequestResult.ReturnData.Value.Split('|'))
+                    foreach (var instance in progressDlg.RequestResult.ReturnData.Value.Split('|'))
                     {
                         this.SqlInstanceNameComboBox.Items.Add(instance);
                     }
