@@ -185,8 +185,8 @@ namespace Installer
         }
 
         /// <summary>
-        /// Runs on every keystroke. Rules are checked in the same order as IsLoginValid, so only
-        /// the first failure is shown; the final IsLoginValid call catches a rejected account.
+        /// Runs on every keystroke. Rules are checked one at a time, so only the first failure
+        /// is shown; the final IsLoginValid call catches a rejected account.
         /// </summary>
         void UpdateLoginStatusMessage(string userName, string password, string confirmPassword)
         {
