@@ -58,7 +58,7 @@ namespace Installer {
         private void Page_Loaded(object sender, RoutedEventArgs e) {
         }
 
-        private void SqlInstanceNameTextBox_DropDownOpened(object sender, EventArgs e) {
+        private void SqlInstanceNameComboBox_DropDownOpened(object sender, EventArgs e) {
             // The instance list is fetched only while the combo is empty; once filled, later
             // openings just show the names already loaded. The drop-down is closed first so the
             // empty list is not shown behind the progress dialog.
