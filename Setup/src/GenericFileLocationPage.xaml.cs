@@ -51,7 +51,7 @@ namespace Installer
             ViewModelLocator locator = System.Windows.Application.Current.Resources["Locator"] as ViewModelLocator;
             if (locator != null)
             {
-                this.DataContext = locator.GenericGenericFileDestinationViewModel;
+                this.DataContext = locator.GenericFileLocationViewModel;
             }
 
             Window1 window = (Window1)System.Windows.Application.Current.MainWindow;
@@ -95,7 +95,7 @@ namespace Installer
                     tbFileDestinationComplete.Inlines.Add(new Bold(new Run(_fileDest)));
                 }
 
-                locator.GenericGenericFileDestinationViewModel.FileLocation = _fileDest;
+                locator.GenericFileLocationViewModel.FileLocation = _fileDest;
             }
         }
 
@@ -106,7 +106,7 @@ namespace Installer
 
             if (locator != null)
             {
-                string location = locator.GenericGenericFileDestinationViewModel.GenericFileLocation;
+                string location = locator.GenericFileLocationViewModel.GenericFileLocation;
 
                 // Accepts a drive root such as "C:\", a path such as "C:\a\b", or a path starting
                 // with a single backslash. A trailing backslash after a folder name, as in

@@ -41,7 +41,7 @@ namespace Installer
             if (locator != null)
             {
                 // GenericFileLocation in the text box binds to this view model.
-                this.DataContext = locator.GenericGenericFileDestinationViewModel;
+                this.DataContext = locator.GenericFileLocationViewModel;
             }
 
             Window1 window = (Window1)System.Windows.Application.Current.MainWindow;
@@ -75,7 +75,7 @@ namespace Installer
                     }
                 }
 
-                locator.GenericGenericFileDestinationViewModel.FileLocation = fileDest;
+                locator.GenericFileLocationViewModel.FileLocation = fileDest;
             }
         }
 
@@ -90,7 +90,7 @@ namespace Installer
 
             if (locator != null)
             {
-                string location = locator.GenericGenericFileDestinationViewModel.GenericFileLocation;
+                string location = locator.GenericFileLocationViewModel.GenericFileLocation;
 
                 // A value of only spaces counts as empty. The untrimmed value is what gets checked
                 // and stored.

@@ -86,7 +86,7 @@ namespace Installer.ViewModel
             }
         }
 
-        public GenericFileLocationViewModel GenericGenericFileDestinationViewModel
+        public GenericFileLocationViewModel GenericFileLocationViewModel
         {
             get
             {
