@@ -678,9 +678,9 @@ namespace Installer
 			int stepNumber = 0;
 			int subStepNumber = 0;
 			var item = new StepPageItem();
-			item.StepNumber = 6;  // Hardcoded index for ConfigMainPage
+			item.StepNumber = GlobalFlowControl.DefaultPageStepNumber;  // Hardcoded index for ConfigMainPage
 			item.SubStepNumber = subStepNumber;
-			item.PageName = "ConfigMainPage";
+			item.PageName = GlobalFlowControl.DefaultPageName;
 
 
 			XElement xConfigXml = Properties["ConfigXml"] as XElement;
@@ -704,7 +704,7 @@ namespace Installer
 
 				if (!FindPageStepNumber(xPage, xXMLFlowControall, out stepNumber, out subStepNumber))
 				{
-					stepNumber = 6;  // Hardcoded index for ConfigMainPage
+					stepNumber = GlobalFlowControl.DefaultPageStepNumber;  // Hardcoded index for ConfigMainPage
 					subStepNumber = 0;
 				}
 				item.StepNumber = stepNumber;
