@@ -400,7 +400,6 @@ namespace Installer
 
 		private String GetLanguageFromInstallInfo()
 		{
-			String result = String.Empty;
 			GlobalPropertyStore globalProp = (GlobalPropertyStore)Properties["GlobalProp"];
 			if (globalProp == null)
 			{
@@ -838,8 +837,7 @@ namespace Installer
 				// XML, this is logged and treated as no saved status.
 				string sSavedStatus = db.GetValue("SavedStatus") as string;
 				db.Close();
-				XElement xSavedStatus = XElement.Parse(sSavedStatus);
-				return xSavedStatus;
+				return XElement.Parse(sSavedStatus);
 			}
 
 			catch (Exception ex)
@@ -1343,8 +1341,7 @@ namespace Installer
 		{
 			try
 			{
-				XElement xml = XElement.Load(xmlConfigFileName);
-				return xml;
+				return XElement.Load(xmlConfigFileName);
 			}
 			catch (Exception ex)
 			{
