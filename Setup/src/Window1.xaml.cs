@@ -126,7 +126,7 @@ namespace Installer
         {
             try
             {
-                return (from p in xmlConfig.Elements("Page").Cast<XElement>() where p.Attribute("Name").Value == pageName select p).FirstOrDefault();
+                return (from p in xmlConfig.Elements("Page") where p.Attribute("Name").Value == pageName select p).FirstOrDefault();
             }
             catch (Exception)
             {
@@ -361,8 +361,6 @@ namespace Installer
         private string UpdateStepPanel(int direction, out string newPageName)
         {
             newPageName = string.Empty;
-
-            StepPanel curPanel = (StepPanel)this.StepPanelFrame.NavigationService.Content;
 
             // First time when we run install, we need to find out which steps are enabled
             if (direction == 0)
