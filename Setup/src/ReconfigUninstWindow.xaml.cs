@@ -173,7 +173,6 @@ namespace Installer
             // Every button handler sets result before Close, so the caller reads it after the
             // dialog returns; closing by other means leaves the default, Cancel.
             this.result = Result.ReConfig;
-            var gp = (GlobalPropertyStore)Application.Current.Properties["GlobalProp"];
             var vStore = VariableStore.Instance;
 
             // Marks the shared variable store so later install steps can tell a reconfiguration
