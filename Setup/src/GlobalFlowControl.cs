@@ -855,7 +855,7 @@ namespace Installer
             // it is compiled. The matched values feed the expression builder by property name.
             foreach (XElement xConditionProperty in xConditions.Descendants("globalProperty"))
             {
-                string consumerName = xConditionProperty.Attribute(PageNameAttributeName).Value;
+                string consumerName = xConditionProperty.Attribute("Name").Value;
                 string consumerValue = xConditionProperty.Attribute("Value").Value;
 
                 if (CheckGlobalProp(consumerName, consumerValue) == false)
