@@ -400,7 +400,6 @@ namespace Installer
 
 		private String GetLanguageFromInstallInfo()
 		{
-			String result = String.Empty;
 			GlobalPropertyStore globalProp = (GlobalPropertyStore)Properties["GlobalProp"];
 			if (globalProp == null)
 			{
@@ -678,9 +677,9 @@ namespace Installer
 			int stepNumber = 0;
 			int subStepNumber = 0;
 			var item = new StepPageItem();
-			item.StepNumber = 6;  // Hardcoded index for ConfigMainPage
+			item.StepNumber = GlobalFlowControl.DefaultPageStepNumber;  // Hardcoded index for ConfigMainPage
 			item.SubStepNumber = subStepNumber;
-			item.PageName = "ConfigMainPage";
+			item.PageName = GlobalFlowControl.DefaultPageName;
 
 
 			XElement xConfigXml = Properties["ConfigXml"] as XElement;
@@ -704,7 +703,7 @@ namespace Installer
 
 				if (!FindPageStepNumber(xPage, xXMLFlowControall, out stepNumber, out subStepNumber))
 				{
-					stepNumber = 6;  // Hardcoded index for ConfigMainPage
+					stepNumber = GlobalFlowControl.DefaultPageStepNumber;  // Hardcoded index for ConfigMainPage
 					subStepNumber = 0;
 				}
 				item.StepNumber = stepNumber;
@@ -838,8 +837,7 @@ namespace Installer
 				// XML, this is logged and treated as no saved status.
 				string sSavedStatus = db.GetValue("SavedStatus") as string;
 				db.Close();
-				XElement xSavedStatus = XElement.Parse(sSavedStatus);
-				return xSavedStatus;
+				return XElement.Parse(sSavedStatus);
 			}
 
 			catch (Exception ex)
@@ -1343,8 +1341,7 @@ namespace Installer
 		{
 			try
 			{
-				XElement xml = XElement.Load(xmlConfigFileName);
-				return xml;
+				return XElement.Load(xmlConfigFileName);
 			}
 			catch (Exception ex)
 			{
