@@ -76,7 +76,7 @@ namespace Installer.InstallerUtil
 			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_INFO", new Action<string, object[]>(LogInfo));
 			AppDomain.CurrentDomain.SetData("PM_INST_GLOBAL_LOG_WARNING", new Action<string, object[]>(LogWarning));
 			// Flushes delayed entries when the process ends so they are not lost.
-			AppDomain.CurrentDomain.ProcessExit += Destructor;
+			AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
 			TimeSpan timeSpan = TimeSpan.FromMinutes(1.0);
 			// Starts with a one-minute period; SetLogOptionBySetupXml can change it to the
 			// configured delay.
@@ -93,7 +93,7 @@ namespace Installer.InstallerUtil
 			LogOptionSwitches.Add(LogLevel.Fatal, LogOptionSwitch.On);
 		}
 
-		private static void Destructor(object sender, EventArgs e)
+		private static void OnProcessExit(object sender, EventArgs e)
 		{
 			WriteToLogFile();
 		}
@@ -132,13 +132,13 @@ namespace Installer.InstallerUtil
 				}
 			}
 			XElement xDelayInterval = xLogOption.Element("DelayedLoggingIntervalInSeconds");
-			int num;
+			int seconds;
 			// NumberStyles.None accepts digits only, so signs, spaces and decimals leave the
 			// interval unchanged. A value of 0 gives a zero period, which Timer.Change treats as
 			// one-shot.
-			if (xDelayInterval != null && int.TryParse(xDelayInterval.Value, NumberStyles.None, CultureInfo.InvariantCulture, out num))
+			if (xDelayInterval != null && int.TryParse(xDelayInterval.Value, NumberStyles.None, CultureInfo.InvariantCulture, out seconds))
 			{
-				_logWriteDelay = TimeSpan.FromSeconds(num);
+				_logWriteDelay = TimeSpan.FromSeconds(seconds);
 				WriteToDiskTimer.Change(_logWriteDelay, _logWriteDelay);
 			}
 			XElement xLogSwitch = xLogOption.Element("Switch");
