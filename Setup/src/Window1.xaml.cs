@@ -588,8 +588,8 @@ namespace Installer
             try
             {
                 // Find all initialization brokers and run those.
-                IEnumerable<BrokerRequest> requestNamesOfBrokersInInitPage = BrokerRequestFactory.GetBrokerRequestList(initializePage);                
-                foreach (BrokerRequest request in requestNamesOfBrokersInInitPage)
+                IEnumerable<BrokerRequest> brokerRequestsInInitPage = BrokerRequestFactory.GetBrokerRequestList(initializePage);                
+                foreach (BrokerRequest request in brokerRequestsInInitPage)
                 {
                     XElement subRoot = new XElement("BrokerRequests");
                     XElement brokerRequestElement = new XElement("BrokerRequest");
