@@ -31,7 +31,7 @@ namespace Installer.SetupInfoInnerPages
         private string _registryPasswordRoot = string.Empty;
 
         /// <summary>
-        /// The _globalProp holds various properties
+        /// The globalProp holds various properties
         /// </summary>
         private GlobalPropertyStore globalProp;
 
