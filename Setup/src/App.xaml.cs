@@ -273,10 +273,10 @@ namespace Installer
 			try
 			{
 				XAttribute tsAttribute = xSavedStatus.Attribute(XName.Get("DateTime"));
-				XElement xXMLSavedStatus = xSavedStatus.Element(XName.Get("FlowControl"));
-				XElement xCurrentStepUIName = xXMLSavedStatus.Element(XName.Get("CurrentStepUIName"));
-				XElement xCurrentSubStepUIName = xXMLSavedStatus.Element(XName.Get("CurrentSubStepUIName"));
-				XElement xCurrentStepNumber = xXMLSavedStatus.Element(XName.Get("CurrentStepNumber"));
+				XElement xSavedFlowControl = xSavedStatus.Element(XName.Get("FlowControl"));
+				XElement xCurrentStepUIName = xSavedFlowControl.Element(XName.Get("CurrentStepUIName"));
+				XElement xCurrentSubStepUIName = xSavedFlowControl.Element(XName.Get("CurrentSubStepUIName"));
+				XElement xCurrentStepNumber = xSavedFlowControl.Element(XName.Get("CurrentStepNumber"));
 				
 				// This reads Properties["ConfigXml"], so it depends on the localized config having
 				// been stored before the call.
@@ -826,9 +826,9 @@ namespace Installer
 				// The key is HKLM\SOFTWARE\<CompanyName>\Installer\<ProductGuid>.
 				// SaveStatusToRegistry and RemoveSavedStatus build the same path and must stay in
 				// step with this one.
-				string RSValvePath = string.Format("SOFTWARE\\{0}\\Installer\\{1}", companyName, productCode);
+				string savedStatusKeyPath = string.Format("SOFTWARE\\{0}\\Installer\\{1}", companyName, productCode);
 
-				RegistryKey db = Registry.LocalMachine.OpenSubKey(RSValvePath);
+				RegistryKey db = Registry.LocalMachine.OpenSubKey(savedStatusKeyPath);
 				if (db == null)
 				{
 					return null;
@@ -904,9 +904,9 @@ namespace Installer
 			{
 				return;
 			}
-			string RSValvePath = string.Format("SOFTWARE\\{0}\\Installer\\{1}", companyName, productCode);
+			string savedStatusKeyPath = string.Format("SOFTWARE\\{0}\\Installer\\{1}", companyName, productCode);
 
-			RegistryKey db = Registry.LocalMachine.CreateSubKey(RSValvePath);
+			RegistryKey db = Registry.LocalMachine.CreateSubKey(savedStatusKeyPath);
 			if (db == null)
 			{
 				return;
@@ -931,10 +931,10 @@ namespace Installer
 					throw new Exception("Product Code and Company Name cannot be found in Branding configuration.");
 				}
 
-				string RSValvePath = string.Format("SOFTWARE\\{0}\\Installer\\{1}", companyName, productCode);
+				string savedStatusKeyPath = string.Format("SOFTWARE\\{0}\\Installer\\{1}", companyName, productCode);
 				// Passing false means a missing key is not an error. Missing branding values are
 				// still logged through the thrown exception.
-				Registry.LocalMachine.DeleteSubKey(RSValvePath, false);
+				Registry.LocalMachine.DeleteSubKey(savedStatusKeyPath, false);
 			}
 			catch (Exception ex)
 			{
